@@ -1,0 +1,13 @@
+using pfslib;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PfsCtrl
+{
+    public class BorderLine : Canvas
+    {
+	public BorderLine() : base()
+	{
+	}
+    }
+}

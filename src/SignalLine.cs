@@ -1,0 +1,43 @@
+using System.Windows.Input;
+using System.Windows.Markup;
+using pfslib;
+
+namespace PfsCtrl
+{
+	/// <summary>
+	/// Signal line: only center lines are registered, and it has no preview.
+	/// </summary>
+	public class SignalLine : PIDStream
+	{
+		public SignalLine()
+		{
+		}
+
+		public void Load(PfsCtrl ctrl)
+		{
+			foreach (System.Windows.UIElement element in Children) {
+				if (element is CenterLine) {
+					CenterLine centerline = (CenterLine)element;
+					_centerlines.Add(centerline);
+					centerline.Owner = this;
+					ctrl.MapPfsStream(centerline);
+					ctrl.Objects.Add(centerline);
+				}
+			}
+		}
+		internal override void Preview()
+		{
+		}
+		protected override void OnMouseEnter(MouseEventArgs e)
+		{
+			// Hover highlights the whole instrument loop, if any.
+			if (InstrumentLoopMember != null)
+				InstrumentLoopMember.Highlight(true);
+		}
+		protected override void OnMouseLeave(MouseEventArgs e)
+		{
+			if (InstrumentLoopMember != null)
+				InstrumentLoopMember.Highlight(false);
+		}
+	}
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using pfslib;
+
+namespace PfsCtrl
+{
+    /// <summary>
+    /// A terminal over a PIDBlock. Its stream names come from the component's own inlet and outlet
+    /// lists.
+    /// </summary>
+    public class Terminator : Terminal
+    {
+        public Terminator(PfsCtrl ctrl)
+        {
+            Container = ctrl;
+            Enabled = true;
+        }
+
+        public string ComponentClass { get; set; }
+
+        internal override Stream Stream
+        {
+            get
+            {
+                Pfsobj stream;
+                PIDBlock component = (PIDBlock)PfsBlock;
+                string streamname;
+                if (EndType == 1)
+                    streamname = component.InletStreams[0].Name;
+                else
+                    streamname = component.OutletStreams[0].Name;
+
+                stream = m_container.SearchObject(streamname, 1);
+                return (Stream)stream;
+            }
+        }
+
+        internal override void UpdateAll(List<String> ExcludedStreams = null)
+        {
+            Update();
+            UpdateStreams(ExcludedStreams);
+        }
+
+        /// <summary>
+        /// Redraws each inlet and outlet stream not in ExcludedStreams. A null list excludes
+        /// nothing, and unknown names are skipped.
+        /// </summary>
+        internal override void UpdateStreams(List<String> ExcludedStreams = null)
+        {
+            PIDBlock comp = (PIDBlock)PfsBlock;
+            foreach (String item in comp._inlets)
+            {
+                if (ExcludedStreams == null || !ExcludedStreams.Contains(item))
+                {
+                    Pfsobj pobj = m_container.SearchObject(item, 1);
+                    if (pobj != null)
+                        pobj.Update();
+                }
+            }
+
+            foreach (String item in comp._outlets)
+            {
+                if (ExcludedStreams == null || !ExcludedStreams.Contains(item))
+                {
+                    Pfsobj pobj = m_container.SearchObject(item, 1);
+                    if (pobj != null)
+                        pobj.Update();
+                }
+            }
+
+            // An inline component also redraws the stream that owns it.
+            if (comp is InlineComponent)
+            {
+                InlineComponent inline = (InlineComponent)comp;
+                if (inline.Owner != null)
+                {
+                    Pfsobj stream = m_container.SearchObject(inline.Owner.Name, 1);
+                    if (stream != null)
+                        stream.Update();
+                }
+            }
+        }
+
+
+    }
+}

@@ -1,0 +1,563 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Ink;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
+using System.Xml;
+
+namespace PfsCtrl
+{
+	/// <summary>
+	/// Interaction logic for PfsCtrl.xaml
+	/// </summary>
+	public partial class PfsCtrl : UserControl
+	{
+		/// <summary>
+		/// Applies change notices from the model in list order, one per entry, each a code, a
+		/// space, then an argument such as a name or drawing ID. Codes starting with D delete,
+		/// codes starting with A restore from Deleted, and the others refresh. Unknown codes are
+		/// ignored.
+		/// </summary>
+		private void RefreshObjects(List<string> modified)
+		{
+			foreach (string mod in modified)
+			{
+				// "DB " must be tested before "B " and "DS " before "S "; otherwise a delete
+				// notice would also match the shorter update prefix.
+				if (mod.StartsWith("DB "))
+				{
+					Block pfsobj = (Block)SearchObject(mod.Substring(3), 0);
+					if (pfsobj != null)
+						DeleteObject(pfsobj);
+				}
+				else if (mod.StartsWith("DS "))
+				{
+					Stream pfsobj = (Stream)SearchObject(mod.Substring(3), 1);
+					if (pfsobj != null)
+						DeleteObject(pfsobj);
+				}
+				else if (mod.StartsWith("DG "))
+				{
+					// The first character picks the group kind: 'P' is a pipeline and anything
+					// else is a loop. For example "DGPxyz" gives the name "xyz".
+					string prefix = mod.Substring(3);
+					string name = prefix.Substring(1);
+					Group pfsobj = SearchGroup(name, (prefix[0] == 'P')? "Pipeline": "Loop");
+					// SearchGroup's result is not null-checked, so an unknown group name fails on
+					// the later pfsGroup access.
+					Groups.Remove(pfsobj);
+					// Inserting at the front keeps the most recently deleted group first in
+					// Deleted for restore.
+					Deleted.Insert(0, pfsobj);
+					RemoveFromPfsPanel(pfsobj);
+					
+					m_curFlowsheet.DeleteObject(pfsobj.PfsGroup);
+				}
+				else if (mod.StartsWith("Dg "))
+				{
+					// int.Parse throws on a malformed ID, which ends the whole loop and leaves
+					// later notices unapplied.
+					int id = int.Parse(mod.Substring(3));
+					m_drawingLayer.DeleteGroup(id);
+				}
+				else if (mod.StartsWith("DE "))
+				{
+					int id = int.Parse(mod.Substring(3));
+					m_drawingLayer.DeleteElement(id);
+				}
+				else if (mod.StartsWith("DT "))
+				{
+					int id = int.Parse(mod.Substring(3));
+					m_drawingLayer.DeleteLabel(id);
+				}
+				else if (mod.StartsWith("AB "))
+				{
+					Block pfsobj = (Block)SearchDeleted(mod.Substring(3), 0);
+					if (pfsobj != null)
+					{
+						// A member of a group goes back into its group; only an ungrouped block
+						// goes straight onto the panel.
+						if (pfsobj.Group != null)
+						{
+							pfsobj.Group.AddMember(pfsobj);
+						}
+						else
+						{
+							AddToPfsPanel(pfsobj);
+						}
+
+						Objects.Add(pfsobj);
+						Deleted.Remove(pfsobj);
+
+						// Handles are cleared before Update and fetched again afterwards, so they
+						// match the refreshed geometry.
+						pfsobj.ClearHandles();
+						pfsobj.Update();
+						pfsobj.GetHandles(false);
+						pfsobj.UpdateTags();
+					}
+				}
+				else if (mod.StartsWith("AS "))
+				{
+					Stream pfsobj = (Stream)SearchDeleted(mod.Substring(3), 1);
+					if (pfsobj != null)
+					{
+						// Piping segments must also be restored in the PID model before they are
+						// shown again.
+						if (pfsobj is PipingSegment)
+						{
+							m_curFlowsheet.PID.RestoreObject(pfsobj.PfsStream);
+						}
+
+						if (pfsobj.Group != null)
+						{
+							pfsobj.Group.AddMember(pfsobj);
+						}
+						else
+						{
+							AddToPfsPanel(pfsobj);
+						}
+
+						Objects.Add(pfsobj);
+						Deleted.Remove(pfsobj);
+
+						pfsobj.Update();
+					}
+				}
+				else if (mod.StartsWith("AG "))
+				{
+					string prefix = mod.Substring(3);
+					string name = prefix.Substring(1);
+					// Search kinds 2 and 3 select pipeline and loop, following the same 'P' rule
+					// used for "DG ".
+					Group pfsobj = (Group)SearchDeleted(name, (prefix[0]=='P')? 2: 3);
+					if (pfsobj != null)
+					{
+						AddToPfsPanel(pfsobj);
+						Deleted.Remove(pfsobj);
+						Groups.Add(pfsobj);
+					}
+				}
+				else if (mod.StartsWith("AE "))
+				{
+					int id = int.Parse(mod.Substring(3));
+					m_drawingLayer.RestoreElement(id);
+				}
+				else if (mod.StartsWith("AT "))
+				{
+					int id = int.Parse(mod.Substring(3));
+					m_drawingLayer.RestoreLabel(id);
+				}
+				else if (mod.StartsWith("B "))
+				{
+					Block pfsobj = (Block)SearchObject(mod.Substring(2), 0);
+					if (pfsobj != null)
+					{
+						pfsobj.ClearHandles();
+						pfsobj.Update();
+						pfsobj.GetHandles();
+						pfsobj.UpdateTags();
+					}
+				}
+				else if (mod.StartsWith("S "))
+				{
+					Stream pfsobj = (Stream)SearchObject(mod.Substring(2), 1);
+					if (pfsobj != null)
+					{
+						// Stream edges keep cached knowledge-base XML that is reset before the
+						// redraw.
+						if (pfsobj.PfsStream is pfslib.Edge)
+							((pfslib.Block)pfsobj.PfsStream).UpdateKBaseXml(null);
+						pfsobj.Update();
+					}
+				}
+				else if (mod.StartsWith("GT "))
+				{
+					// The argument is four fields separated by ':', and the fourth holds
+					// space-separated tags. Fewer than four fields throws.
+					string[] names = mod.Substring(3).Split(':');
+					string[] tagsOrg = names[3].Split(' ');
+					List<string> tags = new List<string>();
+					foreach (string t in tagsOrg)
+						tags.Add(t);
+					// GroupTransfer can change the tag list, and only the adjusted list is
+					// relabelled.
+					GroupTransfer(names[0], names[1], names[2], ref tags);
+					UpdateLabels(true, tags);
+					List<string> updated = new List<string>();
+					// Redescribing the target group reports the tags it touched, and those labels
+					// are refreshed in turn.
+					SearchGroup(names[1], names[2]).PfsGroup.UpdateDescription(ref updated);
+					UpdateLabels(false, updated);
+				}
+				else if (mod.StartsWith("E "))
+				{
+					int drawingID = int.Parse(mod.Substring(2));
+					m_drawingLayer.UpdateElement(drawingID);
+				}
+				else if (mod.StartsWith("GE "))
+				{
+					int drawingID = int.Parse(mod.Substring(3));
+					m_drawingLayer.UpdateGroup(drawingID);
+				}
+				else if (mod.StartsWith("L "))
+				{
+					int drawingID = int.Parse(mod.Substring(2));
+					m_drawingLayer.UpdateLabel(CurrentFlowsheet.Env, drawingID);
+				}
+				else if (mod.StartsWith("LS "))
+				{
+					string[] names = mod.Substring(3).Split(':');
+					Stream pfsStream = (Stream)SearchObject(names[0], 1);
+					if (pfsStream != null)
+					{
+						// "D" selects the stream's diamond label, and any other value selects its
+						// plain label.
+						Label label = (names[1] == "D") ? pfsStream.Diamond : pfsStream.Label;
+						if (label != null)
+						{
+							label.Update(CurrentFlowsheet.Env);
+						}
+					}
+				}
+				else if (mod.StartsWith("LG "))
+				{
+					string[] names = mod.Substring(3).Split(' ');
+					List<string> tags = new List<string>();
+					foreach (string t in names)
+						tags.Add(t);
+					UpdateLabels(false, tags);
+				}
+				else if (mod.StartsWith("LD ") || mod.StartsWith("LU "))
+				{
+					// The format is "LU X ID" or "LD X ID": X is one character, and the ID starts
+					// at index 5.
+					bool bUpperLevel = mod.StartsWith("LU ");
+					string target = mod.Substring(3, 1);
+					int drawingID = int.Parse(mod.Substring(5));
+					// "L" targets a label, and any other target letter is treated as a drawing
+					// element.
+					if (target == "L")
+					{
+						Label label = m_drawingLayer.FindLabel(drawingID);
+						if (label != null)
+						{
+							m_drawingLayer.LevelLabel(label, bUpperLevel);
+						}
+					}
+					else
+					{
+						IconCtrl.Element element = m_drawingLayer.FindElement(drawingID, null);
+						if (element != null)
+						{
+							m_drawingLayer.LevelElement(element, bUpperLevel);
+						}
+					}
+				}
+				else if (mod.StartsWith("UG "))
+				{ // Ungroup
+					int drawingID = int.Parse(mod.Substring(3));
+					GroupElement groupElement = m_drawingLayer.FindGroup(drawingID);
+					// The view is ungrouped first and the model element removed afterwards. "RG "
+					// below reverses both steps in the same order.
+					groupElement.Ungroup(this.Drawing);
+					CurrentFlowsheet.Drawing.RemoveElement(groupElement.PfsGroup);
+				}
+				else if (mod.StartsWith("RG "))
+				{ // Restore
+					int drawingID = int.Parse(mod.Substring(3));
+					GroupElement groupElement = m_drawingLayer.FindGroup(drawingID);
+					groupElement.Restore(this.Drawing);
+					CurrentFlowsheet.Drawing.RestoreElement(groupElement.PfsGroup);
+				}
+			}
+		}
+
+		public void Dump()
+		{
+		}
+	}
+
+	/// <summary>
+	/// Object descriptor base class
+	/// </summary>
+	public class Pfsobj : Canvas
+	{
+		protected PfsCtrl m_container;
+		protected List<Handle> m_handles;
+		protected string m_ID;
+		protected Popup m_popup;
+		protected Menu m_menu;
+		protected pfslib.Pfsobj m_pfsobj;
+		
+		protected bool m_bDoubleClicked;
+		protected bool m_bHighlighted;
+		protected bool m_bDisableTimer;
+		protected bool m_bTouchDown;
+		bool m_bDismissTimer;
+
+		public InstrumentLoop InstrumentLoopMember;
+
+		public Pfsobj()
+			: base()
+		{
+			MouseEnter += new MouseEventHandler(Pfsobj_MouseEnter);
+			MouseLeave += new MouseEventHandler(Pfsobj_MouseLeave);
+			this.PreviewTouchDown += Pfsobj_PreviewTouchDown;
+		}
+
+		private void Pfsobj_PreviewTouchDown(object sender, TouchEventArgs e)
+		{
+			m_bTouchDown = true;
+		}
+
+
+		public string ID
+		{
+			get { return m_ID; }
+			set { m_ID = value; }
+		}
+
+		public string TagName
+		{
+			get;
+			set;
+		}
+
+		public Group Group
+		{
+			get;
+			set;
+		}
+
+		public bool Touched
+		{
+			get { return m_bTouchDown; }
+		}
+
+		void Pfsobj_MouseLeave(object sender, MouseEventArgs e)
+		{
+			if (m_container != null)
+				m_container.StopTimer();
+		}
+
+		void Pfsobj_MouseEnter(object sender, MouseEventArgs e)
+		{
+			// The next MouseEnter after DismissTimerStartup is swallowed once, so the hover timer
+			// does not start.
+			if (m_bDismissTimer)
+			{
+				m_bDismissTimer = false;
+				return;
+			}
+			// Piping systems never start the hover timer.
+			if (m_container != null && !m_bDisableTimer && !(this is PipingSystem))
+				m_container.StartTimer(this, e);
+		}
+
+		public Menu Menu
+		{
+			get { return m_menu;  }
+		}
+
+		public bool Highlighted
+		{
+			get { return m_bHighlighted;  }
+		}
+
+		public void DismissTimerStartup()
+		{
+			m_bDismissTimer = true;
+		}
+
+		internal PfsCtrl Container
+		{
+			get { return m_container; }
+			// Setting a null container throws here, because BackgroundPanel is read without a
+			// check.
+			set
+			{
+				m_container = value;
+				if (this is Block && m_container.BackgroundPanel.IsManipulationEnabled)
+					this.IsManipulationEnabled = true;
+			}
+		}
+
+		internal virtual void Update()
+		{
+		}
+
+		internal virtual void GetHandles(bool refresh = false)
+		{
+		}
+
+		internal virtual void OnDoubleClick()
+		{
+		}
+
+		internal virtual void GetDetail()
+		{
+		}
+
+		public virtual void Delete(bool standalone)
+		{
+		}
+
+		public virtual void Copy()
+		{
+		}
+
+		internal virtual void Preview()
+		{
+			if (m_container == null)
+				return;
+		}
+
+		/// <summary>
+		/// With bToggle set, each call flips the highlight; without it, the object is always
+		/// highlighted. The mode argument is ignored here.
+		/// </summary>
+		internal virtual void Highlight(int mode, bool bToggle)
+		{
+			if (bToggle)
+				m_bHighlighted = !m_bHighlighted;
+			else
+				m_bHighlighted = true;
+		}
+
+		internal virtual void UnHighlight()
+		{
+		}
+
+		/// <summary>
+		/// The input needs a leading character and then eight hex digits in AARRGGBB order. For
+		/// example "#FF4080C0" gives A=255, R=64, G=128, B=192. Shorter strings throw.
+		/// </summary>
+		protected Color ColorFromString(string color)
+		{
+			// converts '#FF4080C0' to Color
+			byte A = (byte)(Byte.Parse(color.Substring(1, 2), System.Globalization.NumberStyles.HexNumber));
+			byte R = (byte)(Byte.Parse(color.Substring(3, 2), System.Globalization.NumberStyles.HexNumber));
+			byte G = (byte)(Byte.Parse(color.Substring(5, 2), System.Globalization.NumberStyles.HexNumber));
+			byte B = (byte)(Byte.Parse(color.Substring(7, 2), System.Globalization.NumberStyles.HexNumber));
+
+			return Color.FromArgb(A, R, G, B);
+		}
+
+		private void popup_MouseDown(object sender, MouseButtonEventArgs e)
+		{
+			m_popup.IsOpen = false;
+		}
+
+		internal virtual void ShowHandles(bool bShow)
+		{
+			if (m_handles == null)
+				return;
+
+			foreach (Handle handle in m_handles)
+				handle.Visibility = (bShow) ? Visibility.Visible : Visibility.Hidden;
+		}
+
+		internal virtual void SetupContextMenu()
+		{
+		}
+
+		protected override void OnContextMenuOpening(ContextMenuEventArgs e)
+		{
+			if (ContextMenu == null)
+				return;
+
+			if (m_container != null)
+				m_container.ObjSelected(this);
+			
+			base.OnContextMenuOpening(e);
+		}
+
+		protected void MakeContextMenu(string menuname)
+		{ 
+			m_menu = m_container.SearchContextMenu(menuname);
+		}
+
+		/// <summary>
+		/// Adds one menu item per Verbs/Verb node, tagged with its node so it can be told apart and
+		/// removed later. Streams only get verbs when their parent is a Group.
+		/// </summary>
+		internal void AppendContextMenuItems(XmlNode root)
+		{
+			if (root == null)
+				return;
+
+			XmlNodeList verbList = root.SelectNodes("Verbs/Verb");
+			if (verbList.Count == 0)
+				return;
+
+			if (this is Stream)
+			{
+				if (!(this.Parent is Group))
+					return;
+			}
+
+			StackPanel panel = (StackPanel)((Border)Menu.Children[0]).Child;
+			foreach (XmlNode item in verbList)
+			{
+				MenuItem menuitem = new MenuItem();
+				menuitem.Tag = item;
+				menuitem.Header = item.Attributes["name"].Value;
+				// Only the exact state "enabled" makes an item clickable.
+				menuitem.IsEnabled = (item.Attributes["state"].Value == "enabled");
+				menuitem.Click += new RoutedEventHandler(ContextMenu_Clicked);
+
+				panel.Children.Add(menuitem);
+			}
+		}
+
+		internal void RemoveContextMenuItems()
+		{
+			StackPanel panel = (StackPanel)((Border)Menu.Children[0]).Child;
+			// The loop walks backwards so that removing an item does not skip the next one. Items
+			// without an XmlNode tag are kept.
+			for (int i = panel.Children.Count-1; i >= 0; i--)
+			{
+				MenuItem menuitem = (MenuItem)panel.Children[i];
+				if (menuitem.Tag is XmlNode)
+					panel.Children.Remove(menuitem);
+			}
+		}
+
+		private void ContextMenu_Clicked(object sender, RoutedEventArgs e)
+		{
+			m_container.Escape();
+
+			bool bFireVerb = true;
+			MenuItem menuitem = (MenuItem)sender;
+			bool bExec = true;
+			// "Number Piping Line" runs its command first, then fires only if the group manager
+			// opening returns true, without running the command a second time.
+			if ((string)menuitem.Header == "Number Piping Line")
+			{
+				bExec = false;
+				m_container.CurrentFlowsheet.ExecExternalCommand(m_pfsobj, (string)menuitem.Header);
+				bFireVerb = m_container.OpenGroupManager();
+			}
+
+			if (bFireVerb)
+			{
+				if (bExec)
+					m_container.CurrentFlowsheet.ExecExternalCommand(m_pfsobj, (string)menuitem.Header);
+				((XmlNode)menuitem.Tag).Attributes["state"].Value = "fired";
+			}
+		}
+	}
+
+	public class Piechart : Attachment
+	{
+		public Piechart() : base() { }
+	}
+}
