@@ -507,8 +507,10 @@ namespace pfslib
             {
                 foreach (Port port in m_ports)
                 {
-                    // A tee's port of any type takes the type of the streams at it.
-                    Xaml.Connector(writer, port, port.PortType ?? (this is Tee && port.m_connections.Count > 0 ? port.m_connections[0].Stream.m_ModelName : null));
+                    // A terminal's connectors take its stream type where one is set; a tee's port of
+                    // any type takes the type of the streams at it.
+                    Xaml.Connector(writer, port, m_nTerminal != 0 && m_StreamType != null ? m_StreamType :
+                        port.PortType ?? (this is Tee && port.m_connections.Count > 0 ? port.m_connections[0].Stream.m_ModelName : null));
                 }
             }
             writer.WriteLine(bStandAlone ? "</Canvas>" : "</yy:" + name + ">");

@@ -131,10 +131,11 @@ namespace pfslib
         }
 
         /// <summary>
-        /// Empties the flowsheet and puts the environment back to its default view.
+        /// Empties the flowsheet, drops its name and puts the environment back to its default view.
         /// </summary>
         public void Clear()
         {
+            Name = null;
             m_blocks.Clear();
             m_streams.Clear();
             m_pipelines.Clear();
@@ -717,8 +718,8 @@ namespace pfslib
         }
 
         /// <summary>
-        /// A terminal block named name for an open end of the stream: at the route's end, turned to
-        /// face it, with its port on that end; with no route, 80 device units out from the port at the
+        /// A terminal block named name, of the stream's type, for an open end of the stream: at the
+        /// route's end, turned to face it, with its port on that end; with no route, 80 device units out from the port at the
         /// other end.
         /// </summary>
         internal Block AddTerminal(Stream stream, int side, string name)
@@ -749,6 +750,7 @@ namespace pfslib
             m_env.DvcToWc(x, y, out wx, out wy);
             terminal.m_bx[0] += wx - px;
             terminal.m_by[0] += wy - py;
+            terminal.m_StreamType = stream.m_ModelName;
             return terminal;
         }
 

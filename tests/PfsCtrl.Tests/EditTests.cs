@@ -760,5 +760,19 @@ namespace PfsCtrl.Tests
             e2.ChangeGroup("Pipeline", "2", ref tags);
             Assert.Equal("2", diamond.Content);
         }
+
+        [Fact]
+        public void AnOpenEndsTerminalOffersConnectorsOfItsStreamType()
+        {
+            // E3's open end: Terminal.FindConnector and ShowConnectors look for the edge's type.
+            XmlDocument doc = new XmlDocument();
+            doc.Load(FormatTests.Sample("sample-kbase.xml"));
+            Flowsheet f = new Flowsheet();
+            f.LoadKBaseXml(doc.DocumentElement);
+            Render(f);
+            StringWriter writer = new StringWriter();
+            S(f, "E3").m_pPort[1].Port.Block.GenXaml2(f.Env, writer, 1, false, false, false);
+            Assert.Contains("IOtype=\"0\" PortType=\"Process\"", writer.ToString());
+        }
     }
 }

@@ -58,13 +58,16 @@ namespace PfsCtrl.Tests
         [Fact]
         public void BkpLoadsItsModelPlacesAndLaysOutTheRest()
         {
-            // As OpenFile does it.
+            // As OpenFile does it, after another document: nothing of its name is left.
             string path = Sample("sample.bkp");
             Flowsheet f = new Flowsheet();
+            f.LoadXml(Doc("sample.xml").DocumentElement);
+            f.Clear();
             XmlDocument txtDoc = new BkpParser().Open(path);
             using (PfsStreamReader reader = new PfsStreamReader(path))
                 f.LoadPFD(reader, txtDoc, ".bkp");
 
+            Assert.Null(f.Name);
             Assert.Equal(new[] { "MIXER", "FLASH" }, new[] { f.SearchBlock("M1", 1).m_ModelName, f.SearchBlock("V1", 1).m_ModelName });
             Assert.Equal((250, 200), Place(f, "M1"));
             AssertJoined(f, "S1", "S1f.o1", "M1.F1");
