@@ -872,6 +872,7 @@ namespace PfsCtrl
             if (pfsStream is Edge)
             {
                 ((Edge)pfsStream).ConnectKBase(end, block);
+                ((pfslib.Block)pfsStream).UpdateKBaseXml(null);
             }
             string iconPortName = port.IconPortName;
             // The event reports 1 - end, which matches the ioType convention used by
