@@ -344,6 +344,26 @@ namespace IconCtrl
             return port;
         }
 
+        /// <summary>
+        /// Adds a black shape of the kind named (Rectangle, Ellipse, Line, Polygon, Polyline or
+        /// Path, an arc) 40 units across about the middle of the icon, and selects it.
+        /// </summary>
+        public void AddShape(string kind)
+        {
+            Rect r = GetSize();
+            double x = r.Left + r.Width / 2, y = r.Top + r.Height / 2;
+            string geometry = kind == "Rectangle" || kind == "Ellipse" ? "Canvas.Left='{0}' Canvas.Top='{1}' Width='40' Height='40'"
+                : kind == "Line" ? "X1='{0}' Y1='{5}' X2='{2}' Y2='{5}'"
+                : kind == "Path" ? "Data='M {0},{5} A 20,20 0 0 1 {4},{1} A 20,20 0 0 1 {2},{5}'"
+                : "Points='{0},{3} {4},{1} {2},{3}'";
+            string xaml = string.Format(CultureInfo.InvariantCulture, "<" + kind + " xmlns='" + m_wpf + "' Stroke='Black' StrokeThickness='1' " + geometry + "/>", x - 20, y - 20, x + 20, y + 20, x, y);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xaml);
+            AddShape((System.Windows.Shapes.Shape)XamlReader.Parse(xaml), doc.DocumentElement);
+            Select(m_elements[m_elements.Count - 1]);
+            m_changed = true;
+        }
+
         public void DeleteSelected()
         {
             if (m_selected == null)

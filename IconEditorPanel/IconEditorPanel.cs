@@ -9,14 +9,15 @@ namespace IconEditorPanel
 {
     /// <summary>
     /// The icon editor: an IconCtrl.IconCtrl (Icon) shown twice its size about the middle of the
-    /// panel, with a tool bar to save, to place the model's ports that the icon lacks and to
-    /// delete the selected shape or port. SaveIcon is raised when the user asks to save.
+    /// panel, with a tool bar to save, to add a shape, to place the model's ports that the icon
+    /// lacks and to delete the selected shape or port. SaveIcon is raised when the user asks to save.
     /// </summary>
     public class IconEditorPanel : UserControl
     {
         private Button _save = new Button();
         private ComboBox _ports = new ComboBox();
         private ComboBox _types = new ComboBox();
+        private ComboBox _shapes = new ComboBox();
         private Dictionary<string, int> _portio = new Dictionary<string, int>();
 
         public event EventHandler SaveIcon;
@@ -30,6 +31,11 @@ namespace IconEditorPanel
                 if (SaveIcon != null)
                     SaveIcon(this, EventArgs.Empty);
             };
+            _shapes.ItemsSource = new string[] { "Rectangle", "Ellipse", "Line", "Polygon", "Polyline", "Path" };
+            _shapes.SelectedIndex = 0;
+            Button shape = new Button();
+            shape.Content = "Add Shape";
+            shape.Click += (s, e) => Icon.AddShape((string)_shapes.SelectedItem);
             Button add = new Button();
             add.Content = "Add Port";
             add.Click += AddPort_Click;
@@ -41,6 +47,8 @@ namespace IconEditorPanel
             ToolBar bar = new ToolBar();
             bar.Items.Add(_save);
             bar.Items.Add(new Separator());
+            bar.Items.Add(_shapes);
+            bar.Items.Add(shape);
             bar.Items.Add(_ports);
             bar.Items.Add(_types);
             bar.Items.Add(add);
