@@ -25,10 +25,8 @@ namespace PfsCtrl
 			set
 				{
 				m_selectedblock = value;						
-				// Goto acts only for a section box or a pipe connector; Edit Icon is offered as the
-				// block menu offers it.
+				// Goto acts only for a section box or a pipe connector.
 				GotoObject.Visibility = (m_selectedblock is SectionBox || m_selectedblock != null && m_selectedblock.PfsBlock is PipeConnectorSymbol) ? Visibility.Visible : Visibility.Collapsed;
-				EditObject.Visibility = (m_selectedblock is Terminal || m_selectedblock != null && m_selectedblock.PfsBlock.GroupType != null) ? Visibility.Collapsed : Visibility.Visible;
 				// Piping blocks never offer Move Connections, and only inline components may be
 				// deleted.
 				if (m_selectedblock is PIDBlock)

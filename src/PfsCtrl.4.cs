@@ -564,7 +564,7 @@ namespace PfsCtrl
             m_commandpopup.PlacementTarget = null;
             m_commandpopup.Child = m_streamCommandPanel;
             m_streamCommandPanel.BorderThickness = new Thickness(0);
-            m_commandpopup.Width = 177;
+            m_commandpopup.Width = 199;
             m_commandpopup.Height = 23;
             m_commandpopup.HorizontalOffset = 0;
             // The popup is placed at the mouse: the command panel 60 above the cursor and the menu
