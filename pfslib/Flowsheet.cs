@@ -425,7 +425,8 @@ namespace pfslib
         {
             minX = minY = double.MaxValue;
             maxX = maxY = double.MinValue;
-            List<Block> objects = new List<Block>(m_blocks);
+            // A section box counts only while a stream end is on it.
+            List<Block> objects = m_blocks.FindAll(b => b.SectionBox == null || m_streams.Exists(s => s.StreamIndex > 0 && s.EndConn(s.StreamIndex - 1).Port.Block == b));
             objects.AddRange(m_streams);
             foreach (Block obj in objects)
             {
@@ -467,7 +468,8 @@ namespace pfslib
                         column[sink] = column[source] + 1;
                 }
             }
-            List<Block> order = new List<Block>(m_blocks);
+            // Section boxes take no place in the columns; one in use goes by the port of its shown end.
+            List<Block> order = m_blocks.FindAll(b => b.SectionBox == null);
             order.Sort((a, b) => b.m_by[0].CompareTo(a.m_by[0]));
             Dictionary<int, int> rows = new Dictionary<int, int>();
             List<Block> moved = new List<Block>();
@@ -487,6 +489,13 @@ namespace pfslib
             }
             foreach (Stream stream in m_streams)
             {
+                Block box = stream.StreamIndex > 0 ? stream.EndConn(stream.StreamIndex - 1).Port.Block : null;
+                if (box != null && box.SectionBox != null && moved.Contains(stream.m_pPort[2 - stream.StreamIndex].Port.Block))
+                {
+                    int x, y;
+                    stream.SectionBoxPosition(m_env, out x, out y);
+                    m_env.DvcToWc(x, y, out box.m_bx[0], out box.m_by[0]);
+                }
                 if (bAll || stream.m_bUnplaced || moved.Contains(stream.m_pPort[0].Port.Block) || moved.Contains(stream.m_pPort[1].Port.Block))
                     stream.Route(m_env);
             }

@@ -924,8 +924,8 @@ namespace PfsCtrl
 					terminal.ID = stream2.ID + "_" + streamIndex3.ToString();
 					terminal.PfsBlock.SetID(terminal.ID);
 					terminal.Icon.SetColor("Blue");
-					// A terminal is reconnected through its first port only.
-					pfslib.Port port = terminal.PfsBlock.Ports[0];
+					// The stream's source end goes to the box's outlet o1, its sink end to its inlet i1.
+					pfslib.Port port = terminal.PfsBlock.Ports[2 - streamIndex3];
 					stream2.PfsStream.Reconnect(streamIndex3-1, terminal.PfsBlock, port);
 					terminal.GetHandles(false);
 				}

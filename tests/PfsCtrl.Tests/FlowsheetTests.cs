@@ -211,6 +211,31 @@ namespace PfsCtrl.Tests
         }
 
         [Fact]
+        public void RegenerateKeepsASectionBoxByItsPortAndUnusedBoxesOut()
+        {
+            Flowsheet f = LoadSample();
+            f.Draw0();
+            Pfsenv env = f.Env;
+            f.ViewSection("Feed");
+            Stream s4 = StreamOf(f, "S4");
+            Assert.True(s4.IsVisible(env));
+            int x, y, bx, by;
+            s4.SectionBoxPosition(env, out x, out y);
+            Block box = f.AddBlock(x, y, "PROD.MATERIAL", null, 0, null, float.NaN, float.NaN);
+            Block unused = f.AddBlock(5000, 5000, "PROD.MATERIAL", null, 0, null, float.NaN, float.NaN);
+            box.SectionBox = unused.SectionBox = "Separation";
+            s4.Reconnect(1, box, box.Ports[0]);
+
+            f.Regenerate(true);
+            s4.SectionBoxPosition(env, out x, out y);
+            env.WcToDvc(box.m_bx[0], box.m_by[0], out bx, out by);
+            Assert.Equal((x, y), (bx, by));
+            double minX, maxX, minY, maxY;
+            f.GetDeviceSize(out minX, out maxX, out minY, out maxY);
+            Assert.True(maxX < 5000 && maxY < 5000);
+        }
+
+        [Fact]
         public void DrawAndRegeneratePlaceTheObjects()
         {
             Flowsheet f = LoadSample();
