@@ -227,7 +227,16 @@ namespace pfslib
             AddNode(xs, ys, x0, y0);
             AddNode(xs, ys, ax, ay);
             bool h0 = Dir(a0, 0) != 0, h1 = Dir(a1, 0) != 0;
-            if (h0 && h1)
+            // Forward: the middle can go on from the first stub and into the second. Else it goes round,
+            // across the stubs' lines (parallel ones: halfway between, or 60 past both where close).
+            bool forward = (bx - ax) * Dir(a0, 0) + (by - ay) * Dir(a0, 1) >= 0 && (ax - bx) * Dir(a1, 0) + (ay - by) * Dir(a1, 1) >= 0;
+            if (!forward && h0 == h1)
+            {
+                int p = h0 ? ay : ax, q = h0 ? by : bx, m = Math.Abs(p - q) < 80 ? Math.Max(p, q) + 60 : (p + q) / 2;
+                AddNode(xs, ys, h0 ? ax : m, h0 ? m : ay);
+                AddNode(xs, ys, h0 ? bx : m, h0 ? m : by);
+            }
+            else if (h0 && h1)
             {
                 AddNode(xs, ys, (ax + bx) / 2, ay);
                 AddNode(xs, ys, (ax + bx) / 2, by);
@@ -238,21 +247,23 @@ namespace pfslib
                 AddNode(xs, ys, bx, (ay + by) / 2);
             }
             else
-                AddNode(xs, ys, h0 ? bx : ax, h0 ? ay : by);
+                AddNode(xs, ys, h0 == forward ? bx : ax, h0 == forward ? ay : by);
             AddNode(xs, ys, bx, by);
             AddNode(xs, ys, x3, y3);
             SetRoute(env, xs, ys);
         }
 
         /// <summary>
-        /// Adds a route node, dropping repeats and merging a node that continues a straight run.
+        /// Adds a route node, dropping repeats and merging a node that continues a straight run the
+        /// same way (a reversal stays a node).
         /// </summary>
         private static void AddNode(List<int> xs, List<int> ys, int x, int y)
         {
             int n = xs.Count;
             if (n > 0 && xs[n - 1] == x && ys[n - 1] == y)
                 return;
-            if (n > 1 && ((xs[n - 2] == xs[n - 1] && xs[n - 1] == x) || (ys[n - 2] == ys[n - 1] && ys[n - 1] == y)))
+            if (n > 1 && ((xs[n - 2] == xs[n - 1] && xs[n - 1] == x) || (ys[n - 2] == ys[n - 1] && ys[n - 1] == y))
+                && (x - xs[n - 1]) * (xs[n - 1] - xs[n - 2]) + (y - ys[n - 1]) * (ys[n - 1] - ys[n - 2]) > 0)
             {
                 xs.RemoveAt(n - 1);
                 ys.RemoveAt(n - 1);

@@ -585,6 +585,28 @@ namespace PfsCtrl.Tests
         }
 
         [Fact]
+        public void AfterATurnOrFlipARouteLeavesAndEntersEachPortAlongItsSide()
+        {
+            // RotateLeft: H1's outlet faces up, V1 lies below it; FlipX: H1's inlet faces right, M1 left of it.
+            foreach ((int op, string id) in new[] { (1, "S4"), (2, "S3") })
+            {
+                Flowsheet f = Sample();
+                Render(f);
+                f.SearchBlock("H1", 1).Modify(f, op);
+                Stream s = S(f, id);
+                int n = s.RouteNodeCount;
+                int[] dx = new int[n - 1], dy = new int[n - 1];
+                for (int i = 0; i + 1 < n; i++)
+                    (dx[i], dy[i]) = (Math.Sign(s.GetVector(i + 1).m_nX - s.GetVector(i).m_nX), Math.Sign(s.GetVector(i + 1).m_nY - s.GetVector(i).m_nY));
+                (int, int)[] steps = { (-1, 0), (1, 0), (0, -1), (0, 1) };
+                Assert.Equal(steps["lrud".IndexOf(s.m_pPort[0].Port.Attrib2)], (dx[0], dy[0]));
+                Assert.Equal(steps["rldu".IndexOf(s.m_pPort[1].Port.Attrib2)], (dx[n - 2], dy[n - 2]));
+                for (int i = 0; i + 2 < n; i++)
+                    Assert.True(dx[i] * dx[i + 1] + dy[i] * dy[i + 1] >= 0, id + " turns back at node " + (i + 1));
+            }
+        }
+
+        [Fact]
         public void APastedStreamTakesItsTextsAlong()
         {
             // Copy S4 and paste it as PfsCtrl.Paste does, its device points moved by (100, 50).
