@@ -426,8 +426,7 @@ namespace pfslib
         {
             minX = minY = double.MaxValue;
             maxX = maxY = double.MinValue;
-            // A section box counts only while a stream end is on it.
-            List<Block> objects = m_blocks.FindAll(b => b.SectionBox == null || m_streams.Exists(s => s.StreamIndex > 0 && s.EndConn(s.StreamIndex - 1).Port.Block == b));
+            List<Block> objects = m_blocks.FindAll(Shown);
             objects.AddRange(m_streams);
             foreach (Block obj in objects)
             {
@@ -558,13 +557,19 @@ namespace pfslib
             objects.AddRange(m_blocks);
             foreach (Block obj in objects)
             {
-                // A section box is drawn only while a stream end is on it.
-                if (!grouped.Contains(obj) && !PIDModel.Inner(obj) && (names == null || names.Contains(obj.GetID())) &&
-                    (obj.SectionBox == null || m_streams.Exists(s => s.StreamIndex > 0 && s.EndConn(s.StreamIndex - 1).Port.Block == obj)))
+                if (!grouped.Contains(obj) && !PIDModel.Inner(obj) && (names == null || names.Contains(obj.GetID())) && Shown(obj))
                     WriteObject(writer, obj, bPreview, level);
             }
             if (names == null)
                 m_pid.GenXaml(this, writer, bPreview, level);
+        }
+
+        /// <summary>
+        /// False for a section box that no stream end is on: it is neither drawn nor in the extent.
+        /// </summary>
+        private bool Shown(Block block)
+        {
+            return block.SectionBox == null || m_streams.Exists(s => s.StreamIndex > 0 && s.EndConn(s.StreamIndex - 1).Port.Block == block);
         }
 
         private void WriteObject(TextWriter writer, Block obj, bool bPreview, int level)
@@ -728,8 +733,8 @@ namespace pfslib
 
         /// <summary>
         /// A terminal block named name, of the stream's type, for an open end of the stream: at the
-        /// route's end, turned to face it, with its port on that end; with no route, 80 device units out from the port at the
-        /// other end.
+        /// route's end, turned to face it, with its port on that end; with no route, 80 device units
+        /// out from the port at the other end.
         /// </summary>
         internal Block AddTerminal(Stream stream, int side, string name)
         {
