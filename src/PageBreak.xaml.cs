@@ -190,7 +190,7 @@ namespace PfsCtrl
             m_totalh = m_height * m_vertical;
 
             Double x1, x2, y1, y2;
-            m_container.Flowsheet.GetDeviceSize(out x1, out x2, out y1, out y2);
+            m_container.CurrentFlowsheet.GetDeviceSize(out x1, out x2, out y1, out y2);
             m_flowsheetwidth = x2 - x1;
             m_flowsheetheight = y2 - y1;
 

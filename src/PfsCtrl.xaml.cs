@@ -125,7 +125,13 @@ namespace PfsCtrl
             if (obj is Block)
                 m_curFlowsheet.DeleteObject(((Block)obj).PfsBlock);
             else if (obj is Stream)
+            {
                 m_curFlowsheet.DeleteObject(((Stream)obj).PfsStream);
+                // Its charts and global data sit on the display canvas, so they go with it.
+                RefreshStreamCharts((Stream)obj, null, null);
+                if (((Stream)obj).StreamGlobal != null)
+                    m_displaycanvas.Children.Remove(((Stream)obj).StreamGlobal);
+            }
             Objects.Remove(obj);
             if (obj is PipingSegment)
                 ((PipingSegment)obj).Delete(this);

@@ -129,6 +129,7 @@ namespace PfsCtrl
 						Deleted.Remove(pfsobj);
 
 						pfsobj.Update();
+						pfsobj.UpdateCharts();
 					}
 				}
 				else if (mod.StartsWith("AG "))
