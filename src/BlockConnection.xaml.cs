@@ -356,9 +356,8 @@ namespace PfsCtrl
 		m_env.WcToDvcDelta(ey - sy, out viewheight);
 		double rw = h / viewwidth;
 		double rh = w / viewheight;
-		// Takes the larger ratio, so the icon fills at least one dimension and may overflow the
-		// other.
-		double scale = rw > rh ? rw : rh;
+		// Takes the smaller ratio, so the whole icon fits in both dimensions.
+		double scale = rw < rh ? rw : rh;
 		m_scalex = m_scaley = scale;
 	    }
 	    TransformGroup tg;

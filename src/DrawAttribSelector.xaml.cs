@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -110,7 +111,7 @@ namespace PfsCtrl
                     Arrow.Visibility = Visibility.Visible;
                     ArrowColor.Fill = element.Shape.Stroke;
                     ArrowLineThickness.Text = element.Shape.StrokeThickness.ToString(CultureInfo.InvariantCulture.NumberFormat);
-                    ArrowLineDashArray.Text = element.Shape.StrokeDashArray.ToString(CultureInfo.InvariantCulture.NumberFormat);
+                    ArrowLineDashArray.Text = String.Join(" ", element.Shape.StrokeDashArray.Select(d => d.ToString(CultureInfo.InvariantCulture.NumberFormat)));
                     // ArrowAttached is a bit set: bit value 1 is the start arrowhead and 2 is the
                     // end arrowhead. A value of 3 means both ends have one.
                     ArrowAtStart.IsChecked = (element.ArrowAttached & 1) != 0;
@@ -135,7 +136,7 @@ namespace PfsCtrl
                     ObjectType.Text = element.GetType().Name;
                     StrokeSelector.IsChecked = (element.Shape.Stroke != null);
                     Thickness.Text = element.Shape.StrokeThickness.ToString(CultureInfo.InvariantCulture.NumberFormat);
-                    DashArray.Text = element.Shape.StrokeDashArray.ToString(CultureInfo.InvariantCulture.NumberFormat);
+                    DashArray.Text = String.Join(" ", element.Shape.StrokeDashArray.Select(d => d.ToString(CultureInfo.InvariantCulture.NumberFormat)));
                     StrokeColor.Fill = element.Shape.Stroke;
                     StrokeSample.Stroke = element.Shape.Stroke;
                     StrokeSample.StrokeThickness = element.Shape.StrokeThickness;
@@ -195,10 +196,9 @@ namespace PfsCtrl
                 }
                 else if (_element is IconCtrl.Arrow)
                 {
-                    // Thickness and dash values are parsed with the current culture here. Load
-                    // wrote them with the invariant culture, so the decimal separator has to match
-                    // for parsing to succeed.
-                    _element.Shape.StrokeThickness = Double.Parse(ArrowLineThickness.Text);
+                    // Thickness and dash values are parsed with the invariant culture, as Load
+                    // wrote them.
+                    _element.Shape.StrokeThickness = Double.Parse(ArrowLineThickness.Text, CultureInfo.InvariantCulture.NumberFormat);
                     // Splitting on single spaces leaves empty entries where there are doubled
                     // spaces. Those are skipped, so "4  2" gives the dashes {4, 2}, and empty text
                     // gives no dashes, which is a solid line.
@@ -208,7 +208,7 @@ namespace PfsCtrl
                     {
                         if (!String.IsNullOrEmpty(val))
                         {
-                            dcollect.Add(Double.Parse(val));
+                            dcollect.Add(Double.Parse(val, CultureInfo.InvariantCulture.NumberFormat));
                         }
                     }
                     _element.Shape.StrokeDashArray = dcollect;
@@ -317,9 +317,9 @@ namespace PfsCtrl
             textbox.FontWeight = Bold.IsChecked.Value ? FontWeights.Bold : FontWeights.Normal;
             textbox.FontStyle = Italic.IsChecked.Value ? FontStyles.Italic : FontStyles.Normal;
             textbox.TextDecorations = Underscore.IsChecked.Value ? TextDecorations.Underline : null;
-            // FontSize is parsed with the current culture, so empty or non-numeric text throws
-            // here.
-            textbox.FontSize = Double.Parse(FontSize.Text);
+            // FontSize is parsed with the invariant culture, as LoadText wrote it, so empty or
+            // non-numeric text throws here.
+            textbox.FontSize = Double.Parse(FontSize.Text, CultureInfo.InvariantCulture.NumberFormat);
             string name = (string)FontFamily.SelectedValue;
             if (textbox.FontFamily.Source != name)
             {
@@ -345,8 +345,9 @@ namespace PfsCtrl
                 }
                 _drawing.Update(_element);
             }
-            // A new SizeChanged handler is attached on every Apply. Repeated applies to the same
-            // text box stack handlers, so SizeChange runs once for each Apply made.
+            // The SizeChanged handler is attached once, however often the same text box is
+            // applied.
+            textbox.SizeChanged -= new SizeChangedEventHandler(textbox_SizeChanged);
             textbox.SizeChanged += new SizeChangedEventHandler(textbox_SizeChanged);
         }
 
@@ -360,7 +361,7 @@ namespace PfsCtrl
             {
                 _label.SizeChange();
             }
-            else if (_element != null)
+            else if (_element is IconCtrl.Text)
             {
                 ((IconCtrl.Text)_element).SizeChange();
             }
@@ -388,7 +389,9 @@ namespace PfsCtrl
             ListView colorList = (ListView)sender;
             int index = colorList.SelectedIndex;
 
-            // A change that removes the selection gives index -1, which is outside _hexcolors.
+            // A change that removes the selection gives index -1, which picks no colour.
+            if (index < 0)
+                return;
             Color co = ColorFromString(_hexcolors[index]);
 
             // The branches run in order. Whenever text is being edited, a pick goes to the text
@@ -428,8 +431,8 @@ namespace PfsCtrl
 
         /// <summary>
         /// Updates the sample line as the user types, so the shape's Apply copies exactly what the
-        /// preview shows. Empty thickness text is ignored, but any other text that does not parse
-        /// throws.
+        /// preview shows. Values are read with the invariant culture, as Load wrote them; text that
+        /// does not parse yet, such as a lone minus sign, is ignored.
         /// </summary>
         private void TB_KeyUp(object sender, KeyEventArgs e)
         {
@@ -438,21 +441,23 @@ namespace PfsCtrl
             {
                 if (!String.IsNullOrEmpty(textBox.Text))
                 {
-                    double val = Double.Parse(textBox.Text);
-                    StrokeSample.StrokeThickness = val;
+                    double val;
+                    if (Double.TryParse(textBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat, out val))
+                        StrokeSample.StrokeThickness = val;
                 }
             }
             else if (textBox.Name == "DashArray")
             {
-                // Uses the same dash parsing as the arrow branch in Apply: split on spaces and
-                // skip empty entries.
+                // Splits on spaces as the arrow branch in Apply does, skipping empty entries and
+                // values not yet typed in full.
                 string[] darray = textBox.Text.Split(' ');
                 DoubleCollection dcollect = new DoubleCollection();
                 foreach (string val in darray)
                 {
-                    if (!String.IsNullOrEmpty(val))
+                    double d;
+                    if (Double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat, out d))
                     {
-                        dcollect.Add(Double.Parse(val));
+                        dcollect.Add(d);
                     }
                 }
                 StrokeSample.StrokeDashArray = dcollect;

@@ -213,7 +213,7 @@ namespace PfsCtrl
                 ArrowColorSelection.SetColor(_arrowcolor);
                 
                 ArrowLineThickness.Text = element.Shape.StrokeThickness.ToString();
-                ArrowLineDashArray.Text = element.Shape.StrokeDashArray.ToString();
+                ArrowLineDashArray.Text = String.Join(" ", element.Shape.StrokeDashArray);
 
                 // ArrowAttached is a bit set where 0x1 is the start end and 0x2 is the finish end.
                 ArrowAtStart.IsChecked = (element.ArrowAttached & 0x1) != 0;
@@ -238,7 +238,7 @@ namespace PfsCtrl
 
                 ObjectType.Text = element.GetType().Name;
                 Thickness.Text = element.Shape.StrokeThickness.ToString();
-                DashArray.Text = element.Shape.StrokeDashArray.ToString();
+                DashArray.Text = String.Join(" ", element.Shape.StrokeDashArray);
                 
                 _strokecolor = ConvColor(element.Stroke);
                 StrokeColorSelection.SetColor(_strokecolor);
@@ -319,9 +319,11 @@ namespace PfsCtrl
                     _element.Shape.StrokeDashArray = dasharray;
                         
                     string upstream_color = "Black";
-                    // For arrows, "Default" resolves to black; an arrow's picker never shows
-                    // "None", which only a shape without a stroke or fill brings.
-                    if (_arrowcolor != "Default")
+                    // For arrows, "Default" resolves to black and "None", which an arrow without a
+                    // stroke brings, to transparent, as on the sample line.
+                    if (_arrowcolor == "None")
+                        upstream_color = "Transparent";
+                    else if (_arrowcolor != "Default")
                         upstream_color = _arrowcolor;
 
                     Color color = ColorFromString(upstream_color);
@@ -416,7 +418,9 @@ namespace PfsCtrl
         private void ApplyText(TextBox textbox)
         {
             string upstream_color = "Black";
-            if (_textcolor != "Default")
+            if (_textcolor == "None")
+                upstream_color = "Transparent";
+            else if (_textcolor != "Default")
                 upstream_color = _textcolor;
             Color color = ColorFromString(upstream_color);
             textbox.Foreground = new System.Windows.Media.SolidColorBrush(color);
@@ -455,17 +459,18 @@ namespace PfsCtrl
                 _drawing.Update(_element);
             }
 
-            textbox.SizeChanged +=new SizeChangedEventHandler(textbox_SizeChanged);
+            // Attached once, however often the same text box is applied.
+            textbox.SizeChanged -= new SizeChangedEventHandler(textbox_SizeChanged);
+            textbox.SizeChanged += new SizeChangedEventHandler(textbox_SizeChanged);
         }
 
         void textbox_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            // A loaded label takes priority over the element. Otherwise the element is cast to
-            // Text, since ApplyText is reached for an element only through the Text branch of
-            // Apply.
+            // A loaded label takes priority over the element. Otherwise a Text element lays
+            // itself out; a shape loaded since the text was applied has nothing to resize.
             if (_label != null)
                 _label.SizeChange();
-            else if (_element != null)
+            else if (_element is Text)
             {
                 Text element = (Text)_element;
                 element.SizeChange();
@@ -477,24 +482,26 @@ namespace PfsCtrl
             System.Windows.Controls.TextBox textbox = (System.Windows.Controls.TextBox)sender;
             if (textbox.Name == "Thickness")
             {
-                // An empty thickness field is ignored so that clearing it while typing does not
-                // throw.
+                // An empty thickness field, or one not yet a number (a lone minus sign), is
+                // ignored so that typing does not throw.
                 if (!String.IsNullOrEmpty(textbox.Text))
                 {
-                    double num = double.Parse(textbox.Text);
-                    StrokeSample.StrokeThickness = num;
+                    double num;
+                    if (double.TryParse(textbox.Text, out num))
+                        StrokeSample.StrokeThickness = num;
                 }
             }
             else if (textbox.Name == "DashArray")
             {
-                // The text is split on single spaces and empty pieces are dropped, so "4  2" gives
-                // the dashes 4 and 2, and an empty field gives a solid line.
+                // The text is split on single spaces and empty or unfinished pieces are dropped, so
+                // "4  2" gives the dashes 4 and 2, and an empty field gives a solid line.
                 string[] strdasharray = textbox.Text.Split(' ');
                 DoubleCollection dasharray = new DoubleCollection();
                 foreach (string strnum in strdasharray)
                 {
-                    if (!String.IsNullOrEmpty(strnum))
-                        dasharray.Add(double.Parse(strnum));
+                    double num;
+                    if (double.TryParse(strnum, out num))
+                        dasharray.Add(num);
                 }
                 StrokeSample.StrokeDashArray = dasharray;
             }

@@ -112,8 +112,9 @@ namespace PfsCtrl
             int level = 0;
             _changed = false;
             // A freshly imported copy has no parent. It is wrapped in a blank Model and Category
-            // under "Custom Equipment" so FindRoot has a chain to walk. It throws if that category
-            // is absent.
+            // under "Custom Equipment" so FindRoot has a chain to walk, and the wrapper is removed
+            // once the copy is placed. It throws if that category is absent.
+            XmlNode cc = null;
             if (icon.ParentNode == null)
             {
                 XmlNode m = icon.OwnerDocument.CreateElement("Model", defaultNS);
@@ -124,7 +125,7 @@ namespace PfsCtrl
                 a.Value = "";
                 m.Attributes.Append(a);
                 m.AppendChild(icon);
-                XmlNode cc = icon.OwnerDocument.CreateElement("Category", defaultNS);
+                cc = icon.OwnerDocument.CreateElement("Category", defaultNS);
                 a = cc.OwnerDocument.CreateAttribute("displayName");
                 a.Value = "";
                 cc.Attributes.Append(a);
@@ -141,6 +142,10 @@ namespace PfsCtrl
                 root.AppendChild(newnode);
                 icon = newnode;
                 _iconlib.UpdateNode(newnode, _iconlib.IconType);
+            }
+            if (cc != null)
+            {
+                cc.ParentNode.RemoveChild(cc);
             }
             return icon;
         }

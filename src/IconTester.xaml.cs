@@ -225,6 +225,8 @@ namespace PfsCtrl
             double x, y;
             double px = 0;
             double py = 0;
+            double fx = 0;
+            double fy = 0;
             int z = 0;
             foreach (string p in points)
             {
@@ -234,7 +236,8 @@ namespace PfsCtrl
                     x = double.Parse(coords[0], System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                     y = double.Parse(coords[1], System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                     // The first point only sets the start; each later point adds a segment from
-                    // the previous one. The closing segment back to the first point is not added.
+                    // the previous one. The closing segment back to the first point follows the
+                    // loop.
                     if (z++ > 0)
                     {
                         LineGeometry lg = new LineGeometry();
@@ -242,9 +245,21 @@ namespace PfsCtrl
                         lg.EndPoint   = new Point(x, y);
                         gg.Children.Add(lg);
                     }
+                    else
+                    {
+                        fx = x;
+                        fy = y;
+                    }
                     px = x;
                     py = y;
                 }
+            }
+            if (z > 2)
+            {
+                LineGeometry lg = new LineGeometry();
+                lg.StartPoint = new Point(px, py);
+                lg.EndPoint   = new Point(fx, fy);
+                gg.Children.Add(lg);
             }
         }
 

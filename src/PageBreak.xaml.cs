@@ -277,10 +277,10 @@ namespace PfsCtrl
             TranslateTransform tt = this.RenderTransform as TranslateTransform;
             xl = tt.X + this.NWCorner.Points[1].X;
             yt = tt.Y + this.NWCorner.Points[1].Y;
-            // Width and height come from the size set at load time, so they do not follow a corner
-            // resize the way GetPageOffset does.
-            xr = xl + m_totalw;
-            yb = yt + m_totalh;
+            // Right and bottom come from the SE corner, so they follow a corner resize as
+            // GetPageOffset does.
+            xr = tt.X + this.SECorner.Points[1].X;
+            yb = tt.Y + this.SECorner.Points[1].Y;
         }
 
         /// <summary>
@@ -404,6 +404,7 @@ namespace PfsCtrl
             pfshandle.Y = -y;
             m_homex = pfshandle.X;
             m_homey = pfshandle.Y;
+            m_curPage = 0;
 
             m_previewscale = 1;
             TransformGroup rootpanel = m_container.RootPanel.RenderTransform as TransformGroup;

@@ -37,15 +37,12 @@ namespace PfsCtrl
         public Stream SelectedStream
         {
             get { return m_selectedstream; }
-            // Setting a stream hides Delete for a CenterLine but never shows it again, so a panel
-            // reused for another stream keeps Delete hidden. The setter assumes a non-null value
-            // with a non-null PfsStream.
+            // Setting a stream hides Delete for a CenterLine and shows it for any other, so a
+            // panel reused for another stream offers Delete again. The setter assumes a non-null
+            // value with a non-null PfsStream.
             set {
                 m_selectedstream = value;
-                if (m_selectedstream is CenterLine)
-                {
-                    DeleteButton.Visibility = Visibility.Hidden;
-                }
+                DeleteButton.Visibility = (m_selectedstream is CenterLine) ? Visibility.Hidden : Visibility.Visible;
                 if (m_selectedstream.PfsStream is Edge)
                 {
                     Edge edge = (Edge)m_selectedstream.PfsStream;
