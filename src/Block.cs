@@ -215,6 +215,7 @@ namespace PfsCtrl
         {
             if (m_container.Locked)
             {
+                m_touchPoints.Clear();
                 return;
             }
             // Nothing is committed to the model during deltas, only here, and only when TouchDown
@@ -257,10 +258,11 @@ namespace PfsCtrl
                 }
                 else if (m_touchPoints.Count == 2)
                 {
-                    // Rotation commits only in quarter turns. Between 10 and 45 degrees either
-                    // way, the preview is reset to 0 and the model is unchanged.
-                    if (e.TotalManipulation.Rotation > 10 ||
-                        e.TotalManipulation.Rotation < -10)
+                    // Rotation commits only in quarter turns. Between 5 degrees, where the
+                    // preview starts, and 45 either way, the preview is reset to 0 and the model
+                    // is unchanged.
+                    if (e.TotalManipulation.Rotation > 5 ||
+                        e.TotalManipulation.Rotation < -5)
                     {
                         double rot = e.TotalManipulation.Rotation;
                         // Example: 100 degrees clockwise applies operation 0, -100 applies
@@ -294,8 +296,7 @@ namespace PfsCtrl
                         UpdateAll();
                     }
                 }
-                // The touch list is cleared only when the container is unlocked; while locked the
-                // method returns first and the contacts stay in the list.
+                // The touch list is cleared at the end of every gesture, locked or not.
                 m_touchPoints.Clear();
             }
         }

@@ -80,7 +80,7 @@ namespace PfsCtrl
                 if (_pos == start)
                     return ToDouble(_value);
                 int n = int.Parse(_expr.Substring(start, _pos - start));
-                return ToDouble((string)_values[n - 1]);
+                return ToDouble(_values[n - 1] as string);
             }
             int begin = _pos;
             while (_pos < _expr.Length && (char.IsDigit(_expr[_pos]) || _expr[_pos] == '.'))

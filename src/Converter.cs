@@ -10,15 +10,15 @@ namespace PfsCtrl
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Both the value and the factor are parsed in invariant culture, but the result is
-            // formatted in the current culture.
-            double val = double.Parse(value.ToString(), CultureInfo.InvariantCulture.NumberFormat);
+            // Both the value and the factor are written and parsed in invariant culture, and the
+            // result is formatted in the culture the binding converts it back with.
+            double val = double.Parse(System.Convert.ToString(value, CultureInfo.InvariantCulture.NumberFormat), CultureInfo.InvariantCulture.NumberFormat);
             if (parameter != null)
             {
                 double multiplier = double.Parse(parameter.ToString(), CultureInfo.InvariantCulture.NumberFormat);
                 val = val * multiplier;
             }
-            return val.ToString();
+            return val.ToString(culture);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -38,13 +38,13 @@ namespace PfsCtrl
             {
                 Calculator cal = new Calculator(); 
                 double val = cal.Calculate(null, (string)value, expr);
-                return val.ToString();
+                return val.ToString(culture);
             }
             else
             {
                 RPNCalculator rpncal = new RPNCalculator();
                 double val = rpncal.Calculate(null, (string)value, (string)parameter);
-                return val.ToString();
+                return val.ToString(culture);
             }
         }
 
@@ -136,12 +136,13 @@ namespace PfsCtrl
                     default:
                         if (terms[i].StartsWith("@"))
                         {
-                            // @n pushes bound value n, counting from 1. An empty string counts as
-                            // 0 and an out-of-range n pushes nothing.
+                            // @n pushes bound value n, counting from 1. An empty string or a value
+                            // that is not yet a string counts as 0 and an out-of-range n pushes
+                            // nothing.
                             int n = int.Parse(terms[i].Substring(1));
                             if (n > 0 && n <= values.Length)
                             {
-                                string sval = (string)values[n - 1];
+                                string sval = values[n - 1] as string;
                                 double v = 0.0;
                                 if (!String.IsNullOrEmpty(sval))
                                     v = Double.Parse(sval, CultureInfo.InvariantCulture.NumberFormat);

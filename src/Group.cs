@@ -169,6 +169,10 @@ namespace PfsCtrl
                                 break;
                             }
                         }
+                        // A block claimed through Group alone, under another group of this type,
+                        // has no link; it lets go of this group.
+                        if (!linked && block.Group == this)
+                            block.Group = null;
                     }
                 }
             }

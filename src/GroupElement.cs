@@ -280,11 +280,11 @@ namespace PfsCtrl
         {
             foreach (Canvas member in _members)
             {
-                // A GroupElement is also an Element, so the type check runs first to keep a group
-                // index from matching an "element" search.
-                if (member is GroupElement && type == "group")
+                // A GroupElement is also an Element, so it is checked first and only a "group"
+                // search can match it; a group index never matches an "element" search.
+                if (member is GroupElement)
                 {
-                    if (((GroupElement)member).Index == index)
+                    if (type == "group" && ((GroupElement)member).Index == index)
                         return member;
                     continue;
                 }

@@ -71,16 +71,16 @@ namespace PfsCtrl
         public void Load(Stream stream, Block block)
         {
             Group tempgroup = stream != null ? (Group)stream.Parent : (Group)block.Parent;
-            _curtype = tempgroup.type;
             _basegroup = tempgroup.PfsGroup;
 
 			// A stream from an earlier Load may still be emphasized, so it is cleared before
-			// _stream is replaced. If this ran after the assignment, the old stream would stay
-			// emphasized.
+			// _stream and _curtype are replaced. If this ran after the assignments, the old
+			// stream's group would stay emphasized.
 			if (_stream != null)
 			{
 				EmphasizeStream(false);
 			}
+            _curtype = tempgroup.type;
 			_stream = stream;
 			_block = block;
 			if (stream != null)

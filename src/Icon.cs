@@ -195,16 +195,19 @@ namespace PfsCtrl
 					}
 					if (IconName == "BLOCK" && m_shadow == null)
 					{
-						// The shadow is built before any handles are added and is inserted at
-						// index 0 so it draws underneath. It has no transform because it lives
-						// inside this canvas.
+						// The shadow is built before any handles are added and draws underneath
+						// by its z-index, so Children[0] stays the inner canvas. It has no
+						// transform because it lives inside this canvas.
 						m_shadow = GetPath(true);
 						m_shadow.Stroke = Brushes.Transparent;
 						m_shadow.StrokeThickness = 3;
-						Children.Insert(0, m_shadow);
+						Children.Add(m_shadow);
+						Panel.SetZIndex(m_shadow, -1);
 					}
 				}
-				if (SmartIcon)
+				// Handles and ports are made once; a later Loaded, after the icon is put back in
+				// the tree, finds them in place.
+				if (SmartIcon && m_handles == null)
 				{
 					// create handles
 					m_handles = new List<Handle>();
@@ -218,11 +221,10 @@ namespace PfsCtrl
 							h.smart = true;
 							h.Anchor = a;
 							h.Type = 4;
-							// Coordinates are written with the current culture but LoadSmartHandle
-							// parses them as invariant, so they only match where the decimal
-							// separator is '.'.
-							h.x = x.ToString();
-							h.y = y.ToString();
+							// Coordinates are written with the invariant culture, as
+							// LoadSmartHandle parses them.
+							h.x = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
+							h.y = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
 							if (a.Direction == 2)
 								h.direction = "0";
 							else
@@ -370,7 +372,7 @@ namespace PfsCtrl
 				for (int i = 0; i < Children.Count; i++)
 				{
 					Canvas canvas = Children[i] as Canvas;
-					if (m_publiccontext != null)
+					if (canvas != null && m_publiccontext != null)
 						canvas.DataContext = m_publiccontext;
 				}
 				m_bUsePrivate = false;
@@ -453,7 +455,8 @@ namespace PfsCtrl
 				m_privatecontext = doc.DocumentElement;
 				for (int i = 0; i < Children.Count; i++)
 				{
-					(Children[i] as Canvas).DataContext = m_privatecontext;
+					if (Children[i] is Canvas)
+						(Children[i] as Canvas).DataContext = m_privatecontext;
 				}
 				m_bUsePrivate = true;
 			}

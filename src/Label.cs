@@ -341,12 +341,14 @@ public class Label : Pfsobj
             _rectangle.SetDimension(_textbox.ActualWidth + 10, _textbox.ActualHeight + 10);
         }
         // History entries are added only when the text really changed, and the TEXTPROPS entry is
-        // recorded before ChangeText so it keeps the old state.
-        if (_pfsText != null && _pfsText.Content != _textbox.Text)
+        // recorded before ChangeText so it keeps the old state. The box's newlines are compared
+        // and stored as the backslash-n markers that MultiLine turned into them.
+        string text = _textbox.Text.Replace(Environment.NewLine, @"\n");
+        if (_pfsText != null && _pfsText.Content != text)
         {
             Container.CurrentFlowsheet.AddToHistory(HistoryCode.FLOWSHEET, HistorySubcode.LABEL_EDIT, null, "Text Change");
             Container.CurrentFlowsheet.AddToHistory(HistoryCode.CHANGE, HistorySubcode.TEXTPROPS, PfsText, "Text Change");
-            _pfsText.ChangeText(_textbox.Text);
+            _pfsText.ChangeText(text);
             _pfsText.SetDimension(_rectbox.Width, _rectbox.Height, false);
             // Diamond labels rebuild their visuals from the regenerated XAML.
             if (Diamond)
@@ -360,7 +362,7 @@ public class Label : Pfsobj
                 GroupObj gPfs = ((Group)((Stream)Parent).Parent).PfsGroup;
                 Container.CurrentFlowsheet.AddToHistory(HistoryCode.CHANGE, HistorySubcode.STREAM_DESCRIPTION,
                     gPfs, null);
-                gPfs.Description = _textbox.Text;
+                gPfs.Description = text;
                 List<string> path = new List<string>();
                 gPfs.UpdateDescription(ref path);
                 Container.UpdateLabels(false, path);

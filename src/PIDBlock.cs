@@ -58,9 +58,8 @@ namespace PfsCtrl
 
 		protected override void OnPreviewMouseUp(MouseButtonEventArgs e)
 		{           
-			// m_container is dereferenced without a null check here, unlike the enter and leave
-			// handlers.
-			if (m_container.CanAutoConnect() && m_bBrowsed) {
+			// As in the enter and leave handlers, a block with no container takes no drop.
+			if (m_container != null && m_container.CanAutoConnect() && m_bBrowsed) {
 				Terminal terminal = m_container.DraggingTerminal;
 				Stream stream = terminal.Stream;
 				int endtype = terminal.EndType;

@@ -713,7 +713,11 @@ namespace PfsCtrl
 
          ToolTip = m_pfsStream.ToolTipText(m_container.CurrentFlowsheet.Env, -1);
 
-         StartAnimation();
+         // As on load, PID streams, center lines and edges are never animated.
+         if (!(this is PIDStream) && !(this is CenterLine) && !(PfsStream is Edge))
+         {
+            StartAnimation();
+         }
       }
 
       public void UpdateProperty()
@@ -1351,6 +1355,7 @@ namespace PfsCtrl
                      m_container.MyCursor.SetOrientation(0);
                   }
                   pl.Stroke = Brushes.Transparent;
+                  pl.Opacity = 1.0;
                }
                return;
             }
@@ -1576,7 +1581,7 @@ namespace PfsCtrl
             }
          }
 
-         if (PfsStream.m_Route[0].Count - 1 == ith + 1 && PfsStream.m_splitStreams != null && n >= streamindex)
+         if (PfsStream.m_Route[0].Count - 1 == ith + 1 && PfsStream.m_splitStreams != null && n > streamindex)
          {
             pfslib.Stream inlet = PfsStream.m_splitStreams[streamindex];
             // Skip over split streams whose route is only two points long. For example, with three

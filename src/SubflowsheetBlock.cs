@@ -21,7 +21,8 @@ namespace PfsCtrl
         internal override void Preview()
         {
             // The popup is built once and then reused, so its content reflects the subflowsheet as
-            // it was on the first preview.
+            // it was on the first preview, until a tab click takes that content out to animate it;
+            // the next preview then builds a new one.
             pfslib.Flowsheet subflowsheet = m_container.GetSubflowsheet(PfsBlock.SubflowsheetName, true);
             if (subflowsheet == null) return;
 
@@ -151,6 +152,7 @@ namespace PfsCtrl
         {
             // The temporary copy is removed before the real subflowsheet is opened in its place.
             m_container.PfsPanel.Children.Remove(m_flowsheet);
+            m_popup = null;
             m_container.OpenSubflowsheet(PfsBlock.SubflowsheetName, true);
         }
 

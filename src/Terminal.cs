@@ -93,8 +93,7 @@ namespace PfsCtrl
             if (Enabled)
             {
                 // Enter doubles the scale when connecting or picking up is possible. Leave halves
-                // it under the same test, though CanPickUp gets a different flag. If the two tests
-                // differ, the scale drifts.
+                // it only when enter doubled it, whatever the mode is by then.
                 if (m_container.CanAutoConnect(EndType, false) || m_container.CanPickUp(this, true))
                 {
                     m_bBrowsed = true;
@@ -109,7 +108,10 @@ namespace PfsCtrl
         {
             if (Enabled)
             {
-                if (m_container.CanAutoConnect(EndType, false) || m_container.CanPickUp(this, false))
+                // CanPickUp forgets the object it marked on enter, as before.
+                if (!m_container.CanAutoConnect(EndType, false))
+                    m_container.CanPickUp(this, false);
+                if (m_bBrowsed)
                 {
                     UnHighlight();
                 }
