@@ -198,9 +198,11 @@ namespace PfsCtrl {
             PfsPanel.Children.Clear();
             m_displaycanvas.Children.Clear();
             ResetPanel();
-            // Unlike the other open paths, the connector canvas is not added here.
+            // As in the other open paths, the display and connector canvases go above the
+            // flowsheet canvas.
             RenderFlowsheet(curSheet);
             PfsPanel.Children.Add(m_displaycanvas);
+            PfsPanel.Children.Add(m_connectorcanvas);
             SetCursorMode(CtrlMode.pfsARROW);
         }
         public void SaveSmartIconContext() {
@@ -278,6 +280,7 @@ namespace PfsCtrl {
             RenderFlowsheet(m_flowsheet);
             if (adbtop!=null) LoadAdsObjects();
             PfsPanel.Children.Add(m_displaycanvas);
+            PfsPanel.Children.Add(m_connectorcanvas);
             SetCursorMode(CtrlMode.pfsARROW);
         }
         public void Print() {
@@ -306,8 +309,8 @@ namespace PfsCtrl {
         }
         public void BatchPrint(string description) {
             // A null description ends the batch, so the next batch shows the print dialog again;
-            // the dialog is otherwise shown once and reused for every page, and the code does not
-            // check its result.
+            // the dialog is otherwise shown once and reused for every page, and when it was
+            // cancelled no page of the batch is printed.
             if (description==null) {
                 m_batchPrintDialog = null;
                 return;
@@ -320,10 +323,12 @@ namespace PfsCtrl {
             if (m_batchPrintDialog == null) {
                 m_batchPrintDialog = new PrintDialog();
                 m_batchPrintDialog.PrintTicket.PageOrientation = IsLandscapeMode() ? PageOrientation.Landscape : PageOrientation.Portrait;
-                m_batchPrintDialog.ShowDialog();
+                m_bBatchPrintCancelled = m_batchPrintDialog.ShowDialog() != true;
             }
-            PfsPagenator pagenator = new PfsPagenator(RootPanel, m_pagebreak);
-            m_batchPrintDialog.PrintDocument(pagenator, description);
+            if (!m_bBatchPrintCancelled) {
+                PfsPagenator pagenator = new PfsPagenator(RootPanel, m_pagebreak);
+                m_batchPrintDialog.PrintDocument(pagenator, description);
+            }
             TogglePageFrame(false, false);
             if (m_pagebreak!=null) {
                 m_pagebreak.Visibility = Visibility.Visible;

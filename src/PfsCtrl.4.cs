@@ -433,9 +433,9 @@ namespace PfsCtrl
                 // determin panel position
                 double left, right, bottom, top;
                 block.PfsBlock.GetRegion(out top, out left, out bottom, out right);
-                // This sets bottom to the mean of bottom and right, not a plain edge. The command
+                // This sets bottom to the block's vertical middle, not a plain edge. The command
                 // popup goes 50 units above it and the menu 10 below.
-                bottom = (bottom + right) / 2;
+                bottom = (bottom + top) / 2;
 
                 // setup popup
                 m_commandpopup.PlacementTarget = block;

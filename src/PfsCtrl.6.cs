@@ -841,6 +841,8 @@ namespace PfsCtrl
                 m_curFlowsheet.AddToHistory(HistoryCode.eHistoryObject, HistorySubcode.eModifyMembers, port.Block);
                 port = InsertTee(port, out tee);
                 m_curFlowsheet.AddToHistory(HistoryCode.eHistoryObject, HistorySubcode.eModifyMembers, tee, null, true);
+                // The stream now joins the tee that owns port, not the split edge.
+                block = tee;
             }
             pfslib.Stream pfsStream = m_reconnectingStream.PfsStream;
             StrConn strConn = pfsStream.m_pPort[end];

@@ -191,6 +191,7 @@ namespace PfsCtrl
         private Stream m_reconnectingStream;
         private Terminal m_reconnectingTerminal;
         private System.Windows.Controls.PrintDialog m_batchPrintDialog;
+        private bool m_bBatchPrintCancelled;
         private System.Windows.Controls.Primitives.Popup m_commandpopup;
         private System.Windows.Controls.Primitives.Popup m_menupopup;
 
@@ -798,8 +799,8 @@ namespace PfsCtrl
                 // cleared, so each queued event runs exactly once per OnUpdate call.
                 for (int i = 0; i < m_eventQueue.Count; i++)
                 {
-                    // An entry without a ';' yields a single token and tokens[1] throws.
-                    string[] tokens = m_eventQueue[i].Split(';');
+                    // Only the first ';' divides the event from its value, which may hold more.
+                    string[] tokens = m_eventQueue[i].Split(new char[] { ';' }, 2);
                     HandleEvent(tokens[0], tokens[1]);
                 }
                 m_eventQueue.Clear();

@@ -168,19 +168,22 @@ namespace PfsCtrl
         public bool SetCurIcon(string fullname, string adstype = null) 
         {
             int i = fullname.IndexOf('.');
-            // With no dot the name is still stored, but m_curIcon keeps its previous value and
-            // false is returned.
+            // With no dot the name is still stored, m_curIcon is cleared so no other icon stands
+            // for it, and false is returned.
             if (i < 0) {
                 m_curIconName = fullname;
+                m_curIcon = null;
                 return false;
             }
             string modelname = fullname.Substring(0, i);
             string varname = fullname.Substring(i+1);
 
             m_curIconName = fullname;
-            // A read-only model also leaves m_curIcon and m_curAdsType unchanged.
-            if (m_flowsheet.IconLib.IsModelReadOnly(modelname))
+            // A read-only model also clears m_curIcon and leaves m_curAdsType unchanged.
+            if (m_flowsheet.IconLib.IsModelReadOnly(modelname)) {
+                m_curIcon = null;
                 return false;
+            }
 
             pfsicon.Icon icon = m_flowsheet.IconLib.SelectIcon(modelname, varname);
             // An empty icon clears m_curIcon, so GenXamlForIcon then yields an empty string.

@@ -35,8 +35,9 @@ namespace PfsCtrl
 					Icon icon = (Icon)(object)uielement;
 					block.AddIcon(icon);
 					// Smart icons take their context from the model block and load from its icon
-					// XML. When the model has no smart context, the icon's own context is used.
-					bool flag = icon.SmartIcon;
+					// XML. When the model has no smart context, the icon's own context is used; with
+					// no model block found there is nothing to load it from.
+					bool flag = icon.SmartIcon && block2 != null;
 					if (flag)
 					{
 						bool flag2 = block2.SmartIconContext != null;
@@ -1197,18 +1198,20 @@ namespace PfsCtrl
 					{
 						DependencyObject dependencyObject = ((ContextMenu)menuItem.Parent).PlacementTarget;
 						
+						// Delete needs an unlocked flowsheet and, for a label or a cloud's text, a
+						// deletable one.
+						menuItem.IsEnabled = !Locked;
 						if (dependencyObject is Label)
 						{
-							menuItem.IsEnabled = ((Label)dependencyObject).PfsText.GetID().StartsWith("Text");
+							menuItem.IsEnabled = !Locked && ((Label)dependencyObject).PfsText.GetID().StartsWith("Text");
 						}
 						else
 						{
 							if (dependencyObject is IconCtrl.Text)
 							{
-								menuItem.IsEnabled = ((IconCtrl.Text)dependencyObject).OnCloud == null;
+								menuItem.IsEnabled = !Locked && ((IconCtrl.Text)dependencyObject).OnCloud == null;
 							}
 						}
-						menuItem.IsEnabled = !Locked;
 					}
 					else
 					{
