@@ -80,7 +80,7 @@ namespace PfsCtrl
 			{
 				EmphasizeStream(false);
 			}
-            _curtype = tempgroup.type;
+			_curtype = tempgroup.type;
 			_stream = stream;
 			_block = block;
 			if (stream != null)
