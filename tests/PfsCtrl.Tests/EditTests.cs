@@ -11,7 +11,7 @@ using Xunit;
 namespace PfsCtrl.Tests
 {
     /// <summary>
-    /// pfslib's editing as src/'s editing jobs drive it (the calls in their order, history records
+    /// pfslib's editing as src/'s editing paths drive it (the calls in their order, history records
     /// included): adding blocks, connecting, disconnecting and splitting, moving, turning, deleting,
     /// copying, aligning, grouping, the queue, and Undo and Redo of each.
     /// </summary>

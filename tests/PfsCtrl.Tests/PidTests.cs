@@ -8,7 +8,7 @@ using Xunit;
 namespace PfsCtrl.Tests
 {
     /// <summary>
-    /// P&amp;ID flowsheets (job 15): the sample loads into piping segments, systems, inline
+    /// P&amp;ID flowsheets: the sample loads into piping segments, systems, inline
     /// components, signal lines, nozzles and loops and is drawn in valid XAML; the segment rules
     /// that editing rests on: inserting components, cutting, merging, terminals and owners.
     /// </summary>
