@@ -142,7 +142,7 @@ namespace pfslib
         /// </summary>
         public void GetPosition(out double x, out double y)
         {
-            m_flowsheet.Env.WcToDvc((double)m_bx[0], (double)m_by[0], out x, out y);
+            m_flowsheet.Env.WcToDvc(m_bx[0], m_by[0], out x, out y);
         }
 
         /// <summary>

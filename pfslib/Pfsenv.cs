@@ -73,7 +73,7 @@ namespace pfslib
         public void DvcToWc(int dx, int dy, out float x, out float y)
         {
             double wx, wy;
-            DvcToWc((double)dx, (double)dy, out wx, out wy);
+            DvcToWc(dx, dy, out wx, out wy);
             x = (float)wx;
             y = (float)wy;
         }

@@ -401,7 +401,7 @@ namespace pfslib
             for (int i = 0; i < xs.Count; i++)
             {
                 double wx, wy;
-                env.DvcToWc((double)xs[i], (double)ys[i], out wx, out wy);
+                env.DvcToWc(xs[i], ys[i], out wx, out wy);
                 m_wx.Add(wx);
                 m_wy.Add(wy);
             }
