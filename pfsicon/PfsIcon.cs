@@ -144,16 +144,16 @@ namespace pfsicon
 
         /// <summary>
         /// A canvas at (px, py) whose origin is the icon's origin, scaled so that the icon's field
-        /// fills rect (device units) and then by sx, sy. flag true: standalone, its data context
+        /// fills rect (device units) and then by sx, sy. Standalone: its data context
         /// is the "Attributes" resource of the enclosing XAML and a smart icon draws its shapes;
         /// the scale and the shapes go in a child canvas (for a smart icon in a grandchild), which
         /// BlockConnection.GenPathGeometry reads.
-        /// flag false: inside a flowsheet block, whose Icon sets the data context; a transparent
+        /// Not standalone: inside a flowsheet block, whose Icon sets the data context; a transparent
         /// rectangle over the field comes first (Block.Highlight(int) colours it) but in a KBase
         /// icon, whose shadow outlines every shape; a smart icon leaves its shapes to its
         /// IconCtrl, and a KBase icon adds a hidden Connector per port.
         /// </summary>
-        public string GenXaml(Icon icon, int px, int py, Rectangle rect, bool flag, double sx, double sy)
+        public string GenXaml(Icon icon, int px, int py, Rectangle rect, bool standalone, double sx, double sy)
         {
             float x0, x1, y0, y1;
             icon.getField(out x0, out x1, out y0, out y1);
@@ -161,14 +161,14 @@ namespace pfsicon
             double ky = (y0 > y1 ? rect.Height / (100.0 * (y0 - y1)) : 1.0) * sy;
             StringBuilder sb = new StringBuilder();
             sb.Append("<Canvas Canvas.Left=\"" + N(px) + "\" Canvas.Top=\"" + N(py) + "\"");
-            if (flag)
+            if (standalone)
                 sb.Append(" DataContext=\"{Binding Source={StaticResource Attributes}}\">" + (icon.SmartIcon ? "<Canvas>" : "") + "<Canvas");
             sb.Append("><Canvas.RenderTransform><TransformGroup><ScaleTransform ScaleX=\"" + N(kx) + "\" ScaleY=\"" + N(ky) + "\"/></TransformGroup></Canvas.RenderTransform>");
-            if (!flag && !icon.KBaseIcon())
+            if (!standalone && !icon.KBaseIcon())
                 sb.Append("<Rectangle Canvas.Left=\"" + N(100 * x0) + "\" Canvas.Top=\"" + N(-100 * y0) + "\" Width=\"" + N(100 * (x1 - x0)) + "\" Height=\"" + N(100 * (y0 - y1)) + "\" Fill=\"Transparent\"/>");
-            if (flag || !icon.SmartIcon)
+            if (standalone || !icon.SmartIcon)
                 sb.Append(Shapes(icon));
-            if (!flag && icon.KBaseIcon())
+            if (!standalone && icon.KBaseIcon())
             {
                 for (int i = 0; i < icon.NumberOfPorts; i++)
                 {
@@ -183,7 +183,7 @@ namespace pfsicon
                     sb.Append("<Polygon Points=\"-4,0 0,-4 4,0 0,4\" Fill=\"Green\"/></yy:Connector>");
                 }
             }
-            if (flag)
+            if (standalone)
                 sb.Append(icon.SmartIcon ? "</Canvas></Canvas>" : "</Canvas>");
             sb.Append("</Canvas>");
             return sb.ToString();
