@@ -170,9 +170,9 @@ namespace IconCtrl
             Start(new WPath(), Brushes.Black, Arc(outline));
         }
 
-        public Path(WPolyline shape, bool path2, bool outline)
+        public Path(WPolyline shape, bool closed, bool outline)
         {
-            _closed = path2;
+            _closed = closed;
             Start(new WPath(), Brushes.Black, Arc(shape));
         }
 
