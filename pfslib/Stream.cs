@@ -515,7 +515,7 @@ namespace pfslib
             GetLabelLocation(env, out x, out y);
             if (this is Edge)
                 foreach (Text text in m_texts)
-                text.GenXaml(env, writer, false, false, false, false);
+                    text.GenXaml(env, writer, false, false, false, false);
             else
                 Xaml.IDLabel(writer, m_ID, x, y);
             if (HasData)
