@@ -321,7 +321,7 @@ namespace PfsCtrl
 
 	    if (m_ownerStream != null)
 	    {
-		(m_ownerStream.PfsStream as pfslib.Block).GetIconField(out sx, out ex, out ey, out sy);
+		m_ownerStream.PfsStream.GetIconField(out sx, out ex, out ey, out sy);
 	    }
 	    else
 	    {
@@ -483,7 +483,7 @@ namespace PfsCtrl
 	{
 	    Polyline pl = new Polyline();
 
-	    if (iotype == 0)
+	    if (iotype == (int)EndType.INLET)
 		pl.Style = Resources["ConnectDown"] as Style;
 	    else
 		pl.Style = Resources["ConnectUp"] as Style;
@@ -517,9 +517,9 @@ namespace PfsCtrl
 	    // A tee draws its ports through the stream that owns it, found by that owner's ID.
 	    if (block is Tee)
 	    {
-		var treeowner = (pfslib.Pfsobj)((pfslib.Tee)block.PfsBlock).Owner;
-		string treeid = treeowner.GetID();
-		m_ownerStream = block.Container.SearchObject(treeid, 1) as Stream;
+		var owner = ((pfslib.Tee)block.PfsBlock).Owner;
+		string ownerid = owner.GetID();
+		m_ownerStream = block.Container.SearchObject(ownerid, (int)Pfsobj.PfsType.Stream) as Stream;
 	    }
 	    m_endtype = endtype;
 	    m_streamtype = streamtype;
