@@ -81,7 +81,7 @@ namespace PfsCtrl
 
             // Outputs are drawn 50 units to the left, so the arrow sits on the opposite side of
             // the origin from inputs.
-            int i = (IOtype == 0 ? 0 : 50);
+            int i = (IOtype == (int)EndType.INLET ? 0 : 50);
 
             Rectangle r = new Rectangle();
             SetTop(r, -3);
@@ -215,7 +215,7 @@ namespace PfsCtrl
 
             // Input ports store the opposite side: 3 and 4 swap, 1 becomes 2, and anything else,
             // including 2, becomes 1.
-            if(m_IOtype == 0)
+            if(m_IOtype == (int)EndType.INLET)
             {
                 if (side == 4)
                     side = 3;
@@ -387,16 +387,16 @@ namespace PfsCtrl
             switch (side)
             {
                 case 1:
-                    angle = (m_IOtype == 0 ? 180 : 0);
+                    angle = (m_IOtype == (int)EndType.INLET ? 180 : 0);
                     break;
                 case 2:
-                    angle = (m_IOtype == 0 ? 0 : 180);
+                    angle = (m_IOtype == (int)EndType.INLET ? 0 : 180);
                     break;
                 case 3:
-                    angle = (m_IOtype == 0 ? -90 : 90);
+                    angle = (m_IOtype == (int)EndType.INLET ? -90 : 90);
                     break;
                 case 4:
-                    angle = (m_IOtype == 0 ? 90 : -90);
+                    angle = (m_IOtype == (int)EndType.INLET ? 90 : -90);
                     break;
                 default:
                     break;
