@@ -466,8 +466,6 @@ namespace PfsCtrl
 
         private void FontFamily_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ComboBox fontFamily = (ComboBox)sender;
-            string name = (string)fontFamily.SelectedValue;
         }
     }
 }

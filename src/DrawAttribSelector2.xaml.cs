@@ -274,7 +274,6 @@ namespace PfsCtrl
 
             Arrow.Visibility = System.Windows.Visibility.Collapsed;
  
-            text.Foreground.ToString();
             _textcolor = ConvColor(text.Foreground.ToString());
             TextColorSelection.SetColor(_textcolor);
             FontSize.Text = text.FontSize.ToString();
@@ -437,7 +436,7 @@ namespace PfsCtrl
             // A new FontFamily is created only when the selected source differs from the current
             // one.
             if (textbox.FontFamily.Source != familysource)
-                textbox.FontFamily = new System.Windows.Media.FontFamily((string)FontFamily.SelectedValue);
+                textbox.FontFamily = new System.Windows.Media.FontFamily(familysource);
 
             // When a label is loaded, its text takes precedence over the element branch. The undo
             // entry is added before the attributes change.
@@ -448,10 +447,9 @@ namespace PfsCtrl
             }
             else if (_element != null)
             {
-                Element element = _element;
                 // Text on a cloud records history against the cloud element and also updates the
                 // cloud's text attributes.
-                if (element.OnCloud != null)
+                if (_element.OnCloud != null)
                 {
                     _drawing.Flowsheet.AddToHistory(HistoryCode.Change, HistorySubcode.ChangeUnitAttrib, _drawing.ElementsMap[_element.OnCloud], "Cloud Text Attrib Change");
                     _element.OnCloud.Text.ChangeAttrib(upstream_color, textbox.FontSize, familysource, Bold.IsChecked.Value, Italic.IsChecked.Value, Underscore.IsChecked.Value);
@@ -486,9 +484,9 @@ namespace PfsCtrl
                 // ignored so that typing does not throw.
                 if (!String.IsNullOrEmpty(textbox.Text))
                 {
-                    double num;
-                    if (double.TryParse(textbox.Text, out num))
-                        StrokeSample.StrokeThickness = num;
+                    double thickness;
+                    if (double.TryParse(textbox.Text, out thickness))
+                        StrokeSample.StrokeThickness = thickness;
                 }
             }
             else if (textbox.Name == "DashArray")
@@ -499,9 +497,9 @@ namespace PfsCtrl
                 DoubleCollection dasharray = new DoubleCollection();
                 foreach (string strnum in strdasharray)
                 {
-                    double num;
-                    if (double.TryParse(strnum, out num))
-                        dasharray.Add(num);
+                    double dash;
+                    if (double.TryParse(strnum, out dash))
+                        dasharray.Add(dash);
                 }
                 StrokeSample.StrokeDashArray = dasharray;
             }
@@ -509,7 +507,6 @@ namespace PfsCtrl
 
         private void FontFamily_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            string font = (string)((ComboBox)sender).SelectedValue;
         }
     }
 }
