@@ -108,11 +108,11 @@ namespace PfsCtrl
                 // throws, and a min above max would leave the slider with a contradictory range.
                 double minValue = double.Parse(node.Attributes["min"].Value, CultureInfo.InvariantCulture.NumberFormat);
                 double maxValue = double.Parse(node.Attributes["max"].Value, CultureInfo.InvariantCulture.NumberFormat);
-                TextBlock minVlaue = new TextBlock();
-                minVlaue.Width = 30;
-                minVlaue.TextAlignment = TextAlignment.Center;
-                minVlaue.Text = minValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
-                panel.Children.Add(minVlaue);
+                TextBlock minLabel = new TextBlock();
+                minLabel.Width = 30;
+                minLabel.TextAlignment = TextAlignment.Center;
+                minLabel.Text = minValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
+                panel.Children.Add(minLabel);
 
                 Slider slider = new Slider();
                 slider.Width = 200;
@@ -129,22 +129,22 @@ namespace PfsCtrl
                 slider.ValueChanged += slider_ValueChanged;
                 panel.Children.Add(slider);
 
-                TextBlock maxVlaue = new TextBlock();
-                maxVlaue.Width = 30;
-                maxVlaue.TextAlignment = TextAlignment.Center;
-                maxVlaue.Text = maxValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
-                panel.Children.Add(maxVlaue);
+                TextBlock maxLabel = new TextBlock();
+                maxLabel.Width = 30;
+                maxLabel.TextAlignment = TextAlignment.Center;
+                maxLabel.Text = maxValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
+                panel.Children.Add(maxLabel);
 
                 _gadgets.Add(slider);
             }
             else if (type == "Gradient")
             {
-                TextBlock baseVlaue = new TextBlock();
-                baseVlaue.FontWeight = FontWeights.Bold;
-                baseVlaue.Width = 50;
+                TextBlock baseLabel = new TextBlock();
+                baseLabel.FontWeight = FontWeights.Bold;
+                baseLabel.Width = 50;
                 // Gradient rows are not added to _gadgets, unlike the other editable rows.
-                baseVlaue.Text = node.Attributes["base"].Value;
-                panel.Children.Add(baseVlaue);
+                baseLabel.Text = node.Attributes["base"].Value;
+                panel.Children.Add(baseLabel);
 
                 TextBlock text1 = new TextBlock();
                 text1.Text = "Color1";
@@ -224,7 +224,7 @@ namespace PfsCtrl
                     tbx2.KeyUp += this.ColorAnim_KeyUp;
                     tbx3.KeyUp += this.ColorAnim_KeyUp;
                     chkrun.Click += ColorAnim_Click;
-                    chkar.Click += ColorAnim_Click2;
+                    chkar.Click += ColorAnim_AutoReverseClick;
                 }
                 else
                 {
@@ -234,7 +234,7 @@ namespace PfsCtrl
                     tbx2.KeyUp += this.DoubleAnim_KeyUp;
                     tbx3.KeyUp += this.DoubleAnim_KeyUp;
                     chkrun.Click += DoubleAnim_Click;
-                    chkar.Click += DoubleAnim_Click2;
+                    chkar.Click += DoubleAnim_AutoReverseClick;
                 }
             }
             this.Field.Children.Add(panel);
@@ -251,12 +251,12 @@ namespace PfsCtrl
             this._icon.IconCtrl.UpdateAnimatedGradient(brush, true);
         }
 
-        private void ColorAnim_Click2(object sender, RoutedEventArgs e)
+        private void ColorAnim_AutoReverseClick(object sender, RoutedEventArgs e)
         {
-            CheckBox chkrun = (CheckBox)sender;
-            XmlAttribute attr = (XmlAttribute)chkrun.Tag;
+            CheckBox chkar = (CheckBox)sender;
+            XmlAttribute attr = (XmlAttribute)chkar.Tag;
             // Writes "True" or "False", which bool.Parse reads back when the row is rebuilt.
-            attr.InnerText = chkrun.IsChecked.ToString();
+            attr.InnerText = chkar.IsChecked.ToString();
             IconCtrl.AnimatedBrush brush = this._icon.IconCtrl.AnimatedBrush(attr.OwnerElement.Name);
             brush.Update(attr.OwnerElement);
             // The final argument differs from the Run click. Edits refresh with false, while
@@ -285,11 +285,11 @@ namespace PfsCtrl
             this._icon.IconCtrl.ToggleAnimation(chkrun.IsChecked.Value, node.Name);
         }
 
-        private void DoubleAnim_Click2(object sender, RoutedEventArgs e)
+        private void DoubleAnim_AutoReverseClick(object sender, RoutedEventArgs e)
         {
-            CheckBox chkrun = (CheckBox)sender;
-            XmlAttribute attr = (XmlAttribute)chkrun.Tag;
-            attr.InnerText = chkrun.IsChecked.ToString();
+            CheckBox chkar = (CheckBox)sender;
+            XmlAttribute attr = (XmlAttribute)chkar.Tag;
+            attr.InnerText = chkar.IsChecked.ToString();
             this._icon.IconCtrl.UpdateAnimation(attr.OwnerElement);
         }
 
