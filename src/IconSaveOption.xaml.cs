@@ -199,10 +199,9 @@ namespace PfsCtrl
                 return node;
             }
 
-            string curname = node.Attributes["displayName"].Value;
+            string nodename = node.Attributes["displayName"].Value;
             XmlNode root = FindRoot(node.ParentNode, ref level);
             XmlNode newnode = null;
-            string nodename = node.Attributes["displayName"].Value;
             if (node.Name == "Category")
             {
                 string entry = "";
@@ -223,10 +222,10 @@ namespace PfsCtrl
                     }
                     else
                     {
-                        XmlNode tt = root.SelectSingleNode("y:Category[@displayName=" + XPathLiteral(entry) + "]", _nsmgr);
-                        if (tt != null)
+                        XmlNode existing = root.SelectSingleNode("y:Category[@displayName=" + XPathLiteral(entry) + "]", _nsmgr);
+                        if (existing != null)
                         {
-                            node = tt;
+                            node = existing;
                             if (entry != nodename)
                             {
                                 _changed = true;
