@@ -56,20 +56,20 @@ namespace PfsCtrl
             // Casts a horizontal line through the pointer across the whole field; any hit becomes
             // the snap X. The same mindelta is passed to both calls, so the vertical cast below
             // only wins if it finds an edge nearer than the best horizontal hit.
-            bool fullx = GetIntersection(-Width, p.Y, Width, p.Y, ref x, false, ref mindelta);
+            bool hitx = GetIntersection(-Width, p.Y, Width, p.Y, ref x, false, ref mindelta);
             double y = p.Y;
             // Vertical cast through the pointer; on success y holds the top of the nearest outline
             // piece along that column.
-            bool fully = GetIntersection(p.X, Height, p.X, -Height, ref y, true, ref mindelta);
+            bool hity = GetIntersection(p.X, Height, p.X, -Height, ref y, true, ref mindelta);
             // A vertical hit is preferred because it only succeeds when it beat the horizontal
             // distance already stored in mindelta.
-            if (fully)
+            if (hity)
             {
                 // The marker is 6 wide, so subtracting 3 centres it on the snap point.
                 Canvas.SetLeft(_canvas, p.X - 3);
                 Canvas.SetTop(_canvas, y - 3);
             }
-            else if (fullx)
+            else if (hitx)
             {
                 Canvas.SetLeft(_canvas, x - 3);
                 Canvas.SetTop(_canvas, p.Y - 3);
@@ -204,17 +204,17 @@ namespace PfsCtrl
 
         private void AddEllipse(GeometryGroup gg, XmlNode root)
         {
-            EllipseGeometry rg = new EllipseGeometry();
+            EllipseGeometry eg = new EllipseGeometry();
             double left   = double.Parse(root.Attributes["Canvas.Left"].Value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
             double top    = double.Parse(root.Attributes["Canvas.Top"].Value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
             // Width and height are halved to radii; e.g. Canvas.Left 10, Width 8 gives centre X 14
             // and RadiusX 4.
             double width  = double.Parse(root.Attributes["Width"].Value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat) / 2.0;
             double height = double.Parse(root.Attributes["Height"].Value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat) / 2.0;
-            rg.Center     = new Point(left + width, top + height);
-            rg.RadiusX    = width;
-            rg.RadiusY    = height;
-            gg.Children.Add(rg);
+            eg.Center     = new Point(left + width, top + height);
+            eg.RadiusX    = width;
+            eg.RadiusY    = height;
+            gg.Children.Add(eg);
         }
 
         private void AddPolygon(GeometryGroup gg, XmlNode root)
@@ -227,7 +227,7 @@ namespace PfsCtrl
             double py = 0;
             double fx = 0;
             double fy = 0;
-            int z = 0;
+            int count = 0;
             foreach (string p in points)
             {
                 if (!string.IsNullOrEmpty(p))
@@ -238,7 +238,7 @@ namespace PfsCtrl
                     // The first point only sets the start; each later point adds a segment from
                     // the previous one. The closing segment back to the first point follows the
                     // loop.
-                    if (z++ > 0)
+                    if (count++ > 0)
                     {
                         LineGeometry lg = new LineGeometry();
                         lg.StartPoint = new Point(px, py);
@@ -254,7 +254,7 @@ namespace PfsCtrl
                     py = y;
                 }
             }
-            if (z > 2)
+            if (count > 2)
             {
                 LineGeometry lg = new LineGeometry();
                 lg.StartPoint = new Point(px, py);
