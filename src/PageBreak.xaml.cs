@@ -157,15 +157,13 @@ namespace PfsCtrl
             XmlNode node = doc.DocumentElement.SelectSingleNode("Horizontal");
             if (node != null)
             {
-                int hor = int.Parse(node.InnerText) + 1;
-                m_horizontal = hor;
+                m_horizontal = int.Parse(node.InnerText) + 1;
             }
 
             node = doc.DocumentElement.SelectSingleNode("Vertical");
             if (node != null)
             {
-                int ver = int.Parse(node.InnerText) + 1;
-                m_vertical = ver;
+                m_vertical = int.Parse(node.InnerText) + 1;
             }
 
             XmlNode paperwnode = doc.DocumentElement.SelectSingleNode("PaperWidth");
@@ -317,14 +315,14 @@ namespace PfsCtrl
         {
             // With only one sheet there is nowhere to go, so nothing changes and no event is
             // raised.
-            int i = m_horizontal * m_vertical;
-            if (i > 1)
+            int pagecount = m_horizontal * m_vertical;
+            if (pagecount > 1)
             {
                 int newpage = m_curPage;
                 if (forward)
                 {
                     newpage++;
-                    if (newpage >= i)
+                    if (newpage >= pagecount)
                     {
                         newpage = 0;
                     }
@@ -334,7 +332,7 @@ namespace PfsCtrl
                     newpage--;
                     if (newpage < 0)
                     {
-                        newpage = i - 1;
+                        newpage = pagecount - 1;
                     }
                 }
                 
@@ -743,25 +741,25 @@ namespace PfsCtrl
 
             // Dividers are spaced evenly, one sheet width apart, from the new left edge.
             double dw = (m_xr - m_xl) / m_horizontal;
-            double final = m_xl;
+            double linex = m_xl;
             foreach (Polyline line in m_horizontalboundaries)
             {
-                final += dw;
+                linex += dw;
                 line.Points.RemoveAt(0);
-                line.Points.Insert(0, new Point(final, m_yt));
+                line.Points.Insert(0, new Point(linex, m_yt));
                 line.Points.RemoveAt(1);
-                line.Points.Insert(0, new Point(final, m_yb));
+                line.Points.Insert(0, new Point(linex, m_yb));
             }
 
             double dh = (m_yb - m_yt)/m_vertical;
-            double final2 = m_yt;
+            double liney = m_yt;
             foreach (Polyline line in m_verticalboundaries)
             {
-                final2 += dh;
+                liney += dh;
                 line.Points.RemoveAt(0);
-                line.Points.Insert(0, new Point(m_xl, final2));
+                line.Points.Insert(0, new Point(m_xl, liney));
                 line.Points.RemoveAt(1);
-                line.Points.Insert(0, new Point(m_xr, final2));
+                line.Points.Insert(0, new Point(m_xr, liney));
             }
         }
 
