@@ -86,7 +86,7 @@ namespace PfsCtrl
                 // Port and sink block are read before Disconnect, because the sink connection is
                 // gone afterwards.
                 pfslib.Port port = SelectedStream.PfsStream.m_pPort[1].Port;
-                Block sinkblock = (Block)m_container.SearchObject(port.Block.GetID(), 0);
+                Block sinkblock = (Block)m_container.SearchObject(port.Block.GetID(), (int)Pfsobj.PfsType.Block);
                 m_container.Disconnect(SelectedStream, 1, true);
                 Stream stream = m_container.AddDefaultStream(sinkblock, port, null, SelectedStream);
                 SelectedStream.Update();
@@ -130,7 +130,7 @@ namespace PfsCtrl
                     bhasTee = stream.IsTeeConnected(side, out teeid);
                     if (!string.IsNullOrEmpty(teeid))
                     {
-                        teestream = (Stream)m_container.SearchObject(teeid, 1);
+                        teestream = (Stream)m_container.SearchObject(teeid, (int)Pfsobj.PfsType.Stream);
                     }
                 }
                 else
@@ -179,7 +179,7 @@ namespace PfsCtrl
                     bhasTee = stream.IsTeeConnected(0, out teeid);
                     if (!string.IsNullOrEmpty(teeid))
                     {
-                        teestream = (Stream)m_container.SearchObject(teeid, 1);
+                        teestream = (Stream)m_container.SearchObject(teeid, (int)Pfsobj.PfsType.Stream);
                     }
                 }
                 else
@@ -207,7 +207,7 @@ namespace PfsCtrl
                     bhasTee = stream.IsTeeConnected(1, out teeid);
                     if (!string.IsNullOrEmpty(teeid))
                     {
-                        teestream = (Stream)m_container.SearchObject(teeid, 1);
+                        teestream = (Stream)m_container.SearchObject(teeid, (int)Pfsobj.PfsType.Stream);
                     }
                 }
                 else
@@ -231,11 +231,11 @@ namespace PfsCtrl
 
             // The base stream reference is read before Delete, because deleting may clear it. The
             // base stream's handles are then rebuilt.
-            pfslib.Stream stream0 = SelectedStream.PfsStream.m_baseStream;
+            pfslib.Stream pfsBaseStream = SelectedStream.PfsStream.m_baseStream;
             SelectedStream.Delete(true);
-            if (stream0 != null)
+            if (pfsBaseStream != null)
             {
-                Stream baseStream = (Stream)m_container.SearchObject(stream0.GetID(), 2);
+                Stream baseStream = (Stream)m_container.SearchObject(pfsBaseStream.GetID(), 2);
                 baseStream.GetHandles(false);
             }
             if (bGrouped)
