@@ -15,10 +15,8 @@ using System.Xml;
 
 namespace PfsCtrl
 {
-	// Token: 0x02000004 RID: 4
 	public partial class PfsCtrl : UserControl
 	{
-		// Token: 0x060000A5 RID: 165 RVA: 0x0000FD30 File Offset: 0x0000DF30
 		public void MapPfsBlock(Block block)
 		{
 			block.Container = this;
@@ -74,7 +72,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000A6 RID: 166 RVA: 0x0000FEC4 File Offset: 0x0000E0C4
 		public void MapPfsStream(Stream stream)
 		{
 			stream.Container = this;
@@ -158,13 +155,11 @@ namespace PfsCtrl
 			stream.SetupContextMenu();
 		}
 
-		// Token: 0x060000A7 RID: 167 RVA: 0x000100A8 File Offset: 0x0000E2A8
 		public void SetHighlightMode(int mode)
 		{
 			m_highlightmode = mode;
 		}
 
-		// Token: 0x060000A8 RID: 168 RVA: 0x000100B4 File Offset: 0x0000E2B4
 		public void SetCursorMode(int mode)
 		{
 			// A locked sheet accepts only zoom in (1), zoom out (2), select (4) and pan (20); any
@@ -298,7 +293,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000A9 RID: 169 RVA: 0x00010334 File Offset: 0x0000E534
 		public void ReloadCursor()
 		{
 			if (m_myCursor != null)
@@ -307,19 +301,16 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000AA RID: 170 RVA: 0x00010009 File Offset: 0x0000E209
 		private void MouseLeftClick(object sender, RoutedEventArgs e)
 		{
 		}
 
-		// Token: 0x060000AB RID: 171 RVA: 0x00010370 File Offset: 0x0000E570
 		private void ViewModeChange(object sender, RoutedEventArgs e)
 		{
 			ComboBox comboBox = sender as ComboBox;
 			this.SetCursorMode(comboBox.SelectedIndex);
 		}
 
-		// Token: 0x060000AC RID: 172 RVA: 0x0001038E File Offset: 0x0000E58E
 		public void ViewAnnotation(bool bOn)
 		{
 			m_bAnnotationOn = bOn;
@@ -351,14 +342,12 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000AD RID: 173 RVA: 0x000103CC File Offset: 0x0000E5CC
 		public void ViewID(bool bOn)
 		{
 			m_bIDOn = bOn;
 			SetVisibility(false);
 		}
 
-		// Token: 0x060000AE RID: 174 RVA: 0x000103DC File Offset: 0x0000E5DC
 		public void PageBreakView(bool bOn)
 		{
 			if (m_pagebreak == null)
@@ -386,7 +375,6 @@ namespace PfsCtrl
 			PfsPanel.Children.Remove(m_pagebreak);
 		}
 
-		// Token: 0x060000AF RID: 175 RVA: 0x00010468 File Offset: 0x0000E668
 		private void ResetPageBreak()
 		{
 			if (m_pagebreak == null)
@@ -400,7 +388,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B0 RID: 176 RVA: 0x00010D1C File Offset: 0x0000EF1C
 		public void LockFlowsheet(bool locked)
 		{
 			// Select mode is forced before locking or unlocking, because a locked sheet would
@@ -459,7 +446,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B1 RID: 177 RVA: 0x0001171C File Offset: 0x0000F91C
 		public void StreamGlobalSelection()
 		{
 			StreamGlobalSelector streamGlobalSelector = new StreamGlobalSelector(m_streamGlobalFlag);
@@ -476,7 +462,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B2 RID: 178 RVA: 0x00011760 File Offset: 0x0000F960
 		public void ViewGlobalData(bool bOn)
 		{
 			m_bShowStreamGlobal = bOn;
@@ -485,7 +470,6 @@ namespace PfsCtrl
 			UpdateStreamGlobal(true, bOn);
 		}
 
-		// Token: 0x060000B3 RID: 179 RVA: 0x0001178C File Offset: 0x0000F98C
 		private void UpdateStreamGlobal(bool bToggle, bool bShow)
 		{
 			bool flag = bToggle;
@@ -544,7 +528,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B4 RID: 180 RVA: 0x00011950 File Offset: 0x0000FB50
 		public void RefreshStreamGlobal(StreamGlobal global)
 		{
 			Stream stream = (Stream)(object)SearchObject(global.ID, 1);
@@ -571,7 +554,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B5 RID: 181 RVA: 0x000119D4 File Offset: 0x0000FBD4
 		public void RefreshStreamCharts(Stream stream, Piechart piechart, PSDchart psdchart)
 		{
 			// Passing null for a chart removes the stream's existing chart; a non-null chart
@@ -630,7 +612,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B6 RID: 182 RVA: 0x00011B00 File Offset: 0x0000FD00
 		public void ViewComposition(Visibility visible)
 		{
 			// The flag is stored even when there is nothing to show yet, so charts added later
@@ -673,7 +654,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B7 RID: 183 RVA: 0x00011BBC File Offset: 0x0000FDBC
 		public void CompositionType(string comptype)
 		{
 			bool showMass = m_flowsheet.ShowMass;
@@ -694,7 +674,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B8 RID: 184 RVA: 0x00011C54 File Offset: 0x0000FE54
 		public void FlowRateSelected(int SelectedIndex)
 		{
 			// Index 0 is not a component; list item n maps to component n-1, so item 3 selects
@@ -718,7 +697,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B9 RID: 185 RVA: 0x00011CEC File Offset: 0x0000FEEC
 		public void FlowsheetSelected(string name)
 		{
 			bool flag = m_curFlowsheet == null || name == null;
@@ -732,7 +710,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000BA RID: 186 RVA: 0x00011D20 File Offset: 0x0000FF20
 		public void ToggleAnimation(bool bOn)
 		{
 			m_bAnimation = bOn;
@@ -746,7 +723,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000BB RID: 187 RVA: 0x00011D94 File Offset: 0x0000FF94
 		public void ToggleGrid(bool bOn)
 		{
 			GridPanel.Visibility = (bOn ? Visibility.Visible : Visibility.Hidden);
@@ -758,7 +734,6 @@ namespace PfsCtrl
 			FireEvent("GridOn", bOn.ToString());
 		}
 
-		// Token: 0x060000BC RID: 188 RVA: 0x00011DD0 File Offset: 0x0000FFD0
 		public void ToggleScale(bool bOn)
 		{
 			m_bScaleOn = bOn;
@@ -770,7 +745,6 @@ namespace PfsCtrl
 			ScalePanel.Visibility = (bOn ? Visibility.Visible : Visibility.Hidden);
 		}
 
-		// Token: 0x060000BD RID: 189 RVA: 0x00011DFC File Offset: 0x0000FFFC
 		public void ToggleSnap(bool bOn)
 		{
 			m_bSnapOn = bOn;
@@ -784,7 +758,6 @@ namespace PfsCtrl
 			m_curFlowsheet.Env.SnapOn = bOn;
 		}
 
-		// Token: 0x060000BE RID: 190 RVA: 0x00011E38 File Offset: 0x00010038
 		public void GridValue(string value)
 		{
 			// Parsing uses the invariant culture, so a value such as "2.5" is read the same in
@@ -794,14 +767,12 @@ namespace PfsCtrl
 			SetupGrid(false, false);
 		}
 
-		// Token: 0x060000BF RID: 191 RVA: 0x00011E7E File Offset: 0x0001007E
 		public void ViewAllSections(bool bViewAll)
 		{
 			m_curFlowsheet.Env.ViewAllSections = bViewAll;
 			FilterObject();
 		}
 
-		// Token: 0x060000C0 RID: 192 RVA: 0x00011E94 File Offset: 0x00010094
 		public void SectionSelected(string name)
 		{
 			bool flag = name == null;
@@ -813,7 +784,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C1 RID: 193 RVA: 0x00011EC4 File Offset: 0x000100C4
 		private void FilterObject()
 		{
 			List<Stream> list = new List<Stream>();
@@ -934,7 +904,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C2 RID: 194 RVA: 0x0001127C File Offset: 0x0001007C
 		public void PropertySelected(string type)
 		{
 			this.m_curProperty = 0;
@@ -954,7 +923,6 @@ namespace PfsCtrl
 			ApplyProperty();
 		}
 
-		// Token: 0x060000C3 RID: 195 RVA: 0x000112C4 File Offset: 0x000100C4
 		private void ApplyProperty()
 		{
 			// Objects builds a fresh list on each call, so it never yields null; an empty panel
@@ -974,7 +942,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C4 RID: 196 RVA: 0x00006AD4 File Offset: 0x00004CD4
 		private void ChangeIconParameters(object sender, RoutedEventArgs e)
 		{
 			bool flag = m_curObject != null && m_curObject is Block;
@@ -1013,7 +980,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C5 RID: 197 RVA: 0x000124CC File Offset: 0x000106CC
 		public void EditLibraryIcon(string iconname, XmlNode node = null, string modelname = null)
 		{
 			IconEdit iconEdit = new IconEdit(this);
@@ -1022,7 +988,6 @@ namespace PfsCtrl
 			iconEdit.ShowDialog();
 		}
 
-		// Token: 0x060000C6 RID: 198 RVA: 0x00012520 File Offset: 0x00010720
 		public void EditIcon(Block block)
 		{
 			bool flag = block is Annotation;
@@ -1037,7 +1002,6 @@ namespace PfsCtrl
 			iconEdit.ShowDialog();
 		}
 
-		// Token: 0x060000C7 RID: 199 RVA: 0x00012580 File Offset: 0x00010780
 		private void EditIcon(object sender, RoutedEventArgs e)
 		{
 			bool flag = m_curObject != null && m_curObject is Block;
@@ -1048,7 +1012,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C8 RID: 200 RVA: 0x000125B4 File Offset: 0x000107B4
 		private void Reconnect(object sender, RoutedEventArgs e)
 		{
 			bool flag = m_curObject != null && m_curObject is Terminal;
@@ -1059,7 +1022,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C9 RID: 201 RVA: 0x000125E8 File Offset: 0x000107E8
 		public void Reconnect(Terminal terminal, bool doubleclicked)
 		{
 			UnsetCurObject();
@@ -1119,7 +1081,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000CA RID: 202 RVA: 0x00012710 File Offset: 0x00010910
 		private void DeleteNumber(object sender, RoutedEventArgs e)
 		{
 			bool flag = m_curObject != null && m_curObject is Block;
@@ -1131,7 +1092,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000CB RID: 203 RVA: 0x00012750 File Offset: 0x00010950
 		private void AttachAnnotation(object sender, RoutedEventArgs e)
 		{
 			bool flag = m_curObject is Annotation;
@@ -1145,7 +1105,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000CC RID: 204 RVA: 0x00012788 File Offset: 0x00010988
 		private void DetachAnnotation(object sender, RoutedEventArgs e)
 		{
 			bool flag = m_curObject is Annotation;
@@ -1155,7 +1114,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000CD RID: 205 RVA: 0x000127B8 File Offset: 0x000109B8
 		public void ContextMenu_Loaded(object sender, RoutedEventArgs e)
 		{
 			MenuItem menuItem = (MenuItem)sender;
