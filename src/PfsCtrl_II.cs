@@ -21,33 +21,31 @@ namespace PfsCtrl
 		{
 			block.Container = this;
 			// The second argument selects the kind of object to look up; streams below use 2.
-			pfslib.Block block2 = m_curFlowsheet.SearchBlock(block.ID, 1);
-			if (block2 != null)
+			pfslib.Block pfsBlock = m_curFlowsheet.SearchBlock(block.ID, 1);
+			if (pfsBlock != null)
 			{
-				block.PfsBlock = block2;
+				block.PfsBlock = pfsBlock;
 			}
 			foreach (UIElement uielement in block.Children)
 			{
 				if (uielement is Icon)
 				{
-					Icon icon = (Icon)(object)uielement;
+					Icon icon = (Icon)uielement;
 					block.AddIcon(icon);
 					// Smart icons take their context from the model block and load from its icon
 					// XML. When the model has no smart context, the icon's own context is used; with
 					// no model block found there is nothing to load it from.
-					bool flag = icon.SmartIcon && block2 != null;
-					if (flag)
+					if (icon.SmartIcon && pfsBlock != null)
 					{
-						bool flag2 = block2.SmartIconContext != null;
-						if (flag2)
+						if (pfsBlock.SmartIconContext != null)
 						{
-							icon.SmartIconContext = block2.SmartIconContext;
+							icon.SmartIconContext = pfsBlock.SmartIconContext;
 						}
 						else
 						{
-							icon.SmartIconContext = block2.Icon.Context;
+							icon.SmartIconContext = pfsBlock.Icon.Context;
 						}
-						icon.LoadSmartIcon(block2.Icon.XmlNode, Flowsheet.IconLib.GradientsNode, block2);
+						icon.LoadSmartIcon(pfsBlock.Icon.XmlNode, Flowsheet.IconLib.GradientsNode, pfsBlock);
 					}
 					icon.Owner = block;
 					// The context is assigned after any smart-icon load, and the context menu is
@@ -57,13 +55,13 @@ namespace PfsCtrl
 				}
 				else if (uielement is Label)
 				{
-					Label label = (Label)(object)uielement;
+					Label label = (Label)uielement;
 					label.Container = this;
 					block.Label = label;
 				}
 				else if (uielement is Nozzle)
 				{
-					Nozzle nozzle = (Nozzle)(object)uielement;
+					Nozzle nozzle = (Nozzle)uielement;
 					nozzle.Load();
 					if (nozzle.Icon != null)
 						nozzle.Icon.Context = m_iconattrib.DocumentElement;
@@ -75,44 +73,39 @@ namespace PfsCtrl
 		public void MapPfsStream(Stream stream)
 		{
 			stream.Container = this;
-			pfslib.Stream stream2 = m_curFlowsheet.SearchBlock(stream.ID, 2) as pfslib.Stream;
-			bool flag = stream2 != null;
-			if (flag)
+			pfslib.Stream pfsStream = m_curFlowsheet.SearchBlock(stream.ID, 2) as pfslib.Stream;
+			if (pfsStream != null)
 			{
-				stream.PfsStream = stream2;
+				stream.PfsStream = pfsStream;
 			}
 			foreach (UIElement uielement in stream.Children)
 			{
-				bool flag2 = uielement is Marker;
-				if (flag2)
+				if (uielement is Marker)
 				{
 					// The marker is moved from the stream to the shared marker layer. The loop
 					// stops right after, because the children collection was modified and
 					// enumeration cannot go on.
 					stream.Children.Remove(uielement);
-					MarkerLayer.Add((Marker)(object)uielement);
+					MarkerLayer.Add((Marker)uielement);
 					break;
 				}
 			}
 			// Signal lines load their own parts; only other streams are wired here from Connection
 			// and Label children.
-			bool flag3 = stream is SignalLine;
-			if (flag3)
+			if (stream is SignalLine)
 			{
-				((SignalLine)(object)stream).Load(this);
+				((SignalLine)stream).Load(this);
 			}
 			else
 			{
-				foreach (UIElement uielement2 in stream.Children)
+				foreach (UIElement child in stream.Children)
 				{
-					bool flag4 = uielement2 is Connection;
-					if (flag4)
+					if (child is Connection)
 					{
-						Connection connection = (Connection)(object)uielement2;
+						Connection connection = (Connection)child;
 						// A connection whose Side is anything other than "Source" is treated as
 						// the sink end.
-						bool flag5 = connection.Side == "Source";
-						if (flag5)
+						if (connection.Side == "Source")
 						{
 							stream.SourceConnection = connection;
 						}
@@ -123,18 +116,15 @@ namespace PfsCtrl
 					}
 					else
 					{
-						bool flag6 = uielement2 is Label;
-						if (flag6)
+						if (child is Label)
 						{
-							Label label = (Label)(object)uielement2;
+							Label label = (Label)child;
 							label.Container = this;
 							// Only edge streams separate a diamond label from the plain label and
 							// bind the label to model text by its index.
-							bool flag7 = stream2 is pfslib.Edge;
-							if (flag7)
+							if (pfsStream is pfslib.Edge)
 							{
-								bool diamond = label.Diamond;
-								if (diamond)
+								if (label.Diamond)
 								{
 									stream.Diamond = label;
 								}
@@ -142,7 +132,7 @@ namespace PfsCtrl
 								{
 									stream.Label = label;
 								}
-								label.PfsText = stream2.SearchText(label.Index);
+								label.PfsText = pfsStream.SearchText(label.Index);
 							}
 							else
 							{
@@ -265,29 +255,24 @@ namespace PfsCtrl
 			m_curCursorMode = mode;
 			// When the icon type is 3, listeners are reset only on return to select mode, and
 			// connectors are hidden. Otherwise every mode except insert (13) resets them.
-			bool flag2 = m_icontype == 3;
-			if (flag2)
+			if (m_icontype == 3)
 			{
-				bool flag3 = m_curCursorMode == 4;
-				if (flag3)
+				if (m_curCursorMode == 4)
 				{
 					m_activeFlowsheet.HideConnectors();
-					EventHandler cursorModeReset = CursorModeReset;
-					if (cursorModeReset != null)
+					if (CursorModeReset != null)
 					{
-						cursorModeReset(this, new EventArgs());
+						CursorModeReset(this, new EventArgs());
 					}
 				}
 			}
 			else
 			{
-				bool flag4 = m_curCursorMode != 13;
-				if (flag4)
+				if (m_curCursorMode != 13)
 				{
-					EventHandler cursorModeReset2 = CursorModeReset;
-					if (cursorModeReset2 != null)
+					if (CursorModeReset != null)
 					{
-						cursorModeReset2(this, new EventArgs());
+						CursorModeReset(this, new EventArgs());
 					}
 				}
 			}
@@ -332,7 +317,7 @@ namespace PfsCtrl
 				}
 				else if (uielement is Group)
 				{
-					((Group)(object)uielement).ToggleAnnotation(bOn);
+					((Group)uielement).ToggleAnnotation(bOn);
 				}
 			}
 			if (m_drawingLayer != null)
@@ -353,23 +338,22 @@ namespace PfsCtrl
 			if (m_pagebreak == null)
 			{
 				m_pagebreak = new PageBreak(this);
-				bool flag = m_pagesetting != null;
-				if (flag)
+				if (m_pagesetting != null)
 				{
 					m_pagebreak.LoadPageSetting(m_pagesetting);
 				}
 			}
 			if (bOn)
 			{
-				double num;
-				double num2;
-				double num3;
-				double num4;
-				m_pagebreak.GetDimension(out num, out num2, out num3, out num4);
+				double xl;
+				double yt;
+				double xr;
+				double yb;
+				m_pagebreak.GetDimension(out xl, out yt, out xr, out yb);
 				PfsPanel.Children.Add(m_pagebreak);
 				// The panel is grown by a 20-unit margin on each side of the page area; for pages
 				// spanning 0..800 it becomes -20..820.
-				ExpandPanel(num - 20.0, num2 - 20.0, num3 + 20.0, num4 + 20.0);
+				ExpandPanel(xl - 20.0, yt - 20.0, xr + 20.0, yb + 20.0);
 				return;
 			}
 			PfsPanel.Children.Remove(m_pagebreak);
@@ -381,8 +365,7 @@ namespace PfsCtrl
 			{
 				m_pagebreak = new PageBreak(this);
 			}
-			bool flag = m_pagesetting != null;
-			if (flag)
+			if (m_pagesetting != null)
 			{
 				m_pagebreak.LoadPageSetting(m_pagesetting);
 			}
@@ -392,32 +375,27 @@ namespace PfsCtrl
 		{
 			// Select mode is forced before locking or unlocking, because a locked sheet would
 			// refuse most other modes.
-			bool flag = this.m_curCursorMode != 4;
-			if (flag)
+			if (this.m_curCursorMode != 4)
 			{
 				SetCursorMode(4);
 			}
 			m_bLocked = locked;
 			
-			bool flag2 = m_drawingLayer != null;
-			if (flag2)
+			if (m_drawingLayer != null)
 			{
 				m_drawingLayer.Lock(locked);
 			}
-			bool flag3 = locked;
-			if (flag3) //Lock flow sheet
+			if (locked) //Lock flow sheet
 			{
 				// An insert in progress is cancelled when the sheet is locked.
-				bool flag4 = m_inInsert != null;
-				if (flag4)
+				if (m_inInsert != null)
 				{
 					m_inInsert = null;
 					FireEvent("InsertOff", "");
 					SetCursorMode(4);
 				}
 				ShowBlockCommandPanel(false, null);
-				bool bStreamCommandPanelOn = m_bStreamCommandPanelOn;
-				if (bStreamCommandPanelOn)
+				if (m_bStreamCommandPanelOn)
 				{
 					HideStreamCommandPanel();
 				}
@@ -431,13 +409,11 @@ namespace PfsCtrl
 			else
 			{
 				// On unlock, undo and redo are re-enabled only when their lists still hold items.
-				bool flag5 = m_undolist != null && m_undolist.Items.Count > 0;
-				if (flag5)
+				if (m_undolist != null && m_undolist.Items.Count > 0)
 				{
 					FireEvent("History", "UndoSet");
 				}
-				bool flag6 = m_redolist != null && m_redolist.Items.Count > 0;
-				if (flag6)
+				if (m_redolist != null && m_redolist.Items.Count > 0)
 				{
 					FireEvent("History", "RedoSet");
 				}
@@ -451,8 +427,7 @@ namespace PfsCtrl
 			StreamGlobalSelector streamGlobalSelector = new StreamGlobalSelector(m_streamGlobalFlag);
 			streamGlobalSelector.ShowDialog();
 			int streamGlobalFlag;
-			bool selection = streamGlobalSelector.GetSelection(out streamGlobalFlag);
-			if (selection)
+			if (streamGlobalSelector.GetSelection(out streamGlobalFlag))
 			{
 				m_streamGlobalFlag = streamGlobalFlag;
 				m_flowsheet.GlobalDataFlag = m_streamGlobalFlag;
@@ -472,16 +447,14 @@ namespace PfsCtrl
 
 		private void UpdateStreamGlobal(bool bToggle, bool bShow)
 		{
-			bool flag = bToggle;
-			if (flag)
+			if (bToggle)
 			{
 				foreach (UIElement uielement in m_displaycanvas.Children)
 				{
-					bool flag2 = uielement is StreamGlobal;
-					if (flag2)
+					if (uielement is StreamGlobal)
 					{
-						StreamGlobal streamGlobal = (StreamGlobal)(object)uielement;
-						Stream stream = (Stream)(object)SearchObject(streamGlobal.ID, 1);
+						StreamGlobal streamGlobal = (StreamGlobal)uielement;
+						Stream stream = (Stream)SearchObject(streamGlobal.ID, 1);
 						uielement.Visibility = (bShow && stream.PfsStream.IsVisible(Flowsheet.Env) ? Visibility.Visible : Visibility.Hidden);
 					}
 				}
@@ -498,10 +471,9 @@ namespace PfsCtrl
 				streamWriter.WriteLine(text);
 				foreach (Pfsobj obj in Objects)
 				{
-					bool flag3 = obj is Stream;
-					if (flag3)
+					if (obj is Stream)
 					{
-						((Stream)(object)obj).PfsStream.GenGlobalDataXaml(m_flowsheet, streamWriter, false, false);
+						((Stream)obj).PfsStream.GenGlobalDataXaml(m_flowsheet, streamWriter, false, false);
 					}
 				}
 				streamWriter.WriteLine("</Canvas>");
@@ -517,12 +489,11 @@ namespace PfsCtrl
 				{
 					// Always index 0: the previous element was just removed, so the next one has
 					// moved to the front.
-					UIElement uielement2 = canvas.Children[0];
-					canvas.Children.Remove(uielement2);
-					bool flag4 = uielement2 is StreamGlobal;
-					if (flag4)
+					UIElement child = canvas.Children[0];
+					canvas.Children.Remove(child);
+					if (child is StreamGlobal)
 					{
-						RefreshStreamGlobal((StreamGlobal)(object)uielement2);
+						RefreshStreamGlobal((StreamGlobal)child);
 					}
 				}
 			}
@@ -530,12 +501,10 @@ namespace PfsCtrl
 
 		public void RefreshStreamGlobal(StreamGlobal global)
 		{
-			Stream stream = (Stream)(object)SearchObject(global.ID, 1);
-			bool flag = stream != null;
-			if (flag)
+			Stream stream = (Stream)SearchObject(global.ID, 1);
+			if (stream != null)
 			{
-				bool flag2 = stream.StreamGlobal != null;
-				if (flag2)
+				if (stream.StreamGlobal != null)
 				{
 					// Any previous global-data element is removed first, so a stream never has two
 					// on the display canvas.
@@ -543,8 +512,7 @@ namespace PfsCtrl
 				}
 				stream.StreamGlobal = global;
 				global.PfsCtrl = this;
-				bool viewGlobalData = m_flowsheet.ViewGlobalData;
-				if (viewGlobalData)
+				if (m_flowsheet.ViewGlobalData)
 				{
 					// The element is only made visible here and is never hidden, so it keeps
 					// whatever visibility it was created with when the view is off.
@@ -558,18 +526,15 @@ namespace PfsCtrl
 		{
 			// Passing null for a chart removes the stream's existing chart; a non-null chart
 			// replaces the old one.
-			bool flag = piechart != null;
-			if (flag)
+			if (piechart != null)
 			{
-				bool flag2 = stream.PieChart != null;
-				if (flag2)
+				if (stream.PieChart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PieChart);
 				}
 				stream.PieChart = piechart;
 				piechart.PfsCtrl = this;
-				bool viewComposition = m_flowsheet.ViewComposition;
-				if (viewComposition)
+				if (m_flowsheet.ViewComposition)
 				{
 					piechart.Visibility = Visibility.Visible;
 				}
@@ -577,25 +542,21 @@ namespace PfsCtrl
 			}
 			else
 			{
-				bool flag3 = stream.PieChart != null;
-				if (flag3)
+				if (stream.PieChart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PieChart);
 					stream.PieChart = null;
 				}
 			}
-			bool flag4 = psdchart != null;
-			if (flag4)
+			if (psdchart != null)
 			{
-				bool flag5 = stream.PSDchart != null;
-				if (flag5)
+				if (stream.PSDchart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PSDchart);
 				}
 				stream.PSDchart = psdchart;
 				psdchart.PfsCtrl = this;
-				bool viewComposition2 = m_flowsheet.ViewComposition;
-				if (viewComposition2)
+				if (m_flowsheet.ViewComposition)
 				{
 					psdchart.Visibility = Visibility.Visible;
 				}
@@ -603,8 +564,7 @@ namespace PfsCtrl
 			}
 			else
 			{
-				bool flag6 = stream.PSDchart != null;
-				if (flag6)
+				if (stream.PSDchart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PSDchart);
 					stream.PSDchart = null;
@@ -635,7 +595,7 @@ namespace PfsCtrl
 				if (pfsobj is Stream)
 				{
 					
-					Stream stream = (Stream)(object)pfsobj;
+					Stream stream = (Stream)pfsobj;
 					// Streams outside the shown section keep their charts unchanged.
 					if (stream.PfsStream.IsVisible(Flowsheet.Env))
 					{
@@ -658,14 +618,12 @@ namespace PfsCtrl
 		{
 			bool showMass = m_flowsheet.ShowMass;
 			m_flowsheet.ShowMass = (comptype == "Mass");
-			bool showMass2 = m_flowsheet.ShowMass;
 			// Charts are refreshed only when the mass or non-mass setting actually changed.
-			if (showMass != showMass2)
+			if (showMass != m_flowsheet.ShowMass)
 			{
 				foreach (Pfsobj pfsobj in Objects)
 				{
-					bool flag3 = pfsobj is Stream;
-					if (flag3)
+					if (pfsobj is Stream)
 					{
 						((Stream)pfsobj).PropertyChanged = true;
 						((Stream)pfsobj).UpdateCharts();
@@ -678,17 +636,14 @@ namespace PfsCtrl
 		{
 			// Index 0 is not a component; list item n maps to component n-1, so item 3 selects
 			// component 2.
-			bool flag = SelectedIndex <= 0;
-			if (!flag)
+			if (SelectedIndex > 0)
 			{
-				bool flag2 = SelectedIndex - 1 == m_curFlowsheet.CurrentComponent;
-				if (!flag2)
+				if (SelectedIndex - 1 != m_curFlowsheet.CurrentComponent)
 				{
 					m_flowsheet.SetComponent(SelectedIndex - 1);
 					foreach (Pfsobj pfsobj in Objects)
 					{
-						bool flag3 = pfsobj is Stream;
-						if (flag3)
+						if (pfsobj is Stream)
 						{
 							pfsobj.Update();
 						}
@@ -699,11 +654,9 @@ namespace PfsCtrl
 
 		public void FlowsheetSelected(string name)
 		{
-			bool flag = m_curFlowsheet == null || name == null;
-			if (!flag)
+			if (m_curFlowsheet != null && name != null)
 			{
-				bool flag2 = CurFlowsheetName == name;
-				if (!flag2)
+				if (CurFlowsheetName != name)
 				{
 					OpenSubflowsheet(name, false);
 				}
@@ -715,8 +668,7 @@ namespace PfsCtrl
 			m_bAnimation = bOn;
 			foreach (Pfsobj pfsobj in Objects)
 			{
-				bool flag = pfsobj is Stream;
-				if (flag)
+				if (pfsobj is Stream)
 				{
 					((Stream)pfsobj).ToggleAnimation(bOn);
 				}
@@ -726,8 +678,7 @@ namespace PfsCtrl
 		public void ToggleGrid(bool bOn)
 		{
 			GridPanel.Visibility = (bOn ? Visibility.Visible : Visibility.Hidden);
-			bool flag = bOn;
-			if (flag)
+			if (bOn)
 			{
 				SetupGrid(false, false);
 			}
@@ -737,8 +688,7 @@ namespace PfsCtrl
 		public void ToggleScale(bool bOn)
 		{
 			m_bScaleOn = bOn;
-			bool flag = bOn;
-			if (flag)
+			if (bOn)
 			{
 				SetupScale();
 			}
@@ -748,8 +698,7 @@ namespace PfsCtrl
 		public void ToggleSnap(bool bOn)
 		{
 			m_bSnapOn = bOn;
-			bool flag = bOn;
-			if (flag)
+			if (bOn)
 			{
 				// The current grid spacing is pushed to the environment before snapping is turned
 				// on.
@@ -775,8 +724,7 @@ namespace PfsCtrl
 
 		public void SectionSelected(string name)
 		{
-			bool flag = name == null;
-			if (!flag)
+			if (name != null)
 			{
 				m_curFlowsheet.ViewSection(name);
 				FilterObject();
@@ -786,88 +734,77 @@ namespace PfsCtrl
 
 		private void FilterObject()
 		{
-			List<Stream> list = new List<Stream>();
+			List<Stream> pending = new List<Stream>();
 			foreach (Pfsobj pfsobj in Objects)
 			{
 				// Section boxes and annotations are not filtered by section.
-				bool flag = pfsobj is Block && !(pfsobj is SectionBox) && !(pfsobj is Annotation);
-				if (flag)
+				if (pfsobj is Block && !(pfsobj is SectionBox) && !(pfsobj is Annotation))
 				{
-					Block block = (Block)(object)pfsobj;
-					bool flag2 = block.PfsBlock != null;
-					if (flag2)
+					Block block = (Block)pfsobj;
+					if (block.PfsBlock != null)
 					{
-						bool flag3 = block.PfsBlock.IsVisible(m_curFlowsheet.Env);
-						block.Visibility = (flag3 ? Visibility.Visible : Visibility.Hidden);
+						bool visible = block.PfsBlock.IsVisible(m_curFlowsheet.Env);
+						block.Visibility = (visible ? Visibility.Visible : Visibility.Hidden);
 					}
 				}
 				else
 				{
-					bool flag4 = pfsobj is Stream;
-					if (flag4)
+					if (pfsobj is Stream)
 					{
-						Stream stream = (Stream)(object)pfsobj;
-						int streamIndex = stream.PfsStream.StreamIndex;
-						bool flag5 = stream.PfsStream.IsVisible(m_curFlowsheet.Env);
-						stream.Visibility = (flag5 ? Visibility.Visible : Visibility.Hidden);
-						bool flag6 = stream.StreamGlobal != null;
-						if (flag6)
+						Stream stream = (Stream)pfsobj;
+						int oldIndex = stream.PfsStream.StreamIndex;
+						bool visible = stream.PfsStream.IsVisible(m_curFlowsheet.Env);
+						stream.Visibility = (visible ? Visibility.Visible : Visibility.Hidden);
+						if (stream.StreamGlobal != null)
 						{
-							stream.StreamGlobal.Visibility = (((flag5 && m_flowsheet.ViewGlobalData) ? Visibility.Visible : Visibility.Hidden));
+							stream.StreamGlobal.Visibility = (((visible && m_flowsheet.ViewGlobalData) ? Visibility.Visible : Visibility.Hidden));
 						}
-						bool flag7 = stream.PieChart != null;
-						if (flag7)
+						if (stream.PieChart != null)
 						{
-							stream.PieChart.Visibility = (((flag5 && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
+							stream.PieChart.Visibility = (((visible && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
 						}
-						bool flag8 = stream.PSDchart != null;
-						if (flag8)
+						if (stream.PSDchart != null)
 						{
-							stream.PSDchart.Visibility = (((flag5 && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
+							stream.PSDchart.Visibility = (((visible && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
 						}
 						// The key is built from the section index held before any update. For
 						// stream "S5" at index 1 it is "S5_1", which is the ID a terminal created
 						// for that stream end receives.
-						string id = stream.ID + "_" + streamIndex.ToString();
-						int streamIndex2 = stream.PfsStream.StreamIndex;
-						bool flag9 = streamIndex2 != streamIndex;
-						if (flag9)
+						string id = stream.ID + "_" + oldIndex.ToString();
+						int newIndex = stream.PfsStream.StreamIndex;
+						if (newIndex != oldIndex)
 						{
 							stream.Update();
-							Pfsobj pfsobj2 = SearchObject(id, 0);
-							bool flag10 = pfsobj2 != null;
-							if (flag10)
+							Pfsobj terminal = SearchObject(id, 0);
+							if (terminal != null)
 							{
-								pfsobj2.Visibility = Visibility.Hidden;
+								terminal.Visibility = Visibility.Hidden;
 							}
 							// Index 0 means no end needs a terminal, so after hiding the old one
 							// nothing new is shown.
-							bool flag11 = streamIndex2 != 0;
-							if (flag11)
+							if (newIndex != 0)
 							{
-								id = stream.ID + "_" + streamIndex2.ToString();
-								pfsobj2 = SearchObject(id, 0);
-								bool flag12 = pfsobj2 != null;
-								if (flag12)
+								id = stream.ID + "_" + newIndex.ToString();
+								terminal = SearchObject(id, 0);
+								if (terminal != null)
 								{
-									pfsobj2.Visibility = Visibility.Visible;
+									terminal.Visibility = Visibility.Visible;
 								}
 								else
 								{
 									// No terminal exists yet for this end, so it is queued and
 									// created after the loop. Adding children inside the loop
 									// would change the panel while Objects is being enumerated.
-									list.Add(stream);
+									pending.Add(stream);
 								}
 							}
 						}
 						else
 						{
-							Pfsobj pfsobj3 = SearchObject(id, 0);
-							bool flag13 = pfsobj3 != null;
-							if (flag13)
+							Pfsobj terminal = SearchObject(id, 0);
+							if (terminal != null)
 							{
-								pfsobj3.Visibility = (flag5 ? Visibility.Visible : Visibility.Hidden);
+								terminal.Visibility = (visible ? Visibility.Visible : Visibility.Hidden);
 							}
 						}
 					}
@@ -875,29 +812,28 @@ namespace PfsCtrl
 			}
 			// Terminals are created only after every object has been filtered. Streams are
 			// rerouted once at the end rather than once per terminal.
-			bool flag14 = list.Count > 0;
-			if (flag14)
+			if (pending.Count > 0)
 			{
-				foreach (Stream stream2 in list)
+				foreach (Stream stream in pending)
 				{
-					int streamIndex3 = stream2.PfsStream.StreamIndex;
-					int num;
-					int num2;
-					char newport = stream2.PfsStream.SectionBoxPosition(m_curFlowsheet.Env, out num, out num2);
+					int streamIndex = stream.PfsStream.StreamIndex;
+					int x;
+					int y;
+					char attrib = stream.PfsStream.SectionBoxPosition(m_curFlowsheet.Env, out x, out y);
 					// The stream index is 1-based here, while TerminalSection and Reconnect take a
 					// 0-based end; index 2 is also passed to AddTerminal as the flag for the
 					// second end.
-					string text = stream2.PfsStream.TerminalSection(m_curFlowsheet.Env, streamIndex3-1);
-					Terminal terminal = (Terminal)(object)AddTerminal(streamIndex3==2, num, num2, newport, text, null);
+					string sectionName = stream.PfsStream.TerminalSection(m_curFlowsheet.Env, streamIndex-1);
+					Terminal terminal = (Terminal)AddTerminal(streamIndex==2, x, y, attrib, sectionName, null);
 					// The ID follows the same "<stream>_<index>" form that the filter loop
 					// searches for, so the terminal is found and toggled on later passes instead
 					// of being created again.
-					terminal.ID = stream2.ID + "_" + streamIndex3.ToString();
+					terminal.ID = stream.ID + "_" + streamIndex.ToString();
 					terminal.PfsBlock.SetID(terminal.ID);
 					terminal.Icon.SetColor("Blue");
 					// The stream's source end goes to the box's outlet o1, its sink end to its inlet i1.
-					pfslib.Port port = terminal.PfsBlock.Ports[2 - streamIndex3];
-					stream2.PfsStream.Reconnect(streamIndex3-1, terminal.PfsBlock, port);
+					pfslib.Port port = terminal.PfsBlock.Ports[2 - streamIndex];
+					stream.PfsStream.Reconnect(streamIndex-1, terminal.PfsBlock, port);
 					terminal.GetHandles(false);
 				}
 				m_curFlowsheet.RerouteStreams(false);
@@ -907,15 +843,13 @@ namespace PfsCtrl
 		public void PropertySelected(string type)
 		{
 			this.m_curProperty = 0;
-			bool flag = type == "Temperature";
-			if (flag)
+			if (type == "Temperature")
 			{
 				this.m_curProperty = 1;
 			}
 			else
 			{
-				bool flag2 = type == "Pressure";
-				if (flag2)
+				if (type == "Pressure")
 				{
 					this.m_curProperty = 2;
 				}
@@ -927,15 +861,13 @@ namespace PfsCtrl
 		{
 			// Objects builds a fresh list on each call, so it never yields null; an empty panel
 			// gives an empty list.
-			bool flag = Objects == null;
-			if (!flag)
+			if (Objects != null)
 			{
 				foreach (Pfsobj pfsobj in Objects)
 				{
-					bool flag2 = pfsobj is Stream;
-					if (flag2)
+					if (pfsobj is Stream)
 					{
-						((Stream)(object)pfsobj).PfsStream.ShownProperty = m_curProperty;
+						((Stream)pfsobj).PfsStream.ShownProperty = m_curProperty;
 						pfsobj.Update();
 					}
 				}
@@ -944,8 +876,7 @@ namespace PfsCtrl
 
 		private void ChangeIconParameters(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Block;
-			if (flag)
+			if (m_curObject != null && m_curObject is Block)
 			{
 				Block block = m_curObject as Block;
 				UnsetCurObject();
@@ -990,10 +921,9 @@ namespace PfsCtrl
 
 		public void EditIcon(Block block)
 		{
-			bool flag = block is Annotation;
-			if (flag)
+			if (block is Annotation)
 			{
-				((Annotation)(object)block).HighlightTarget();
+				((Annotation)block).HighlightTarget();
 			}
 			UnsetCurObject();
 			IconEdit iconEdit = new IconEdit(this);
@@ -1004,8 +934,7 @@ namespace PfsCtrl
 
 		private void EditIcon(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Block;
-			if (flag)
+			if (m_curObject != null && m_curObject is Block)
 			{
 				Block block = m_curObject as Block;
 				this.EditIcon(block);
@@ -1014,10 +943,9 @@ namespace PfsCtrl
 
 		private void Reconnect(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Terminal;
-			if (flag)
+			if (m_curObject != null && m_curObject is Terminal)
 			{
-				Terminal terminal = (Terminal)(object)m_curObject;
+				Terminal terminal = (Terminal)m_curObject;
 				Reconnect(terminal, false);
 			}
 		}
@@ -1034,13 +962,13 @@ namespace PfsCtrl
 			// used.
 			if (stream.PfsStream.m_nTerminal == 3)
 			{
-				string text = stream.ID + ((terminal.EndType == 0) ? "p" : "f");
-				block = (Block)(object)SearchObject(text, 0);
+				string name = stream.ID + ((terminal.EndType == 0) ? "p" : "f");
+				block = (Block)SearchObject(name, 0);
 			}
 			else
 			{
-				string text2 = (terminal.EndType == 0) ? stream.PfsStream.SinkBlock : stream.PfsStream.SourceBlock;
-				block = (Block)(object)SearchObject(text2, 0);
+				string name = (terminal.EndType == 0) ? stream.PfsStream.SinkBlock : stream.PfsStream.SourceBlock;
+				block = (Block)SearchObject(name, 0);
 			}
 			
 			// The port is taken from the other end: end type 0 reads m_pPort[1] and end type 1
@@ -1048,17 +976,15 @@ namespace PfsCtrl
 			string iconPortName = stream.PfsStream.m_pPort[1 - terminal.EndType].Port.IconPortName;
 			
 			Connector connector = null;
-			bool flag = block is Tee;
-			if (flag)
+			if (block is Tee)
 			{
-				connector = ((Tee)(object)block).FindConnector(iconPortName, ((pfslib.Block)stream.PfsStream).m_ModelName);
+				connector = ((Tee)block).FindConnector(iconPortName, ((pfslib.Block)stream.PfsStream).m_ModelName);
 			}
 			else
 			{
-				bool flag2 = block is Terminal;
-				if (flag2)
+				if (block is Terminal)
 				{
-					connector = ((Terminal)(object)block).FindConnector(terminal.EndType, ((pfslib.Block)stream.PfsStream).m_ModelName);
+					connector = ((Terminal)block).FindConnector(terminal.EndType, ((pfslib.Block)stream.PfsStream).m_ModelName);
 				}
 				else
 				{
@@ -1068,8 +994,7 @@ namespace PfsCtrl
 			
 			// When no matching connector is found, nothing happens and the cursor mode is left as
 			// it was.
-			bool flag3 = connector == null;
-			if (!flag3)
+			if (connector != null)
 			{
 				Cursor = m_ConnectCursor;
 				m_reconnectingTerminal = terminal;
@@ -1083,8 +1008,7 @@ namespace PfsCtrl
 
 		private void DeleteNumber(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Block;
-			if (flag)
+			if (m_curObject != null && m_curObject is Block)
 			{
 				Block block = m_curObject as Block;
 				block.PfsBlock.ClearDisplayName();
@@ -1094,10 +1018,9 @@ namespace PfsCtrl
 
 		private void AttachAnnotation(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject is Annotation;
-			if (flag)
+			if (m_curObject is Annotation)
 			{
-				m_attachObject = (Annotation)(object)m_curObject;
+				m_attachObject = (Annotation)m_curObject;
 				Cursor = Cursors.Hand;
 				// Mode 15 is set directly, skipping SetCursorMode, so no cursor cleanup or events
 				// occur; the next click is taken as the attach target.
@@ -1107,10 +1030,9 @@ namespace PfsCtrl
 
 		private void DetachAnnotation(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject is Annotation;
-			if (flag)
+			if (m_curObject is Annotation)
 			{
-				((Annotation)(object)m_curObject).DetachTarget();
+				((Annotation)m_curObject).DetachTarget();
 			}
 		}
 
@@ -1125,8 +1047,7 @@ namespace PfsCtrl
 				// Grid items are disabled only during a multi-page print preview.
 				menuItem.IsEnabled = (!m_bPrintPreview || !m_bMultiPagePreview);
 				
-				bool flag = menuItem.IsChecked && m_showngrid != 0.0;
-				if (flag)
+				if (menuItem.IsChecked && m_showngrid != 0.0)
 				{
 					// The invariant culture keeps the decimal point fixed in the header; a spacing
 					// of 2.5 shows as "Show Grid (grid = 2.5)".
@@ -1139,45 +1060,44 @@ namespace PfsCtrl
 			}
 			else
 			{
-				string name2 = menuItem.Name;
-				if (name2 == "PrintPreviewMenu")
+				if (name == "PrintPreviewMenu")
 				{
 					menuItem.IsChecked = m_bPrintPreview;
 				}
 				else
 				{
-					string a = (string)menuItem.Header;
-					if (a == "Paste")
+					string header = (string)menuItem.Header;
+					if (header == "Paste")
 					{
 						// Paste is enabled only while the clipboard holds data in the "PfsXml"
 						// format.
 						menuItem.IsEnabled = Clipboard.ContainsData("PfsXml");
-					}else if (a == "Delete")
+					}else if (header == "Delete")
 					{
-						DependencyObject dependencyObject = ((ContextMenu)menuItem.Parent).PlacementTarget;
+						DependencyObject target = ((ContextMenu)menuItem.Parent).PlacementTarget;
 						
 						// Delete needs an unlocked flowsheet and, for a label or a cloud's text, a
 						// deletable one.
 						menuItem.IsEnabled = !Locked;
-						if (dependencyObject is Label)
+						if (target is Label)
 						{
-							menuItem.IsEnabled = !Locked && ((Label)dependencyObject).PfsText.GetID().StartsWith("Text");
+							menuItem.IsEnabled = !Locked && ((Label)target).PfsText.GetID().StartsWith("Text");
 						}
 						else
 						{
-							if (dependencyObject is IconCtrl.Text)
+							if (target is IconCtrl.Text)
 							{
-								menuItem.IsEnabled = !Locked && ((IconCtrl.Text)dependencyObject).OnCloud == null;
+								menuItem.IsEnabled = !Locked && ((IconCtrl.Text)target).OnCloud == null;
 							}
 						}
 					}
 					else
 					{
-						if (a == "Pull Up" || a == "Push Down")
+						if (header == "Pull Up" || header == "Push Down")
 						{
 							menuItem.IsEnabled = !Locked;
 						}
-						else if (a == "Attach")
+						else if (header == "Attach")
 						{
 							if (m_curObject != null)
 							{
@@ -1186,45 +1106,45 @@ namespace PfsCtrl
 								menuItem.IsEnabled = !((Annotation)m_curObject).IsAttached;
 							}
 						}
-						else if (a == "Detach")
+						else if (header == "Detach")
 						{
 							if (m_curObject != null)
 							{
 								menuItem.IsEnabled = ((Annotation)m_curObject).IsAttached;
 							}
 						}
-						else if (a == "Grid")
+						else if (header == "Grid")
 						{
 							menuItem.IsEnabled = (!m_bPrintPreview || !m_bMultiPagePreview);
 						}
-						else if (a == "Show Grid")
+						else if (header == "Show Grid")
 						{
 							menuItem.IsChecked = (GridPanel.Visibility == Visibility.Visible);
 							menuItem.IsEnabled = (!m_bPrintPreview || !m_bMultiPagePreview);
 						}
-						else if (a == "Snap to Grid")
+						else if (header == "Snap to Grid")
 						{
 							menuItem.IsChecked = m_bSnapOn;
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Show Scale")
+						else if (header == "Show Scale")
 						{
 							menuItem.IsChecked = m_bScaleOn;
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Zoom Fit")
+						else if (header == "Zoom Fit")
 						{
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Zoom Area")
+						else if (header == "Zoom Area")
 						{
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Zoom Previous")
+						else if (header == "Zoom Previous")
 						{
 							menuItem.IsEnabled = (ZoomSaved && !m_bPrintPreview);
 						}
-						else if (a == "Properties")
+						else if (header == "Properties")
 						{
 							menuItem.IsEnabled = !Locked;
 						}
