@@ -39,10 +39,10 @@ namespace PfsCtrl {
                 // Mode 7 moves to mode 8 on the first release, so the stream being connected keeps
                 // following the pointer until a later release ends it.
                 if (m_curCursorMode == 7) {
-                    m_curCursorMode = 8;
+                    m_curCursorMode = (int)CursorModeEnum.Connect;
                     return;
                 }
-                if (m_curCursorMode == 8) {
+                if (m_curCursorMode == (int)CursorModeEnum.Connect) {
                     // With a start port and no stream being reconnected, the release drops a new
                     // terminal at the pointer and joins it to the start port.
                     if (m_startPort != null && m_reconnectingStream == null) {
@@ -85,7 +85,7 @@ namespace PfsCtrl {
                     // to mode 4.
                     if (m_reconnectingStream != null) {
                         CancelConnection();
-                        SetCursorMode(4);
+                        SetCursorMode((int)CursorModeEnum.Selection);
                     }
                     return;
                 }
@@ -95,7 +95,7 @@ namespace PfsCtrl {
                     m_curCursorMode = 3;
                     return;
                 }
-                if (m_curCursorMode == 11) {
+                if (m_curCursorMode == (int)CursorModeEnum.InsertElement) {
                     // Polygon and Polyline are left out because they take several clicks, so a
                     // single release must not end them. Insert mode stays on until
                     // EndInsertElement returns false.
@@ -104,7 +104,7 @@ namespace PfsCtrl {
                         if (!m_drawingLayer.EndInsertElement(m_inInsert, pos)) {
                             m_inInsert = null;
                             FireEvent("InsertOff", "");
-                            SetCursorMode(4);
+                            SetCursorMode((int)CursorModeEnum.Selection);
                         }
                     }
                     return;
@@ -289,7 +289,7 @@ namespace PfsCtrl {
                 // In mode 21, a dragged rectangle zooms into that area instead of selecting. The
                 // corners are copied so the zoom target stays valid after the drag polygon is
                 // removed.
-                if (m_bDragArea && m_curCursorMode == 21) {
+                if (m_bDragArea && m_curCursorMode == (int)CursorModeEnum.ZoomArea) {
                     m_selectedArea = new Polygon();
                     for (int i = 0; i < 4; i++) {
                         Point corner = m_dragArea.Points[i];
@@ -371,7 +371,7 @@ namespace PfsCtrl {
                 }
                 // Mode 15 ends a tag attach. Only a highlighted TagObj is attached to
                 // m_attachObject, and the cursor always returns to mode 4.
-                if (m_curCursorMode == 15) {
+                if (m_curCursorMode == (int)CursorModeEnum.Dropper) {
                     if (m_highlightedObject != null) {
                         m_highlightedObject.UnHighlight();
                         if (m_highlightedObject is TagObj) {
@@ -380,7 +380,7 @@ namespace PfsCtrl {
                         m_highlightedObject = null;
                     }
                     m_curObject = null;
-                    SetCursorMode(4);
+                    SetCursorMode((int)CursorModeEnum.Selection);
                     return;
                 }
                 // Mode 3 places a new stream 100 px long, centred on the pointer, with a feed
@@ -442,7 +442,7 @@ namespace PfsCtrl {
                         m_curFlowsheet.AddToHistory(HistoryCode.Add, HistorySubcode.None, pfsStream, null, false);
                         m_curFlowsheet.AddToHistory(HistoryCode.Group, HistorySubcode.End, null, "Add " + ((pfslib.Pfsobj)pfsStream).GetID(), false);
                     }
-                    SetCursorMode(4);
+                    SetCursorMode((int)CursorModeEnum.Selection);
                 }
                 if (m_bInDrag) {
                     m_bInDrag = false;

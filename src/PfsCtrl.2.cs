@@ -35,7 +35,7 @@ namespace PfsCtrl {
                 }
 
                 // In these cursor modes the left click is handled somewhere else, or ignored.
-                if (m_curCursorMode==15 || m_curCursorMode==7 || m_curCursorMode==8 || m_curCursorMode==9) {
+                if (m_curCursorMode==(int)CursorModeEnum.Dropper || m_curCursorMode==7 || m_curCursorMode==(int)CursorModeEnum.Connect || m_curCursorMode==9) {
                     return;
                 }
                 // Ctrl acts the same as Shift here: either key adds to or removes from the
@@ -99,15 +99,15 @@ namespace PfsCtrl {
                 m_curX = point.X;
                 m_curY = point.Y;
 
-                if (m_curCursorMode == 4 && m_drawingLayer != null && m_drawingLayer.Visible && Selected.Count == 0) {    // drawing layer editting
+                if (m_curCursorMode == (int)CursorModeEnum.Selection && m_drawingLayer != null && m_drawingLayer.Visible && Selected.Count == 0) {    // drawing layer editting
                     m_drawingLayer.OnMouseLeftDown(point, e);
                 }
-                if (m_curCursorMode == 11) {
+                if (m_curCursorMode == (int)CursorModeEnum.InsertElement) {
                     if (m_inInsert != null && m_drawingLayer != null) {
                         m_drawingLayer.StartInsertElement(m_inInsert, point);
                     }
                 }
-                else if (m_curCursorMode == 13 && m_curIcon != null) {
+                else if (m_curCursorMode == (int)CursorModeEnum.AutoStream && m_curIcon != null) {
                     int x = (int)point.X;
                     int y = (int)point.Y;
                     int angle = 0;
@@ -334,7 +334,7 @@ namespace PfsCtrl {
                     if (!m_bMultipleAddition || ((m_icontype == 3)
                                                  && !(m_curIconName.StartsWith("PIP_")
                                                       || m_curIconName.StartsWith("INS_")))) {
-                        SetCursorMode(4);
+                        SetCursorMode((int)CursorModeEnum.Selection);
                     }
                     block.SetupContextMenu();
                 }
@@ -372,7 +372,7 @@ namespace PfsCtrl {
                             m_curX = p2.X;
                             m_curY = p2.Y;
                         }
-                        else if (!m_bDragArea && m_curCursorMode != 22 && !m_bPrintPreview) {
+                        else if (!m_bDragArea && m_curCursorMode != (int)CursorModeEnum.Find && !m_bPrintPreview) {
                             m_bDragArea = true;
                             // The rubber-band polygon starts with four identical points, which
                             // become the rectangle corners as the mouse moves.

@@ -32,11 +32,11 @@ namespace PfsCtrl {
             }
             // These cursor modes are the ones a right click cancels, ending in SELECT mode; any
             // other mode only stops a drag that is in progress and records the point.
-            if (m_curCursorMode<=3||m_curCursorMode==13||m_curCursorMode==15||m_curCursorMode==8||m_curCursorMode==9
-                ||m_curCursorMode==11||m_curCursorMode==20||m_curCursorMode==21) {
-                if (m_curCursorMode==8) {
+            if (m_curCursorMode<=3||m_curCursorMode==(int)CursorModeEnum.AutoStream||m_curCursorMode==(int)CursorModeEnum.Dropper||m_curCursorMode==(int)CursorModeEnum.Connect||m_curCursorMode==9
+                ||m_curCursorMode==(int)CursorModeEnum.InsertElement||m_curCursorMode==20||m_curCursorMode==(int)CursorModeEnum.ZoomArea) {
+                if (m_curCursorMode==(int)CursorModeEnum.Connect) {
                     CancelConnection();
-                }else if(m_curCursorMode==11) {
+                }else if(m_curCursorMode==(int)CursorModeEnum.InsertElement) {
                     if (m_inInsert!=null&&m_drawingLayer!=null) {
                         // Only polygons and polylines are finished with the click position; any
                         // other pending insert is just dropped.
@@ -48,7 +48,7 @@ namespace PfsCtrl {
                     m_inInsert = null;
                     FireEvent("InsertOff","");
                 }
-                SetCursorMode(CtrlMode.pfsARROW);
+                SetCursorMode((int)CursorModeEnum.Selection);
                 e.Handled = true;
             }else {
                 m_bInDrag = false;
@@ -125,7 +125,7 @@ namespace PfsCtrl {
             // above the flowsheet canvas.
             PfsPanel.Children.Add(m_displaycanvas);
             PfsPanel.Children.Add(m_connectorcanvas);
-            SetCursorMode(CtrlMode.pfsARROW);
+            SetCursorMode((int)CursorModeEnum.Selection);
         }
         public void OpenFile(string sFilename) {
             m_folder = System.IO.Path.GetDirectoryName(sFilename);
@@ -183,7 +183,7 @@ namespace PfsCtrl {
             PfsPanel.Children.Add(m_displaycanvas);
             PfsPanel.Children.Add(m_connectorcanvas);
 
-            SetCursorMode(CtrlMode.pfsARROW);
+            SetCursorMode((int)CursorModeEnum.Selection);
         }
         public void ReopenFile(string filename) {
             // The name is resolved against the folder of the last file opened through OpenFile.
@@ -203,7 +203,7 @@ namespace PfsCtrl {
             RenderFlowsheet(curSheet);
             PfsPanel.Children.Add(m_displaycanvas);
             PfsPanel.Children.Add(m_connectorcanvas);
-            SetCursorMode(CtrlMode.pfsARROW);
+            SetCursorMode((int)CursorModeEnum.Selection);
         }
         public void SaveSmartIconContext() {
             foreach (Pfsobj pfsobj in Objects) {
@@ -281,7 +281,7 @@ namespace PfsCtrl {
             if (adbtop!=null) LoadAdsObjects();
             PfsPanel.Children.Add(m_displaycanvas);
             PfsPanel.Children.Add(m_connectorcanvas);
-            SetCursorMode(CtrlMode.pfsARROW);
+            SetCursorMode((int)CursorModeEnum.Selection);
         }
         public void Print() {
             // An active preview is closed first so that printing starts from the normal view.
@@ -815,7 +815,7 @@ namespace PfsCtrl {
                     UpdateStreamGlobal(true, true);
                 }
             }
-            SetCursorMode(CtrlMode.pfsARROW);
+            SetCursorMode((int)CursorModeEnum.Selection);
 
             // Only relative navigation raises the opened event.
             if (bRelative) {

@@ -633,7 +633,7 @@ namespace PfsCtrl
 
         internal void DragBlock(Block block, MouseButtonEventArgs e)
         {
-            if (m_curCursorMode == 21)
+            if (m_curCursorMode == (int)CursorModeEnum.ZoomArea)
                 return;
 
             // check is the other drag or relocation
@@ -850,7 +850,7 @@ namespace PfsCtrl
         {
             // A locked diagram or cursor mode 21 blocks stream dragging. Blocks check only mode
             // 21.
-            if (m_bLocked || m_curCursorMode == 21)
+            if (m_bLocked || m_curCursorMode == (int)CursorModeEnum.ZoomArea)
                 return;
 
             // check is the other drag or relocation
@@ -931,7 +931,7 @@ namespace PfsCtrl
         internal void DragLabel(Label label, double x, double y)
         {
             // Labels cannot be dragged while objects are selected or in cursor mode 21.
-            if (m_curCursorMode == 21 || Selected.Count > 0)
+            if (m_curCursorMode == (int)CursorModeEnum.ZoomArea || Selected.Count > 0)
                 return;
 
             m_dragLabel = label;

@@ -66,7 +66,7 @@ namespace PfsCtrl
                     break;
 
                 case "Zoom Area":
-                    SetCursorMode(21);
+                    SetCursorMode((int)CursorModeEnum.ZoomArea);
                     break;
 
                 case "Zoom Out":

@@ -889,7 +889,7 @@ namespace PfsCtrl
             m_reconnectingStream.Reroute(Flowsheet, false);
             m_curFlowsheet.AddToHistory(HistoryCode.eHistoryFSheet, HistorySubcode.eEndGrouping, null, "Connect " + ((pfslib.Pfsobj)pfsStream).GetID());
             m_reconnectingStream = null;
-            SetCursorMode(4);
+            SetCursorMode((int)CursorModeEnum.Selection);
         }
 
         /// <summary>
@@ -920,11 +920,11 @@ namespace PfsCtrl
             {
                 return;
             }
-            if (m_curCursorMode == 3 || m_curCursorMode == 8 || m_curCursorMode == 9)
+            if (m_curCursorMode == 3 || m_curCursorMode == (int)CursorModeEnum.Connect || m_curCursorMode == 9)
             {
                 Escape();
             }
-            if (m_curCursorMode != 4 && m_curCursorMode != 11 && m_curCursorMode != 13)
+            if (m_curCursorMode != (int)CursorModeEnum.Selection && m_curCursorMode != (int)CursorModeEnum.InsertElement && m_curCursorMode != (int)CursorModeEnum.AutoStream)
             {
                 return;
             }
@@ -945,11 +945,11 @@ namespace PfsCtrl
             {
                 return;
             }
-            if (m_curCursorMode == 3 || m_curCursorMode == 8 || m_curCursorMode == 9)
+            if (m_curCursorMode == 3 || m_curCursorMode == (int)CursorModeEnum.Connect || m_curCursorMode == 9)
             {
                 Escape();
             }
-            if (m_curCursorMode != 4 && m_curCursorMode != 11 && m_curCursorMode != 13)
+            if (m_curCursorMode != (int)CursorModeEnum.Selection && m_curCursorMode != (int)CursorModeEnum.InsertElement && m_curCursorMode != (int)CursorModeEnum.AutoStream)
             {
                 return;
             }

@@ -36,20 +36,20 @@ namespace PfsCtrl
             ShowBlockCommandPanel(false);
             if (m_bStreamCommandPanelOn)
                 HideStreamCommandPanel();
-            // The numbered cursor modes here, together with Connect, PrintArea and Find, are the
-            // transient modes that Escape cancels back to Hand. Any other mode is left as it is.
-            if (m_curCursorMode <= 3 || m_curCursorMode == 13 || m_curCursorMode == 15 ||
-                m_curCursorMode == Pfs.Cursor.Connect || m_curCursorMode == 9 || m_curCursorMode == 20 ||
-                m_curCursorMode == Pfs.Cursor.PrintArea || m_curCursorMode == Pfs.Cursor.Find) {
+            // The numbered cursor modes here, together with the named ones, are the transient
+            // modes that Escape cancels back to Selection. Any other mode is left as it is.
+            if (m_curCursorMode <= 3 || m_curCursorMode == (int)CursorModeEnum.AutoStream || m_curCursorMode == (int)CursorModeEnum.Dropper ||
+                m_curCursorMode == (int)CursorModeEnum.Connect || m_curCursorMode == 9 || m_curCursorMode == 20 ||
+                m_curCursorMode == (int)CursorModeEnum.ZoomArea || m_curCursorMode == (int)CursorModeEnum.Find) {
                 // Connect mode keeps a half-drawn connection: the start port, the rubber-band line,
                 // the dragged flag and the stream being reconnected. All are cleared together so
                 // the next click starts a new connection.
-                if (m_curCursorMode == Pfs.Cursor.Connect) {
+                if (m_curCursorMode == (int)CursorModeEnum.Connect) {
                     CancelConnection();
                 }
-                else if (m_curCursorMode == Pfs.Cursor.Find)
+                else if (m_curCursorMode == (int)CursorModeEnum.Find)
                     FireEvent("HighlightOff", "True");
-                SetCursorMode(Pfs.Cursor.Hand);
+                SetCursorMode((int)CursorModeEnum.Selection);
             }
             // Print preview is closed on Escape whatever the cursor mode was.
             if (m_bPrintPreview) {
@@ -206,7 +206,7 @@ namespace PfsCtrl
             }
             m_inInsert = element;
             Cursor = System.Windows.Input.Cursors.Cross;
-            SetCursorMode(Pfs.Cursor.Insert);
+            SetCursorMode((int)CursorModeEnum.InsertElement);
         }
 
         public void OpenAttribSelector()
@@ -646,17 +646,17 @@ namespace PfsCtrl
                     if (Math.Abs(pt.X - m_timerPos.X) > 5 || Math.Abs(pt.Y - m_timerPos.Y) > 5)
                         StopTimer();
                 }
-                if (m_curCursorMode == Pfs.Cursor.Connect && m_dragConnections != null)
+                if (m_curCursorMode == (int)CursorModeEnum.Connect && m_dragConnections != null)
                     MoveDragLine(pt, true);
                 // Insert mode returns early, so none of the drag, resize or scroll branches below
                 // run while placing an element.
-                if (m_curCursorMode == Pfs.Cursor.Insert) {
+                if (m_curCursorMode == (int)CursorModeEnum.InsertElement) {
                     if (m_inInsert != null && m_drawingLayer != null) {
                         m_drawingLayer.MoveInsertElement(m_inInsert, pt);
                     }
                     return;
                 }
-                else if (m_curCursorMode == 13 && m_myCursor != null) 
+                else if (m_curCursorMode == (int)CursorModeEnum.AutoStream && m_myCursor != null) 
                     m_myCursor.MoveTo(pt);
                 if (m_curCursorMode >= 1 && m_curCursorMode <= 3 && m_myCursor != null)
                     m_myCursor.MoveTo(pt);
@@ -680,8 +680,8 @@ namespace PfsCtrl
                     }
                 }
                 else if (m_bDragArea) {
-                    if (m_curCursorMode == Pfs.Cursor.PrintArea) {
-                        // The print area keeps the control's aspect ratio once the drag is wider
+                    if (m_curCursorMode == (int)CursorModeEnum.ZoomArea) {
+                        // The zoom area keeps the control's aspect ratio once the drag is wider
                         // than 10 px. On an 800x600 control with dx=100 and dy=150, 1.5 exceeds
                         // 0.75, so X becomes the anchor plus 150*800/600, which is 200.
                         double deltax = pt.X - m_dragArea.Points[0].X;
@@ -819,7 +819,7 @@ namespace PfsCtrl
                         m_curY = pt.Y;
                     }                    
                 }
-                else if (m_curCursorMode != Pfs.Cursor.Hand && e.LeftButton == MouseButtonState.Pressed) {
+                else if (m_curCursorMode != (int)CursorModeEnum.Selection && e.LeftButton == MouseButtonState.Pressed) {
                     ScrollViewer view = this.Parent as ScrollViewer;
                     double deltax = pt.X - m_curX;
                     double deltay = pt.Y - m_curY;

@@ -154,7 +154,7 @@ namespace PfsCtrl
 		{
 			// A locked sheet accepts only zoom in (1), zoom out (2), select (4) and pan (20); any
 			// other request leaves the mode unchanged.
-			if (m_bLocked && mode != 1 && mode != 2 && mode != 4 && mode != 20)
+			if (m_bLocked && mode != 1 && mode != 2 && mode != (int)CursorModeEnum.Selection && mode != 20)
 			{
 				return;
 			}
@@ -174,7 +174,7 @@ namespace PfsCtrl
 				FireEvent("PanOn", "True");
 			}
 			
-			if (mode == 13)
+			if (mode == (int)CursorModeEnum.AutoStream)
 			{
 
 				if (m_bClickToConnect)
@@ -190,7 +190,7 @@ namespace PfsCtrl
 				PfsPanel.Children.Insert(0, myCursor);
 				FireEvent("ArrowOn", "True");
 			}
-			else if (mode == 11)
+			else if (mode == (int)CursorModeEnum.InsertElement)
 			{
 				Cursor = Cursors.Cross;
 			}
@@ -205,12 +205,12 @@ namespace PfsCtrl
 					FireEvent("ArrowOn", "True");
 				}
 			}
-			else if (mode == 21)
+			else if (mode == (int)CursorModeEnum.ZoomArea)
 			{
 				Cursor = Cursors.SizeAll;
 				FireEvent("ArrowOn", "True");
 			}
-			else if (mode == 22)
+			else if (mode == (int)CursorModeEnum.Find)
 			{
 				Cursor = Cursors.UpArrow;
 			}
@@ -240,7 +240,7 @@ namespace PfsCtrl
 				}
 				FireEvent("ArrowOn", "True");
 			}
-			else if (mode == 4)
+			else if (mode == (int)CursorModeEnum.Selection)
 			{
 				Cursor = Cursors.Arrow;
 				FireEvent("ArrowOn", "False");
@@ -257,7 +257,7 @@ namespace PfsCtrl
 			// connectors are hidden. Otherwise every mode except insert (13) resets them.
 			if (m_icontype == 3)
 			{
-				if (m_curCursorMode == 4)
+				if (m_curCursorMode == (int)CursorModeEnum.Selection)
 				{
 					m_activeFlowsheet.HideConnectors();
 					if (CursorModeReset != null)
@@ -268,7 +268,7 @@ namespace PfsCtrl
 			}
 			else
 			{
-				if (m_curCursorMode != 13)
+				if (m_curCursorMode != (int)CursorModeEnum.AutoStream)
 				{
 					if (CursorModeReset != null)
 					{
@@ -375,9 +375,9 @@ namespace PfsCtrl
 		{
 			// Select mode is forced before locking or unlocking, because a locked sheet would
 			// refuse most other modes.
-			if (this.m_curCursorMode != 4)
+			if (this.m_curCursorMode != (int)CursorModeEnum.Selection)
 			{
-				SetCursorMode(4);
+				SetCursorMode((int)CursorModeEnum.Selection);
 			}
 			m_bLocked = locked;
 			
@@ -392,7 +392,7 @@ namespace PfsCtrl
 				{
 					m_inInsert = null;
 					FireEvent("InsertOff", "");
-					SetCursorMode(4);
+					SetCursorMode((int)CursorModeEnum.Selection);
 				}
 				ShowBlockCommandPanel(false, null);
 				if (m_bStreamCommandPanelOn)
@@ -1001,7 +1001,7 @@ namespace PfsCtrl
 				m_reconnectingStream = stream;
 				// Mode 7 is used for a double-click start and 8 for a menu start. The terminal and
 				// stream are stored before the connect begins so that the connect can find them.
-				SetCursorMode(doubleclicked ? 7 : 8);
+				SetCursorMode(doubleclicked ? 7 : (int)CursorModeEnum.Connect);
 				StartConnect(block, connector);
 			}
 		}
@@ -1024,7 +1024,7 @@ namespace PfsCtrl
 				Cursor = Cursors.Hand;
 				// Mode 15 is set directly, skipping SetCursorMode, so no cursor cleanup or events
 				// occur; the next click is taken as the attach target.
-				m_curCursorMode = 15;
+				m_curCursorMode = (int)CursorModeEnum.Dropper;
 			}
 		}
 
