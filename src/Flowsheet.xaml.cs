@@ -245,7 +245,7 @@ namespace PfsCtrl {
                                     // the label where it was.
                                     if (group.MoveLabel(m_curFlowsheet, text, (int)m_curX, (int)m_curY)) {
                                         parentStream.Update();
-                                        ((Stream)SearchObject(((pfslib.Pfsobj)text.Owner).GetID(), 1)).Update();
+                                        ((Stream)SearchObject(((pfslib.Pfsobj)text.Owner).GetID(), (int)Pfsobj.PfsType.Stream)).Update();
                                     } else {
                                         m_dragLabel.Update(m_curFlowsheet.Env);
                                     }
@@ -273,7 +273,7 @@ namespace PfsCtrl {
                     return;
                 }
                 if (m_dragAttachment != null) {
-                    Stream stream = (Stream)SearchObject(m_dragAttachment.ID, 1);
+                    Stream stream = (Stream)SearchObject(m_dragAttachment.ID, (int)Pfsobj.PfsType.Stream);
                     if (stream != null) {
                         // The drag delta is converted to world units as a vector, not as a point.
                         int dx = (int)(m_curX - m_baseX);
@@ -479,9 +479,9 @@ namespace PfsCtrl {
                                 // IDs beginning with "B" are blocks. All others are streams, which
                                 // also need their tags redrawn.
                                 if (id.StartsWith("B")) {
-                                    ((Block)SearchObject(id, 0)).Update();
+                                    ((Block)SearchObject(id, (int)Pfsobj.PfsType.Block)).Update();
                                 } else {
-                                    Stream stream = (Stream)SearchObject(id, 1);
+                                    Stream stream = (Stream)SearchObject(id, (int)Pfsobj.PfsType.Stream);
                                     stream.Update();
                                     stream.UpdateTags();
                                 }

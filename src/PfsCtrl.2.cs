@@ -58,7 +58,7 @@ namespace PfsCtrl {
                             // streams that is found as a view object. AddToSelected toggles, so
                             // these follow the main stream.
                             foreach (pfslib.Stream plst in m_dragStream.PfsStream.m_splitStreams) {
-                                Stream nSt = (Stream)SearchObject(plst.GetID(), 1);
+                                Stream nSt = (Stream)SearchObject(plst.GetID(), (int)Pfsobj.PfsType.Stream);
                                 if (nSt != null) {
                                     AddToSelected(nSt);
                                 }

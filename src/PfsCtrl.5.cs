@@ -578,7 +578,7 @@ namespace PfsCtrl
             // delete, and that stream's control is removed here before reconnecting.
             if ((stream.PfsStream.m_pPort[side].Port.Block is pfslib.Tee) && ((pfslib.Tee)stream.PfsStream.m_pPort[side].Port.Block).CheckRemoval(m_curFlowsheet, stream.PfsStream, out string removedStreamName))
             {
-                Stream removal = SearchObject(removedStreamName, 1) as Stream;
+                Stream removal = SearchObject(removedStreamName, (int)Pfsobj.PfsType.Stream) as Stream;
                 if (removal != null)
                 {
                     DeleteObject(removal);
@@ -614,7 +614,7 @@ namespace PfsCtrl
                 id = stream.PfsStream.m_pPort[side].Port.Block.GetID();
             }
 
-            var target = (Block)SearchObject(id, 0);
+            var target = (Block)SearchObject(id, (int)Pfsobj.PfsType.Block);
             if (target != null)
             {
                 target.MoveConnection(stream);

@@ -597,7 +597,7 @@ namespace PfsCtrl
         {
             foreach (string item in objlist)
             {
-                Stream stream = (Stream)SearchObject(item, 1);
+                Stream stream = (Stream)SearchObject(item, (int)Pfsobj.PfsType.Stream);
                 if (stream != null)
                 {
                     Label label = diamond ? stream.Diamond : stream.Label;
@@ -608,7 +608,7 @@ namespace PfsCtrl
                 }
                 else
                 {
-                    Block block = (Block)SearchObject(item, 0);
+                    Block block = (Block)SearchObject(item, (int)Pfsobj.PfsType.Block);
                     if (block != null && block.Parent is Group && ((Group)block.Parent).type == "Loop")
                     {
                         block.Update();

@@ -454,7 +454,7 @@ namespace PfsCtrl
 					if (uielement is StreamGlobal)
 					{
 						StreamGlobal streamGlobal = (StreamGlobal)uielement;
-						Stream stream = (Stream)SearchObject(streamGlobal.ID, 1);
+						Stream stream = (Stream)SearchObject(streamGlobal.ID, (int)Pfsobj.PfsType.Stream);
 						uielement.Visibility = (bShow && stream.PfsStream.IsVisible(Flowsheet.Env) ? Visibility.Visible : Visibility.Hidden);
 					}
 				}
@@ -501,7 +501,7 @@ namespace PfsCtrl
 
 		public void RefreshStreamGlobal(StreamGlobal global)
 		{
-			Stream stream = (Stream)SearchObject(global.ID, 1);
+			Stream stream = (Stream)SearchObject(global.ID, (int)Pfsobj.PfsType.Stream);
 			if (stream != null)
 			{
 				if (stream.StreamGlobal != null)
@@ -775,7 +775,7 @@ namespace PfsCtrl
 						if (newIndex != oldIndex)
 						{
 							stream.Update();
-							Pfsobj terminal = SearchObject(id, 0);
+							Pfsobj terminal = SearchObject(id, (int)Pfsobj.PfsType.Block);
 							if (terminal != null)
 							{
 								terminal.Visibility = Visibility.Hidden;
@@ -785,7 +785,7 @@ namespace PfsCtrl
 							if (newIndex != 0)
 							{
 								id = stream.ID + "_" + newIndex.ToString();
-								terminal = SearchObject(id, 0);
+								terminal = SearchObject(id, (int)Pfsobj.PfsType.Block);
 								if (terminal != null)
 								{
 									terminal.Visibility = Visibility.Visible;
@@ -801,7 +801,7 @@ namespace PfsCtrl
 						}
 						else
 						{
-							Pfsobj terminal = SearchObject(id, 0);
+							Pfsobj terminal = SearchObject(id, (int)Pfsobj.PfsType.Block);
 							if (terminal != null)
 							{
 								terminal.Visibility = (visible ? Visibility.Visible : Visibility.Hidden);
@@ -963,12 +963,12 @@ namespace PfsCtrl
 			if (stream.PfsStream.m_nTerminal == 3)
 			{
 				string name = stream.ID + ((terminal.EndType == 0) ? "p" : "f");
-				block = (Block)SearchObject(name, 0);
+				block = (Block)SearchObject(name, (int)Pfsobj.PfsType.Block);
 			}
 			else
 			{
 				string name = (terminal.EndType == 0) ? stream.PfsStream.SinkBlock : stream.PfsStream.SourceBlock;
-				block = (Block)SearchObject(name, 0);
+				block = (Block)SearchObject(name, (int)Pfsobj.PfsType.Block);
 			}
 			
 			// The port is taken from the other end: end type 0 reads m_pPort[1] and end type 1

@@ -33,13 +33,13 @@ namespace PfsCtrl
 				// notice would also match the shorter update prefix.
 				if (mod.StartsWith("DB "))
 				{
-					Block pfsobj = (Block)SearchObject(mod.Substring(3), 0);
+					Block pfsobj = (Block)SearchObject(mod.Substring(3), (int)Pfsobj.PfsType.Block);
 					if (pfsobj != null)
 						DeleteObject(pfsobj);
 				}
 				else if (mod.StartsWith("DS "))
 				{
-					Stream pfsobj = (Stream)SearchObject(mod.Substring(3), 1);
+					Stream pfsobj = (Stream)SearchObject(mod.Substring(3), (int)Pfsobj.PfsType.Stream);
 					if (pfsobj != null)
 						DeleteObject(pfsobj);
 				}
@@ -79,7 +79,7 @@ namespace PfsCtrl
 				}
 				else if (mod.StartsWith("AB "))
 				{
-					Block pfsobj = (Block)SearchDeleted(mod.Substring(3), 0);
+					Block pfsobj = (Block)SearchDeleted(mod.Substring(3), (int)Pfsobj.PfsType.Block);
 					if (pfsobj != null)
 					{
 						// A member of a group goes back into its group; only an ungrouped block
@@ -106,7 +106,7 @@ namespace PfsCtrl
 				}
 				else if (mod.StartsWith("AS "))
 				{
-					Stream pfsobj = (Stream)SearchDeleted(mod.Substring(3), 1);
+					Stream pfsobj = (Stream)SearchDeleted(mod.Substring(3), (int)Pfsobj.PfsType.Stream);
 					if (pfsobj != null)
 					{
 						// Piping segments must also be restored in the PID model before they are
@@ -158,7 +158,7 @@ namespace PfsCtrl
 				}
 				else if (mod.StartsWith("B "))
 				{
-					Block pfsobj = (Block)SearchObject(mod.Substring(2), 0);
+					Block pfsobj = (Block)SearchObject(mod.Substring(2), (int)Pfsobj.PfsType.Block);
 					if (pfsobj != null)
 					{
 						pfsobj.ClearHandles();
@@ -169,7 +169,7 @@ namespace PfsCtrl
 				}
 				else if (mod.StartsWith("S "))
 				{
-					Stream pfsobj = (Stream)SearchObject(mod.Substring(2), 1);
+					Stream pfsobj = (Stream)SearchObject(mod.Substring(2), (int)Pfsobj.PfsType.Stream);
 					if (pfsobj != null)
 					{
 						// Stream edges keep cached knowledge-base XML that is reset before the
@@ -216,7 +216,7 @@ namespace PfsCtrl
 				else if (mod.StartsWith("LS "))
 				{
 					string[] names = mod.Substring(3).Split(':');
-					Stream pfsStream = (Stream)SearchObject(names[0], 1);
+					Stream pfsStream = (Stream)SearchObject(names[0], (int)Pfsobj.PfsType.Stream);
 					if (pfsStream != null)
 					{
 						// "D" selects the stream's diamond label, and any other value selects its
