@@ -385,7 +385,7 @@ namespace PfsCtrl {
                 }
                 // Mode 3 places a new stream 100 px long, centred on the pointer, with a feed
                 // terminal 50 px left and a product terminal 50 px right. Icon type 3 is left out.
-                if (m_curCursorMode == 3 && m_icontype != 3) {
+                if (m_curCursorMode == 3 && m_icontype != (int)Block.IconTypeEnum.KineticReaction) {
                     Point pos = e.GetPosition(PfsPanel);
                     int x = (int)pos.X;
                     int y = (int)pos.Y;
@@ -570,10 +570,10 @@ namespace PfsCtrl {
                             // feed end, makes a splitter or tee. Any other makes a mixer.
                             if (m_icontype >= 2) {
                                 iconName = "Tee.Dot";
-                            } else if (m_icontype == 1) {
-                                iconName = droppedTerminal.EndType == 0 ? "TeeOp.Tee1" : "MixerOp.Mixer1";
+                            } else if (m_icontype == (int)Block.IconTypeEnum.Process) {
+                                iconName = droppedTerminal.EndType == (int)EndType.INLET ? "TeeOp.Tee1" : "MixerOp.Mixer1";
                             } else {
-                                iconName = droppedTerminal.EndType == 0 ? "FSPLIT.DOT" : "MIXER.DOT";
+                                iconName = droppedTerminal.EndType == (int)EndType.INLET ? "FSPLIT.DOT" : "MIXER.DOT";
                             }
                             Block newBlock;
                             // P&ID mode always uses a PIDBlock, even when the icon is "Tee.Dot".
@@ -600,7 +600,7 @@ namespace PfsCtrl {
                                 // reconnects before they change. Only the first entry passes false
                                 // for the last argument.
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, m_splittingStream.PfsStream, null, false);
-                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == 1 ? "prod" : "feed", true);
+                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == (int)EndType.OUTLET ? "prod" : "feed", true);
                                 PipingSegment segment = (PipingSegment)((CenterLine)m_splittingStream).Parent;
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, segment.PfsStream, null, true);
                                 pfslib.PipingSegment newSegment = SplitPipingSegment(newBlock, segment, true);
@@ -622,7 +622,7 @@ namespace PfsCtrl {
                                     // end joins it as "Join" for a product end and "Branch" for a
                                     // feed end.
                                     tee.Owner = m_splittingStream.PfsStream;
-                                    tee.Connect(droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == 1 ? "Join" : "Branch");
+                                    tee.Connect(droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == (int)EndType.OUTLET ? "Join" : "Branch");
                                 }
                                 // The new block joins the split stream's pipeline, or its loop
                                 // when there is no pipeline, so it stays in that group.
@@ -639,7 +639,7 @@ namespace PfsCtrl {
                                 // reconnects before SplitStream. The new stream is recorded after
                                 // it exists.
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, m_splittingStream.PfsStream, null, false);
-                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == 1 ? "prod" : "feed", true);
+                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == (int)EndType.OUTLET ? "prod" : "feed", true);
                                 Stream newStream = SplitStream(newBlock, m_splittingStream, screenPoint, inDir, outDir);
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, newStream.PfsStream, null, true);
                                 AddToPfsPanel(newBlock);
@@ -650,7 +650,7 @@ namespace PfsCtrl {
                                 // the nearest port. The dropped stream is taken first: the
                                 // terminal no longer finds it once its end has moved.
                                 Stream droppedStream = droppedTerminal.Stream;
-                                if (m_icontype == 1) {
+                                if (m_icontype == (int)Block.IconTypeEnum.Process) {
                                     newBlock.PfsBlock.ConnectToRangedPort(droppedTerminal.EndType, droppedStream.PfsStream, droppedTerminal.PfsBlock);
                                 } else {
                                     newBlock.PfsBlock.ConnectToNearestPort(droppedTerminal.EndType, droppedStream.PfsStream, droppedTerminal.PfsBlock);

@@ -331,7 +331,7 @@ namespace PfsCtrl {
                     // The control goes back to cursor mode 4 after one placement, unless multiple
                     // addition is on. When m_icontype is 3, it goes back to mode 4 regardless of
                     // multiple addition, except for PIP_ and INS_ icons.
-                    if (!m_bMultipleAddition || ((m_icontype == 3)
+                    if (!m_bMultipleAddition || ((m_icontype == (int)Block.IconTypeEnum.KineticReaction)
                                                  && !(m_curIconName.StartsWith("PIP_")
                                                       || m_curIconName.StartsWith("INS_")))) {
                         SetCursorMode((int)CursorModeEnum.Selection);

@@ -111,7 +111,7 @@ namespace PfsCtrl {
 
             // Icon type 3 needs a fresh marker layer and drawing layer bound to the current
             // flowsheet before the data is loaded.
-            if(m_icontype == 3) {
+            if(m_icontype == (int)Block.IconTypeEnum.KineticReaction) {
                 m_markerLayer = new MarkerLayer(PfsPanel, this);
                 m_drawingLayer = new Drawing(PfsPanel, this, m_curFlowsheet);
                 m_drawingLayer.DataContext = m_iconattrib.DocumentElement;
@@ -168,7 +168,7 @@ namespace PfsCtrl {
                 }else if (doc.DocumentElement.Name=="Schematic") {
                     m_flowsheet.LoadABEXml(doc.DocumentElement);
                 }else if(doc.DocumentElement.Attributes["xsi:noNamespaceSchemaLocation"] != null) {
-                    if(m_icontype==3) {
+                    if(m_icontype==(int)Block.IconTypeEnum.KineticReaction) {
                         m_drawingLayer = new Drawing(PfsPanel, this, m_curFlowsheet);
                         m_drawingLayer.DataContext = m_iconattrib.DocumentElement;
                         m_drawingLayer.SetSize(PfsRootPanel.ActualWidth, PfsRootPanel.ActualHeight);

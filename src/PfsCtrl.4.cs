@@ -194,7 +194,7 @@ namespace PfsCtrl
         {
             // Group management is offered only for icon type 3. Otherwise the method returns false
             // without opening a dialog.
-            if (m_icontype != 3)
+            if (m_icontype != (int)Block.IconTypeEnum.KineticReaction)
                 return false;
 
             // A closed dialog cannot be shown again, so a new one is created whenever the old one
@@ -657,7 +657,7 @@ namespace PfsCtrl
                     Panel.SetZIndex(segment, -50);
                     Panel.SetZIndex((UIElement)segment.Parent, -50);
                 }
-                else if(m_icontype != 3)
+                else if(m_icontype != (int)Block.IconTypeEnum.KineticReaction)
                     Panel.SetZIndex(terminal, -50);
             }
             m_dragBlock = block;

@@ -341,7 +341,7 @@ namespace PfsCtrl
                         }
                         else
                         {
-                            terminal |= 1;
+                            terminal |= (int)Block.TerminalFlag.Source;
                             xsource.InnerText = str_name;
                         }
 
@@ -354,7 +354,7 @@ namespace PfsCtrl
                         }
                         else
                         {
-                            terminal |= 2;
+                            terminal |= (int)Block.TerminalFlag.Sink;
                             xsink.InnerText = str_name;
                         }
 
@@ -804,7 +804,7 @@ namespace PfsCtrl
                 }
                 else
                 {
-                    model = (m_icontype != 1 ? "PROD.MATERIAL" : "MaterialStream.Product");
+                    model = (m_icontype != (int)Block.IconTypeEnum.Process ? "PROD.MATERIAL" : "MaterialStream.Product");
                 }
 
                 if (attrib == 'u')
@@ -834,7 +834,7 @@ namespace PfsCtrl
                 }
                 else
                 {
-                    model = (m_icontype != 1 ? "FEED.MATERIAL" : "MaterialStream.Feed");
+                    model = (m_icontype != (int)Block.IconTypeEnum.Process ? "FEED.MATERIAL" : "MaterialStream.Feed");
                 }
 
                 if (attrib == 'u')

@@ -363,7 +363,7 @@ namespace PfsCtrl
             get
             {
                 // Icon types 2 and 5 count as P&ID modes.
-                return (m_icontype == 2) || (m_icontype == 5);
+                return (m_icontype == 2) || (m_icontype == (int)Block.IconTypeEnum.ABEPID);
             }
         }
 

@@ -255,7 +255,7 @@ namespace PfsCtrl
 			m_curCursorMode = mode;
 			// When the icon type is 3, listeners are reset only on return to select mode, and
 			// connectors are hidden. Otherwise every mode except insert (13) resets them.
-			if (m_icontype == 3)
+			if (m_icontype == (int)Block.IconTypeEnum.KineticReaction)
 			{
 				if (m_curCursorMode == (int)CursorModeEnum.Selection)
 				{
@@ -962,12 +962,12 @@ namespace PfsCtrl
 			// used.
 			if (stream.PfsStream.m_nTerminal == 3)
 			{
-				string name = stream.ID + ((terminal.EndType == 0) ? "p" : "f");
+				string name = stream.ID + ((terminal.EndType == (int)EndType.INLET) ? "p" : "f");
 				block = (Block)SearchObject(name, (int)Pfsobj.PfsType.Block);
 			}
 			else
 			{
-				string name = (terminal.EndType == 0) ? stream.PfsStream.SinkBlock : stream.PfsStream.SourceBlock;
+				string name = (terminal.EndType == (int)EndType.INLET) ? stream.PfsStream.SinkBlock : stream.PfsStream.SourceBlock;
 				block = (Block)SearchObject(name, (int)Pfsobj.PfsType.Block);
 			}
 			
