@@ -923,13 +923,13 @@ namespace PfsCtrl
                 {
                     m_pagebreak.LoadPageSetting(value);
 
-                    double minx;
-                    double miny;
-                    double maxx;
-                    double maxy;
-                    m_pagebreak.GetDimension(out minx, out maxx, out miny, out maxy);
+                    double xl;
+                    double xr;
+                    double yt;
+                    double yb;
+                    m_pagebreak.GetDimension(out xl, out yt, out xr, out yb);
 
-                    this.ExpandPanel(minx - 20, maxx - 20, miny + 20, maxy + 20);
+                    this.ExpandPanel(xl - 20, yt - 20, xr + 20, yb + 20);
                 }
             }
         }
