@@ -1,8 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-
 namespace PfsCtrl
 {
 	/// <summary>
