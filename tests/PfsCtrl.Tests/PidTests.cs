@@ -180,7 +180,7 @@ namespace PfsCtrl.Tests
         [Fact]
         public void TerminatorDroppedOnALineJoinsItsLineToATee()
         {
-            // As Flowsheet.xaml.cs does it when OUT1 is dropped on L1's second line: a tee goes on
+            // As PfsCtrl.MouseLeftUp.cs does it when OUT1 is dropped on L1's second line: a tee goes on
             // the line, L3's end joins its free port and the terminator is deleted.
             Flowsheet f = LoadSample();
             f.Draw0();
