@@ -1,0 +1,7 @@
+namespace PfsCtrl
+{
+	public class Piechart : Attachment
+	{
+		public Piechart() : base() { }
+	}
+}
