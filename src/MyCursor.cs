@@ -175,9 +175,9 @@ namespace PfsCtrl
 			}
 		}
 
-		private void RenderIcon(PfsIcon iconlib, pfsicon.Icon icon, pfslib.Icon icon2, Pfsenv env, int endtype, Block block, Stream ownerStream)
+		private void RenderIcon(PfsIcon iconlib, pfsicon.Icon icon, pfslib.Icon pidIcon, Pfsenv env, int endtype, Block block, Stream ownerStream)
 		{
-			if ((icon == null) && (icon2 == null) && (ownerStream == null))  return; // erreur interne
+			if ((icon == null) && (pidIcon == null) && (ownerStream == null))  return; // erreur interne
 
 			float x0, x1, y0, y1;
 
@@ -187,13 +187,13 @@ namespace PfsCtrl
 				(ownerStream.PfsStream as pfslib.Block).GetIconField(out x0, out x1, out y0, out y1);
 			else if (m_bSmartIcon && block != null)
 				block.PfsBlock.GetSmartIconField(out x0, out x1, out y0, out y1);
-			else if (icon2 != null)
+			else if (pidIcon != null)
 			{
 				double dx0, dx1, dy0, dy1;
 
 				// GetField returns its bounds in a different argument order than the other field
 				// getters, so they are received into named locals and then mapped to x0..y1.
-				icon2.GetField(out dx0, out dy1, out dx1, out dy0);
+				pidIcon.GetField(out dx0, out dy1, out dx1, out dy0);
 
 				x0 = (float) dx0;
 				y0 = (float) dy0;
@@ -206,16 +206,15 @@ namespace PfsCtrl
 			// adjust to origen
 
 			int left = 0, top = 0, right = 0, bottom = 0;
-			Pfsenv pv = env as Pfsenv;
 
 			Rectangle rect = new Rectangle();
 
-			pv.WcToDvcDelta(x0, out left);
-			pv.WcToDvcDelta(y0, out top);
-			pv.WcToDvcDelta(x1 - x0, out right);
+			env.WcToDvcDelta(x0, out left);
+			env.WcToDvcDelta(y0, out top);
+			env.WcToDvcDelta(x1 - x0, out right);
 			// Uses y0 - y1 because world Y grows upward while device Y grows downward; for example
 			// y0 = 10 and y1 = 2 give a height of 8 world units before conversion.
-			pv.WcToDvcDelta(y0 - y1, out bottom);
+			env.WcToDvcDelta(y0 - y1, out bottom);
 
 			rect.X = -left;
 			rect.Y = -top;
@@ -226,13 +225,13 @@ namespace PfsCtrl
 
 			if (ownerStream != null)
 				xaml = ownerStream.PfsStream.GenXamlForConnection(env);
-			else if (icon2 != null)
+			else if (pidIcon != null)
 			{
 				double sx, sy, angle;
 
 				(block.PfsBlock as pfslib.PIDBlock).GetScale(out sx, out sy, out angle);
 
-				xaml = "<Canvas>" + icon2.GenIconXaml(sx, sy) + "</Canvas>";
+				xaml = "<Canvas>" + pidIcon.GenIconXaml(sx, sy) + "</Canvas>";
 			}
 			else
 			{
@@ -300,14 +299,13 @@ namespace PfsCtrl
 			}
 
 			int dx, dy;
-			Pfsenv pv = env as Pfsenv;
 
-			pv.WcToDvcDelta(x, out dx);
+			env.WcToDvcDelta(x, out dx);
 			// WcToDvcDelta is treated as returning a magnitude, so the sign is restored here; Y is
 			// negated as well because device Y runs opposite to world Y.
 			if (x < 0.0)  dx = -dx;
 
-			pv.WcToDvcDelta(y, out dy);
+			env.WcToDvcDelta(y, out dy);
 			if (y > 0.0)  dy = -dy;
 
 			char at = port.Attribute;
@@ -372,13 +370,13 @@ namespace PfsCtrl
 			port.AllowsTransparency = true;
 			port.Background = System.Windows.Media.Brushes.Transparent;
 
-			int num = 0;
+			int count = 0;
 			if (type == 0)
 			{
 				foreach (MyCursorPort mp in m_inports)
 				{
 					mp.AddToList(port);
-					++num;
+					++count;
 				}
 			}
 			else
@@ -386,12 +384,12 @@ namespace PfsCtrl
 				foreach (MyCursorPort mp in m_outports)
 				{
 					mp.AddToList(port);
-					++num;
+					++count;
 				}
 			}
 			// Above five entries the popup keeps its default height; otherwise there are 20 pixels
 			// per row plus 30 for the frame, so three ports give 90.
-			if (num <= 5)  port.Height = num * 20 + 30;
+			if (count <= 5)  port.Height = count * 20 + 30;
 			port.Left = p.X + 20;
 			port.Top = p.Y;
 
