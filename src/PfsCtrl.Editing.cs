@@ -523,7 +523,7 @@ namespace PfsCtrl
                 attrib = (side == 0 ? 'r' : 'l');
             }
 
-            var term = AddTerminal(side == 1, x, y, attrib, null, ((pfslib.Block)stream.PfsStream).m_ModelName);
+            var term = AddTerminal(side == 1, x, y, attrib, null, stream.PfsStream.m_ModelName);
             string name = stream.ID;
             // The new terminal takes the suffix of its end, "f" at the source and "p" at the sink,
             // as every terminal does, so Reconnect finds the other end's terminal by that name.

@@ -119,14 +119,14 @@ namespace PfsCtrl
             if (terminal != null)
             {
                 // The terminal takes on the model name of the new stream.
-                terminal.PfsBlock.m_StreamType = ((pfslib.Block)stream).m_ModelName;
+                terminal.PfsBlock.m_StreamType = stream.m_ModelName;
             }
             m_flowsheet.OnAdsAdd = true;
-            FireEvent("CreateStream", ((pfslib.Block)stream).m_ModelName + "," + ((pfslib.Pfsobj)stream).GetID());
+            FireEvent("CreateStream", stream.m_ModelName + "," + stream.GetID());
             // The event names the port by its icon moniker when one is set, and by the icon port
             // name otherwise.
             string portName = (port.IconPort.Moniker == null) ? port.IconPortName : port.IconPort.Moniker;
-            FireEvent("Connect", ((pfslib.Pfsobj)stream).GetID() + "," + ioType + "," + block.PfsBlock.ObjectPath + "," + portName);
+            FireEvent("Connect", stream.GetID() + "," + ioType + "," + block.PfsBlock.ObjectPath + "," + portName);
             Stream newStream;
             if (stream is Edge)
             {
@@ -140,7 +140,7 @@ namespace PfsCtrl
             {
                 // The terminal ID is set only after the stream exists, because it copies the
                 // stream's ID.
-                terminal.ID = ((pfslib.Pfsobj)stream).GetID();
+                terminal.ID = stream.GetID();
                 terminal.PfsBlock.SetID(terminal.ID);
             }
             m_curFlowsheet.SetTerminalConnection(stream);
@@ -773,22 +773,22 @@ namespace PfsCtrl
                 // appended to the edge ID, and the same ID is written to the terminal, its
                 // underlying block and the stream's port record.
                 string suffix = ((pfsBlock.m_nTerminal == 1) ? "f" : "p");
-                string terminalId = ((pfslib.Pfsobj)edge).GetID() + suffix;
+                string terminalId = edge.GetID() + suffix;
                 terminal.ID = terminalId;
                 pfsBlock.SetID(terminalId);
-                ((pfslib.Stream)edge).m_pPort[pfsBlock.m_nTerminal - 1].m_BlockName = terminalId;
+                edge.m_pPort[pfsBlock.m_nTerminal - 1].m_BlockName = terminalId;
             }
             GenPipeline(edge, null);
             if (m_startConnector.Owner is Stream || (connector != null && connector.Owner is Stream))
             {
                 if (m_startConnector.Owner is Stream)
                 {
-                    ((pfslib.Block)((Stream)m_startConnector.Owner).PfsStream).UpdateKBaseXml(null);
+                    ((Stream)m_startConnector.Owner).PfsStream.UpdateKBaseXml(null);
                     m_startConnector.Owner.Update();
                 }
                 if (connector != null && connector.Owner is Stream)
                 {
-                    ((pfslib.Block)((Stream)connector.Owner).PfsStream).UpdateKBaseXml(null);
+                    ((Stream)connector.Owner).PfsStream.UpdateKBaseXml(null);
                     connector.Owner.Update();
                 }
                 RenderQueued(m_curFlowsheet);
@@ -808,9 +808,9 @@ namespace PfsCtrl
                     edge.ConnectKBase(end, otherTee);
                 }
             }
-            ((pfslib.Block)edge).UpdateKBaseXml(null);
+            edge.UpdateKBaseXml(null);
             m_curFlowsheet.AddToHistory(HistoryCode.eHistoryObject, HistorySubcode.eCreateObject, edge);
-            m_curFlowsheet.AddToHistory(HistoryCode.eHistoryFSheet, HistorySubcode.eEndGrouping, null, "Add " + ((pfslib.Pfsobj)edge).GetID());
+            m_curFlowsheet.AddToHistory(HistoryCode.eHistoryFSheet, HistorySubcode.eEndGrouping, null, "Add " + edge.GetID());
             // After the connect finishes, the control stays in connect mode with all connectors of
             // this type shown, ready for the next stream.
             m_curCursorMode = 9;
@@ -866,7 +866,7 @@ namespace PfsCtrl
             {
                 if (connector.Owner is Stream)
                 {
-                    ((pfslib.Block)((Stream)connector.Owner).PfsStream).UpdateKBaseXml(null);
+                    ((Stream)connector.Owner).PfsStream.UpdateKBaseXml(null);
                     connector.Owner.Update();
                 }
                 RenderQueued(m_curFlowsheet);
@@ -874,12 +874,12 @@ namespace PfsCtrl
             if (pfsStream is Edge)
             {
                 ((Edge)pfsStream).ConnectKBase(end, block);
-                ((pfslib.Block)pfsStream).UpdateKBaseXml(null);
+                pfsStream.UpdateKBaseXml(null);
             }
             string iconPortName = port.IconPortName;
             // The event reports 1 - end, which matches the ioType convention used by
             // AddDefaultStream's Connect event.
-            FireEvent("Connect", ((pfslib.Pfsobj)pfsStream).GetID() + "," + (1 - end) + "," + block.ObjectPath + "," + iconPortName);
+            FireEvent("Connect", pfsStream.GetID() + "," + (1 - end) + "," + block.ObjectPath + "," + iconPortName);
             if (m_reconnectingTerminal != null)
             {
                 DeleteObject(m_reconnectingTerminal);
@@ -887,7 +887,7 @@ namespace PfsCtrl
             // Rerouting runs after the terminal is deleted and before the group is closed, so the
             // new path is part of the same undo step.
             m_reconnectingStream.Reroute(Flowsheet, false);
-            m_curFlowsheet.AddToHistory(HistoryCode.eHistoryFSheet, HistorySubcode.eEndGrouping, null, "Connect " + ((pfslib.Pfsobj)pfsStream).GetID());
+            m_curFlowsheet.AddToHistory(HistoryCode.eHistoryFSheet, HistorySubcode.eEndGrouping, null, "Connect " + pfsStream.GetID());
             m_reconnectingStream = null;
             SetCursorMode((int)CursorModeEnum.Selection);
         }
@@ -903,7 +903,7 @@ namespace PfsCtrl
             char splitAttrib2;
             pfslib.Stream newStream;
             tee = (pfslib.Tee)edge.Split(m_curFlowsheet, port, out splitAttrib1, out splitAttrib2, out newStream, true);
-            ((pfslib.Block)tee).CalcField(m_curFlowsheet.Env);
+            tee.CalcField(m_curFlowsheet.Env);
             m_curFlowsheet.AddToQueue(newStream);
             m_curFlowsheet.AddToQueue(tee);
             return tee.MatchStreamPort(port);

@@ -235,17 +235,17 @@ namespace PfsCtrl {
                                     pfslib.GroupObj group;
                                     // The pipeline takes priority over the loop as the group that
                                     // moves the label.
-                                    if (((pfslib.Block)parentStream.PfsStream).Pipeline == null) {
-                                        group = ((pfslib.Block)parentStream.PfsStream).Loop;
+                                    if (parentStream.PfsStream.Pipeline == null) {
+                                        group = parentStream.PfsStream.Loop;
                                     } else {
-                                        group = ((pfslib.Block)parentStream.PfsStream).Pipeline;
+                                        group = parentStream.PfsStream.Pipeline;
                                     }
                                     // A successful move redraws both the old parent stream and the
                                     // stream that now owns the text. A failed move just redraws
                                     // the label where it was.
                                     if (group.MoveLabel(m_curFlowsheet, text, (int)m_curX, (int)m_curY)) {
                                         parentStream.Update();
-                                        ((Stream)SearchObject(((pfslib.Pfsobj)text.Owner).GetID(), (int)Pfsobj.PfsType.Stream)).Update();
+                                        ((Stream)SearchObject(text.Owner.GetID(), (int)Pfsobj.PfsType.Stream)).Update();
                                     } else {
                                         m_dragLabel.Update(m_curFlowsheet.Env);
                                     }
@@ -262,7 +262,7 @@ namespace PfsCtrl {
                             ((Block)m_dragLabel.Parent).PfsBlock.MoveLabel(m_curFlowsheet, wx, wy, m_dragLabel.Index);
                         } else if (m_dragLabel.Parent is Stream) {
                             Stream parentStream = (Stream)m_dragLabel.Parent;
-                            ((pfslib.Block)parentStream.PfsStream).MoveLabel(m_curFlowsheet, wx, wy, m_dragLabel.Index);
+                            parentStream.PfsStream.MoveLabel(m_curFlowsheet, wx, wy, m_dragLabel.Index);
                             parentStream.Update();
                         }
                     }
@@ -315,12 +315,12 @@ namespace PfsCtrl {
                         // Blocks are selected in a first pass, because the stream pass checks
                         // whether both end blocks are already selected.
                         foreach (Pfsobj obj in Objects) {
-                            if (obj is Block && ((Block)obj).PfsBlock != null && area.Contains(((pfslib.Pfsobj)((Block)obj).PfsBlock).Region)) {
+                            if (obj is Block && ((Block)obj).PfsBlock != null && area.Contains(((Block)obj).PfsBlock.Region)) {
                                 AddToSelected(obj);
                             }
                         }
                         foreach (Pfsobj obj in Objects) {
-                            if (obj is Stream && ((Stream)obj).PfsStream != null && area.Contains(((pfslib.Pfsobj)((Stream)obj).PfsStream).Region)) {
+                            if (obj is Stream && ((Stream)obj).PfsStream != null && area.Contains(((Stream)obj).PfsStream.Region)) {
                                 if (obj is CenterLine) {
                                     pfslib.CenterLine centerLine = (pfslib.CenterLine)((CenterLine)obj).PfsStream;
                                     Block source = (Block)SearchObject(centerLine.Source);
@@ -426,7 +426,7 @@ namespace PfsCtrl {
                         ports[1] = prodTerminal.PfsBlock.Ports[0];
                         pfslib.Stream pfsStream = m_curFlowsheet.CreateStream(ports, points, m_curIconName, null, 0);
                         m_flowsheet.OnAdsAdd = true;
-                        FireEvent("CreateStream", ((pfslib.Block)pfsStream).m_ModelName + "," + ((pfslib.Pfsobj)pfsStream).GetID());
+                        FireEvent("CreateStream", pfsStream.m_ModelName + "," + pfsStream.GetID());
                         if (pfsStream is pfslib.Edge) {
                             GenPipeline((pfslib.Edge)pfsStream, null);
                         } else {
@@ -434,13 +434,13 @@ namespace PfsCtrl {
                         }
                         // Terminal IDs come from the stream ID plus "f" or "p". They are set
                         // before SetTerminalConnection, which links them to the stream.
-                        feedTerminal.ID = ((pfslib.Pfsobj)pfsStream).GetID() + "f";
+                        feedTerminal.ID = pfsStream.GetID() + "f";
                         feedTerminal.PfsBlock.SetID(feedTerminal.ID);
-                        prodTerminal.ID = ((pfslib.Pfsobj)pfsStream).GetID() + "p";
+                        prodTerminal.ID = pfsStream.GetID() + "p";
                         prodTerminal.PfsBlock.SetID(prodTerminal.ID);
                         m_curFlowsheet.SetTerminalConnection(pfsStream);
                         m_curFlowsheet.AddToHistory(HistoryCode.Add, HistorySubcode.None, pfsStream, null, false);
-                        m_curFlowsheet.AddToHistory(HistoryCode.Group, HistorySubcode.End, null, "Add " + ((pfslib.Pfsobj)pfsStream).GetID(), false);
+                        m_curFlowsheet.AddToHistory(HistoryCode.Group, HistorySubcode.End, null, "Add " + pfsStream.GetID(), false);
                     }
                     SetCursorMode((int)CursorModeEnum.Selection);
                 }
@@ -538,12 +538,12 @@ namespace PfsCtrl {
                             // Two streams merge only when both have an m_nTerminal other than 3
                             // and both have the same model. Otherwise only the highlight is
                             // cleared.
-                            if (((pfslib.Block)targetStream.PfsStream).m_nTerminal != 3 && ((pfslib.Block)droppedStream.PfsStream).m_nTerminal != 3 && ((pfslib.Block)targetStream.PfsStream).m_ModelName == ((pfslib.Block)droppedStream.PfsStream).m_ModelName) {
+                            if (targetStream.PfsStream.m_nTerminal != 3 && droppedStream.PfsStream.m_nTerminal != 3 && targetStream.PfsStream.m_ModelName == droppedStream.PfsStream.m_ModelName) {
                                 if (m_bPID) {
                                     ((pfslib.PipingSegment)targetStream.PfsStream).MergeSegment(m_curFlowsheet, (pfslib.PipingSegment)droppedStream.PfsStream, droppedTerminal.EndType);
                                 } else {
                                     targetStream.PfsStream.MergeStream(m_curFlowsheet, droppedStream.PfsStream);
-                                    ((pfslib.Pfsobj)droppedStream.PfsStream).Delete();
+                                    droppedStream.PfsStream.Delete();
                                 }
                                 // The dropped stream and both terminals are deleted. m_dragBlock
                                 // is then cleared so the cleanup below skips the deleted terminal.
@@ -587,7 +587,7 @@ namespace PfsCtrl {
                             newBlock.Style = this.Resources["Block"] as Style;
                             newBlock.Container = this;
                             newBlock.PfsBlock = m_curFlowsheet.AddBlock(splitX, splitY, iconName, null, orientation, null, float.NaN, float.NaN);
-                            newBlock.ID = ((pfslib.Pfsobj)newBlock.PfsBlock).GetID();
+                            newBlock.ID = newBlock.PfsBlock.GetID();
                             if (m_bPID) {
                                 // In P&ID mode a pending stream drag line is removed here, before
                                 // the split changes the segment.
@@ -626,12 +626,12 @@ namespace PfsCtrl {
                                 }
                                 // The new block joins the split stream's pipeline, or its loop
                                 // when there is no pipeline, so it stays in that group.
-                                if (((pfslib.Block)m_splittingStream.PfsStream).Pipeline != null) {
-                                    ((pfslib.GroupObj)((pfslib.Block)m_splittingStream.PfsStream).Pipeline).AddMember(newBlock.PfsBlock);
-                                    newBlock.PfsBlock.SetPipeline(((pfslib.Block)m_splittingStream.PfsStream).Pipeline, false);
-                                } else if (((pfslib.Block)m_splittingStream.PfsStream).Loop != null) {
-                                    ((pfslib.GroupObj)((pfslib.Block)m_splittingStream.PfsStream).Loop).AddMember(newBlock.PfsBlock);
-                                    newBlock.PfsBlock.SetLoop(((pfslib.Block)m_splittingStream.PfsStream).Loop, false);
+                                if (m_splittingStream.PfsStream.Pipeline != null) {
+                                    m_splittingStream.PfsStream.Pipeline.AddMember(newBlock.PfsBlock);
+                                    newBlock.PfsBlock.SetPipeline(m_splittingStream.PfsStream.Pipeline, false);
+                                } else if (m_splittingStream.PfsStream.Loop != null) {
+                                    m_splittingStream.PfsStream.Loop.AddMember(newBlock.PfsBlock);
+                                    newBlock.PfsBlock.SetLoop(m_splittingStream.PfsStream.Loop, false);
                                 }
                                 newBlock.PfsBlock.CalcField(m_curFlowsheet.Env);
                                 newBlock.PfsBlock.DrawLabelBox(m_curFlowsheet.Env);
@@ -657,14 +657,14 @@ namespace PfsCtrl {
                                 }
                                 if (newBlock.PfsBlock is pfslib.Tee) {
                                     m_splittingStream.PfsStream.AddTee((pfslib.Tee)newBlock.PfsBlock);
-                                    ((pfslib.Block)m_splittingStream.PfsStream).UpdateKBaseXml(null);
+                                    m_splittingStream.PfsStream.UpdateKBaseXml(null);
                                 }
                                 // The dropped terminal is deleted before rerouting, so the reroute
                                 // sees the real connection.
                                 droppedTerminal.Delete(false);
                                 m_splittingStream.Reroute(m_curFlowsheet, false);
                                 droppedStream.Reroute(m_curFlowsheet, false);
-                                ((pfslib.Block)droppedStream.PfsStream).UpdateKBaseXml(null);
+                                droppedStream.PfsStream.UpdateKBaseXml(null);
                             }
                             m_splittingStream = null;
                         }
@@ -697,13 +697,13 @@ namespace PfsCtrl {
             if (stream == streamToSplit) {
                 return false;
             }
-            if (((pfslib.Block)stream).m_ModelName == "INS_LT_Thcp") {
+            if (stream.m_ModelName == "INS_LT_Thcp") {
                 return false;
             }
-            if (((pfslib.Block)stream).m_ModelName == ((pfslib.Block)streamToSplit).m_ModelName) {
+            if (stream.m_ModelName == streamToSplit.m_ModelName) {
                 return true;
             }
-            if (((pfslib.Block)stream).m_ModelName == "INS_LT_Proc" && ((pfslib.Block)streamToSplit).m_ModelName == "PIP_L_PR") {
+            if (stream.m_ModelName == "INS_LT_Proc" && streamToSplit.m_ModelName == "PIP_L_PR") {
                 return true;
             }
             return false;

@@ -164,7 +164,7 @@ namespace PfsCtrl
 						// Stream edges keep cached knowledge-base XML that is reset before the
 						// redraw.
 						if (pfsobj.PfsStream is pfslib.Edge)
-							((pfslib.Block)pfsobj.PfsStream).UpdateKBaseXml(null);
+							pfsobj.PfsStream.UpdateKBaseXml(null);
 						pfsobj.Update();
 					}
 				}

@@ -978,13 +978,13 @@ namespace PfsCtrl
 			Connector connector = null;
 			if (block is Tee)
 			{
-				connector = ((Tee)block).FindConnector(iconPortName, ((pfslib.Block)stream.PfsStream).m_ModelName);
+				connector = ((Tee)block).FindConnector(iconPortName, stream.PfsStream.m_ModelName);
 			}
 			else
 			{
 				if (block is Terminal)
 				{
-					connector = ((Terminal)block).FindConnector(terminal.EndType, ((pfslib.Block)stream.PfsStream).m_ModelName);
+					connector = ((Terminal)block).FindConnector(terminal.EndType, stream.PfsStream.m_ModelName);
 				}
 				else
 				{
