@@ -747,13 +747,13 @@ namespace PfsCtrl
             var transform = new TransformGroup();
             transform.Children.Add(new ScaleTransform(1, 1));
             transform.Children.Add(new TranslateTransform(0, 0));
-            var service = PfsRootPanel;
-            service.RenderTransform = transform;
+            var pfsroot = PfsRootPanel;
+            pfsroot.RenderTransform = transform;
             ScrollViewer viewer = this.Parent as ScrollViewer;
-            service.Width = viewer.ViewportWidth;
-            service.Height = viewer.ViewportHeight;
-            RootPanel.Width = service.Width;
-            RootPanel.Height = service.Height;
+            pfsroot.Width = viewer.ViewportWidth;
+            pfsroot.Height = viewer.ViewportHeight;
+            RootPanel.Width = pfsroot.Width;
+            RootPanel.Height = pfsroot.Height;
             PreviewPanel.Width = RootPanel.Width;
             PreviewPanel.Height = RootPanel.Height;
             viewer.ScrollToHorizontalOffset(0);
@@ -890,11 +890,9 @@ namespace PfsCtrl
         private void GenTerminal(int side, pfslib.Stream stream)
         {
             var block = new Terminal(this);
-            {
-                block.Style = Resources["Block"] as Style;
-                block.EndType = side;
-                block.Container = this;
-            };
+            block.Style = Resources["Block"] as Style;
+            block.EndType = side;
+            block.Container = this;
             block.PfsBlock = stream.m_pPort[side].Port.Block;
             if (side == (int)EndType.INLET)
             {
