@@ -127,7 +127,7 @@ namespace PfsCtrl
 					string name = prefix.Substring(1);
 					// Search kinds 2 and 3 select pipeline and loop, following the same 'P' rule
 					// used for "DG ".
-					Group pfsobj = (Group)SearchDeleted(name, (prefix[0]=='P')? 2: 3);
+					Group pfsobj = (Group)SearchDeleted(name, (prefix[0]=='P')? PfsGroup.Pipeline: PfsGroup.Loop);
 					if (pfsobj != null)
 					{
 						AddToPfsPanel(pfsobj);
