@@ -58,7 +58,7 @@ namespace PfsCtrl
 
 namespace Pfs
 {
-    /// <summary>Cursor modes under the names PfsCtrl.xaml.cs uses (see PfsCtrl.CursorModeEnum).</summary>
+    /// <summary>Cursor modes under other names (see PfsCtrl.CursorModeEnum).</summary>
     public static class Cursor
     {
         public const int Insert = (int)PfsCtrl.CursorModeEnum.InsertElement;
