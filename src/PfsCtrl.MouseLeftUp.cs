@@ -39,10 +39,10 @@ namespace PfsCtrl {
                 // Mode 7 moves to mode 8 on the first release, so the stream being connected keeps
                 // following the pointer until a later release ends it.
                 if (m_curCursorMode == 7) {
-                    m_curCursorMode = 8;
+                    m_curCursorMode = (int)CursorModeEnum.Connect;
                     return;
                 }
-                if (m_curCursorMode == 8) {
+                if (m_curCursorMode == (int)CursorModeEnum.Connect) {
                     // With a start port and no stream being reconnected, the release drops a new
                     // terminal at the pointer and joins it to the start port.
                     if (m_startPort != null && m_reconnectingStream == null) {
@@ -85,7 +85,7 @@ namespace PfsCtrl {
                     // to mode 4.
                     if (m_reconnectingStream != null) {
                         CancelConnection();
-                        SetCursorMode(4);
+                        SetCursorMode((int)CursorModeEnum.Selection);
                     }
                     return;
                 }
@@ -95,7 +95,7 @@ namespace PfsCtrl {
                     m_curCursorMode = 3;
                     return;
                 }
-                if (m_curCursorMode == 11) {
+                if (m_curCursorMode == (int)CursorModeEnum.InsertElement) {
                     // Polygon and Polyline are left out because they take several clicks, so a
                     // single release must not end them. Insert mode stays on until
                     // EndInsertElement returns false.
@@ -104,7 +104,7 @@ namespace PfsCtrl {
                         if (!m_drawingLayer.EndInsertElement(m_inInsert, pos)) {
                             m_inInsert = null;
                             FireEvent("InsertOff", "");
-                            SetCursorMode(4);
+                            SetCursorMode((int)CursorModeEnum.Selection);
                         }
                     }
                     return;
@@ -235,17 +235,17 @@ namespace PfsCtrl {
                                     pfslib.GroupObj group;
                                     // The pipeline takes priority over the loop as the group that
                                     // moves the label.
-                                    if (((pfslib.Block)parentStream.PfsStream).Pipeline == null) {
-                                        group = ((pfslib.Block)parentStream.PfsStream).Loop;
+                                    if (parentStream.PfsStream.Pipeline == null) {
+                                        group = parentStream.PfsStream.Loop;
                                     } else {
-                                        group = ((pfslib.Block)parentStream.PfsStream).Pipeline;
+                                        group = parentStream.PfsStream.Pipeline;
                                     }
                                     // A successful move redraws both the old parent stream and the
                                     // stream that now owns the text. A failed move just redraws
                                     // the label where it was.
                                     if (group.MoveLabel(m_curFlowsheet, text, (int)m_curX, (int)m_curY)) {
                                         parentStream.Update();
-                                        ((Stream)SearchObject(((pfslib.Pfsobj)text.Owner).GetID(), 1)).Update();
+                                        ((Stream)SearchObject(text.Owner.GetID(), (int)Pfsobj.PfsType.Stream)).Update();
                                     } else {
                                         m_dragLabel.Update(m_curFlowsheet.Env);
                                     }
@@ -262,7 +262,7 @@ namespace PfsCtrl {
                             ((Block)m_dragLabel.Parent).PfsBlock.MoveLabel(m_curFlowsheet, wx, wy, m_dragLabel.Index);
                         } else if (m_dragLabel.Parent is Stream) {
                             Stream parentStream = (Stream)m_dragLabel.Parent;
-                            ((pfslib.Block)parentStream.PfsStream).MoveLabel(m_curFlowsheet, wx, wy, m_dragLabel.Index);
+                            parentStream.PfsStream.MoveLabel(m_curFlowsheet, wx, wy, m_dragLabel.Index);
                             parentStream.Update();
                         }
                     }
@@ -273,7 +273,7 @@ namespace PfsCtrl {
                     return;
                 }
                 if (m_dragAttachment != null) {
-                    Stream stream = (Stream)SearchObject(m_dragAttachment.ID, 1);
+                    Stream stream = (Stream)SearchObject(m_dragAttachment.ID, (int)Pfsobj.PfsType.Stream);
                     if (stream != null) {
                         // The drag delta is converted to world units as a vector, not as a point.
                         int dx = (int)(m_curX - m_baseX);
@@ -289,7 +289,7 @@ namespace PfsCtrl {
                 // In mode 21, a dragged rectangle zooms into that area instead of selecting. The
                 // corners are copied so the zoom target stays valid after the drag polygon is
                 // removed.
-                if (m_bDragArea && m_curCursorMode == 21) {
+                if (m_bDragArea && m_curCursorMode == (int)CursorModeEnum.ZoomArea) {
                     m_selectedArea = new Polygon();
                     for (int i = 0; i < 4; i++) {
                         Point corner = m_dragArea.Points[i];
@@ -315,12 +315,12 @@ namespace PfsCtrl {
                         // Blocks are selected in a first pass, because the stream pass checks
                         // whether both end blocks are already selected.
                         foreach (Pfsobj obj in Objects) {
-                            if (obj is Block && ((Block)obj).PfsBlock != null && area.Contains(((pfslib.Pfsobj)((Block)obj).PfsBlock).Region)) {
+                            if (obj is Block && ((Block)obj).PfsBlock != null && area.Contains(((Block)obj).PfsBlock.Region)) {
                                 AddToSelected(obj);
                             }
                         }
                         foreach (Pfsobj obj in Objects) {
-                            if (obj is Stream && ((Stream)obj).PfsStream != null && area.Contains(((pfslib.Pfsobj)((Stream)obj).PfsStream).Region)) {
+                            if (obj is Stream && ((Stream)obj).PfsStream != null && area.Contains(((Stream)obj).PfsStream.Region)) {
                                 if (obj is CenterLine) {
                                     pfslib.CenterLine centerLine = (pfslib.CenterLine)((CenterLine)obj).PfsStream;
                                     Block source = (Block)SearchObject(centerLine.Source);
@@ -371,7 +371,7 @@ namespace PfsCtrl {
                 }
                 // Mode 15 ends a tag attach. Only a highlighted TagObj is attached to
                 // m_attachObject, and the cursor always returns to mode 4.
-                if (m_curCursorMode == 15) {
+                if (m_curCursorMode == (int)CursorModeEnum.Dropper) {
                     if (m_highlightedObject != null) {
                         m_highlightedObject.UnHighlight();
                         if (m_highlightedObject is TagObj) {
@@ -380,12 +380,12 @@ namespace PfsCtrl {
                         m_highlightedObject = null;
                     }
                     m_curObject = null;
-                    SetCursorMode(4);
+                    SetCursorMode((int)CursorModeEnum.Selection);
                     return;
                 }
                 // Mode 3 places a new stream 100 px long, centred on the pointer, with a feed
                 // terminal 50 px left and a product terminal 50 px right. Icon type 3 is left out.
-                if (m_curCursorMode == 3 && m_icontype != 3) {
+                if (m_curCursorMode == 3 && m_icontype != (int)Block.IconTypeEnum.KineticReaction) {
                     Point pos = e.GetPosition(PfsPanel);
                     int x = (int)pos.X;
                     int y = (int)pos.Y;
@@ -426,7 +426,7 @@ namespace PfsCtrl {
                         ports[1] = prodTerminal.PfsBlock.Ports[0];
                         pfslib.Stream pfsStream = m_curFlowsheet.CreateStream(ports, points, m_curIconName, null, 0);
                         m_flowsheet.OnAdsAdd = true;
-                        FireEvent("CreateStream", ((pfslib.Block)pfsStream).m_ModelName + "," + ((pfslib.Pfsobj)pfsStream).GetID());
+                        FireEvent("CreateStream", pfsStream.m_ModelName + "," + pfsStream.GetID());
                         if (pfsStream is pfslib.Edge) {
                             GenPipeline((pfslib.Edge)pfsStream, null);
                         } else {
@@ -434,15 +434,15 @@ namespace PfsCtrl {
                         }
                         // Terminal IDs come from the stream ID plus "f" or "p". They are set
                         // before SetTerminalConnection, which links them to the stream.
-                        feedTerminal.ID = ((pfslib.Pfsobj)pfsStream).GetID() + "f";
+                        feedTerminal.ID = pfsStream.GetID() + "f";
                         feedTerminal.PfsBlock.SetID(feedTerminal.ID);
-                        prodTerminal.ID = ((pfslib.Pfsobj)pfsStream).GetID() + "p";
+                        prodTerminal.ID = pfsStream.GetID() + "p";
                         prodTerminal.PfsBlock.SetID(prodTerminal.ID);
                         m_curFlowsheet.SetTerminalConnection(pfsStream);
                         m_curFlowsheet.AddToHistory(HistoryCode.Add, HistorySubcode.None, pfsStream, null, false);
-                        m_curFlowsheet.AddToHistory(HistoryCode.Group, HistorySubcode.End, null, "Add " + ((pfslib.Pfsobj)pfsStream).GetID(), false);
+                        m_curFlowsheet.AddToHistory(HistoryCode.Group, HistorySubcode.End, null, "Add " + pfsStream.GetID(), false);
                     }
-                    SetCursorMode(4);
+                    SetCursorMode((int)CursorModeEnum.Selection);
                 }
                 if (m_bInDrag) {
                     m_bInDrag = false;
@@ -479,9 +479,9 @@ namespace PfsCtrl {
                                 // IDs beginning with "B" are blocks. All others are streams, which
                                 // also need their tags redrawn.
                                 if (id.StartsWith("B")) {
-                                    ((Block)SearchObject(id, 0)).Update();
+                                    ((Block)SearchObject(id, (int)Pfsobj.PfsType.Block)).Update();
                                 } else {
-                                    Stream stream = (Stream)SearchObject(id, 1);
+                                    Stream stream = (Stream)SearchObject(id, (int)Pfsobj.PfsType.Stream);
                                     stream.Update();
                                     stream.UpdateTags();
                                 }
@@ -538,12 +538,12 @@ namespace PfsCtrl {
                             // Two streams merge only when both have an m_nTerminal other than 3
                             // and both have the same model. Otherwise only the highlight is
                             // cleared.
-                            if (((pfslib.Block)targetStream.PfsStream).m_nTerminal != 3 && ((pfslib.Block)droppedStream.PfsStream).m_nTerminal != 3 && ((pfslib.Block)targetStream.PfsStream).m_ModelName == ((pfslib.Block)droppedStream.PfsStream).m_ModelName) {
+                            if (targetStream.PfsStream.m_nTerminal != 3 && droppedStream.PfsStream.m_nTerminal != 3 && targetStream.PfsStream.m_ModelName == droppedStream.PfsStream.m_ModelName) {
                                 if (m_bPID) {
                                     ((pfslib.PipingSegment)targetStream.PfsStream).MergeSegment(m_curFlowsheet, (pfslib.PipingSegment)droppedStream.PfsStream, droppedTerminal.EndType);
                                 } else {
                                     targetStream.PfsStream.MergeStream(m_curFlowsheet, droppedStream.PfsStream);
-                                    ((pfslib.Pfsobj)droppedStream.PfsStream).Delete();
+                                    droppedStream.PfsStream.Delete();
                                 }
                                 // The dropped stream and both terminals are deleted. m_dragBlock
                                 // is then cleared so the cleanup below skips the deleted terminal.
@@ -570,10 +570,10 @@ namespace PfsCtrl {
                             // feed end, makes a splitter or tee. Any other makes a mixer.
                             if (m_icontype >= 2) {
                                 iconName = "Tee.Dot";
-                            } else if (m_icontype == 1) {
-                                iconName = droppedTerminal.EndType == 0 ? "TeeOp.Tee1" : "MixerOp.Mixer1";
+                            } else if (m_icontype == (int)Block.IconTypeEnum.Process) {
+                                iconName = droppedTerminal.EndType == (int)EndType.INLET ? "TeeOp.Tee1" : "MixerOp.Mixer1";
                             } else {
-                                iconName = droppedTerminal.EndType == 0 ? "FSPLIT.DOT" : "MIXER.DOT";
+                                iconName = droppedTerminal.EndType == (int)EndType.INLET ? "FSPLIT.DOT" : "MIXER.DOT";
                             }
                             Block newBlock;
                             // P&ID mode always uses a PIDBlock, even when the icon is "Tee.Dot".
@@ -587,7 +587,7 @@ namespace PfsCtrl {
                             newBlock.Style = this.Resources["Block"] as Style;
                             newBlock.Container = this;
                             newBlock.PfsBlock = m_curFlowsheet.AddBlock(splitX, splitY, iconName, null, orientation, null, float.NaN, float.NaN);
-                            newBlock.ID = ((pfslib.Pfsobj)newBlock.PfsBlock).GetID();
+                            newBlock.ID = newBlock.PfsBlock.GetID();
                             if (m_bPID) {
                                 // In P&ID mode a pending stream drag line is removed here, before
                                 // the split changes the segment.
@@ -600,7 +600,7 @@ namespace PfsCtrl {
                                 // reconnects before they change. Only the first entry passes false
                                 // for the last argument.
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, m_splittingStream.PfsStream, null, false);
-                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == 1 ? "prod" : "feed", true);
+                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == (int)EndType.OUTLET ? "prod" : "feed", true);
                                 PipingSegment segment = (PipingSegment)((CenterLine)m_splittingStream).Parent;
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, segment.PfsStream, null, true);
                                 pfslib.PipingSegment newSegment = SplitPipingSegment(newBlock, segment, true);
@@ -622,16 +622,16 @@ namespace PfsCtrl {
                                     // end joins it as "Join" for a product end and "Branch" for a
                                     // feed end.
                                     tee.Owner = m_splittingStream.PfsStream;
-                                    tee.Connect(droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == 1 ? "Join" : "Branch");
+                                    tee.Connect(droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == (int)EndType.OUTLET ? "Join" : "Branch");
                                 }
                                 // The new block joins the split stream's pipeline, or its loop
                                 // when there is no pipeline, so it stays in that group.
-                                if (((pfslib.Block)m_splittingStream.PfsStream).Pipeline != null) {
-                                    ((pfslib.GroupObj)((pfslib.Block)m_splittingStream.PfsStream).Pipeline).AddMember(newBlock.PfsBlock);
-                                    newBlock.PfsBlock.SetPipeline(((pfslib.Block)m_splittingStream.PfsStream).Pipeline, false);
-                                } else if (((pfslib.Block)m_splittingStream.PfsStream).Loop != null) {
-                                    ((pfslib.GroupObj)((pfslib.Block)m_splittingStream.PfsStream).Loop).AddMember(newBlock.PfsBlock);
-                                    newBlock.PfsBlock.SetLoop(((pfslib.Block)m_splittingStream.PfsStream).Loop, false);
+                                if (m_splittingStream.PfsStream.Pipeline != null) {
+                                    m_splittingStream.PfsStream.Pipeline.AddMember(newBlock.PfsBlock);
+                                    newBlock.PfsBlock.SetPipeline(m_splittingStream.PfsStream.Pipeline, false);
+                                } else if (m_splittingStream.PfsStream.Loop != null) {
+                                    m_splittingStream.PfsStream.Loop.AddMember(newBlock.PfsBlock);
+                                    newBlock.PfsBlock.SetLoop(m_splittingStream.PfsStream.Loop, false);
                                 }
                                 newBlock.PfsBlock.CalcField(m_curFlowsheet.Env);
                                 newBlock.PfsBlock.DrawLabelBox(m_curFlowsheet.Env);
@@ -639,7 +639,7 @@ namespace PfsCtrl {
                                 // reconnects before SplitStream. The new stream is recorded after
                                 // it exists.
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, m_splittingStream.PfsStream, null, false);
-                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == 1 ? "prod" : "feed", true);
+                                m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, droppedTerminal.Stream.PfsStream, droppedTerminal.EndType == (int)EndType.OUTLET ? "prod" : "feed", true);
                                 Stream newStream = SplitStream(newBlock, m_splittingStream, screenPoint, inDir, outDir);
                                 m_curFlowsheet.AddToHistory(HistoryCode.Modify, HistorySubcode.Reconnect, newStream.PfsStream, null, true);
                                 AddToPfsPanel(newBlock);
@@ -650,21 +650,21 @@ namespace PfsCtrl {
                                 // the nearest port. The dropped stream is taken first: the
                                 // terminal no longer finds it once its end has moved.
                                 Stream droppedStream = droppedTerminal.Stream;
-                                if (m_icontype == 1) {
+                                if (m_icontype == (int)Block.IconTypeEnum.Process) {
                                     newBlock.PfsBlock.ConnectToRangedPort(droppedTerminal.EndType, droppedStream.PfsStream, droppedTerminal.PfsBlock);
                                 } else {
                                     newBlock.PfsBlock.ConnectToNearestPort(droppedTerminal.EndType, droppedStream.PfsStream, droppedTerminal.PfsBlock);
                                 }
                                 if (newBlock.PfsBlock is pfslib.Tee) {
                                     m_splittingStream.PfsStream.AddTee((pfslib.Tee)newBlock.PfsBlock);
-                                    ((pfslib.Block)m_splittingStream.PfsStream).UpdateKBaseXml(null);
+                                    m_splittingStream.PfsStream.UpdateKBaseXml(null);
                                 }
                                 // The dropped terminal is deleted before rerouting, so the reroute
                                 // sees the real connection.
                                 droppedTerminal.Delete(false);
                                 m_splittingStream.Reroute(m_curFlowsheet, false);
                                 droppedStream.Reroute(m_curFlowsheet, false);
-                                ((pfslib.Block)droppedStream.PfsStream).UpdateKBaseXml(null);
+                                droppedStream.PfsStream.UpdateKBaseXml(null);
                             }
                             m_splittingStream = null;
                         }
@@ -697,13 +697,13 @@ namespace PfsCtrl {
             if (stream == streamToSplit) {
                 return false;
             }
-            if (((pfslib.Block)stream).m_ModelName == "INS_LT_Thcp") {
+            if (stream.m_ModelName == "INS_LT_Thcp") {
                 return false;
             }
-            if (((pfslib.Block)stream).m_ModelName == ((pfslib.Block)streamToSplit).m_ModelName) {
+            if (stream.m_ModelName == streamToSplit.m_ModelName) {
                 return true;
             }
-            if (((pfslib.Block)stream).m_ModelName == "INS_LT_Proc" && ((pfslib.Block)streamToSplit).m_ModelName == "PIP_L_PR") {
+            if (stream.m_ModelName == "INS_LT_Proc" && streamToSplit.m_ModelName == "PIP_L_PR") {
                 return true;
             }
             return false;

@@ -15,41 +15,37 @@ using System.Xml;
 
 namespace PfsCtrl
 {
-	// Token: 0x02000004 RID: 4
 	public partial class PfsCtrl : UserControl
 	{
-		// Token: 0x060000A5 RID: 165 RVA: 0x0000FD30 File Offset: 0x0000DF30
 		public void MapPfsBlock(Block block)
 		{
 			block.Container = this;
 			// The second argument selects the kind of object to look up; streams below use 2.
-			pfslib.Block block2 = m_curFlowsheet.SearchBlock(block.ID, 1);
-			if (block2 != null)
+			pfslib.Block pfsBlock = m_curFlowsheet.SearchBlock(block.ID, 1);
+			if (pfsBlock != null)
 			{
-				block.PfsBlock = block2;
+				block.PfsBlock = pfsBlock;
 			}
 			foreach (UIElement uielement in block.Children)
 			{
 				if (uielement is Icon)
 				{
-					Icon icon = (Icon)(object)uielement;
+					Icon icon = (Icon)uielement;
 					block.AddIcon(icon);
 					// Smart icons take their context from the model block and load from its icon
 					// XML. When the model has no smart context, the icon's own context is used; with
 					// no model block found there is nothing to load it from.
-					bool flag = icon.SmartIcon && block2 != null;
-					if (flag)
+					if (icon.SmartIcon && pfsBlock != null)
 					{
-						bool flag2 = block2.SmartIconContext != null;
-						if (flag2)
+						if (pfsBlock.SmartIconContext != null)
 						{
-							icon.SmartIconContext = block2.SmartIconContext;
+							icon.SmartIconContext = pfsBlock.SmartIconContext;
 						}
 						else
 						{
-							icon.SmartIconContext = block2.Icon.Context;
+							icon.SmartIconContext = pfsBlock.Icon.Context;
 						}
-						icon.LoadSmartIcon(block2.Icon.XmlNode, Flowsheet.IconLib.GradientsNode, block2);
+						icon.LoadSmartIcon(pfsBlock.Icon.XmlNode, Flowsheet.IconLib.GradientsNode, pfsBlock);
 					}
 					icon.Owner = block;
 					// The context is assigned after any smart-icon load, and the context menu is
@@ -59,13 +55,13 @@ namespace PfsCtrl
 				}
 				else if (uielement is Label)
 				{
-					Label label = (Label)(object)uielement;
+					Label label = (Label)uielement;
 					label.Container = this;
 					block.Label = label;
 				}
 				else if (uielement is Nozzle)
 				{
-					Nozzle nozzle = (Nozzle)(object)uielement;
+					Nozzle nozzle = (Nozzle)uielement;
 					nozzle.Load();
 					if (nozzle.Icon != null)
 						nozzle.Icon.Context = m_iconattrib.DocumentElement;
@@ -74,48 +70,42 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000A6 RID: 166 RVA: 0x0000FEC4 File Offset: 0x0000E0C4
 		public void MapPfsStream(Stream stream)
 		{
 			stream.Container = this;
-			pfslib.Stream stream2 = m_curFlowsheet.SearchBlock(stream.ID, 2) as pfslib.Stream;
-			bool flag = stream2 != null;
-			if (flag)
+			pfslib.Stream pfsStream = m_curFlowsheet.SearchBlock(stream.ID, 2) as pfslib.Stream;
+			if (pfsStream != null)
 			{
-				stream.PfsStream = stream2;
+				stream.PfsStream = pfsStream;
 			}
 			foreach (UIElement uielement in stream.Children)
 			{
-				bool flag2 = uielement is Marker;
-				if (flag2)
+				if (uielement is Marker)
 				{
 					// The marker is moved from the stream to the shared marker layer. The loop
 					// stops right after, because the children collection was modified and
 					// enumeration cannot go on.
 					stream.Children.Remove(uielement);
-					MarkerLayer.Add((Marker)(object)uielement);
+					MarkerLayer.Add((Marker)uielement);
 					break;
 				}
 			}
 			// Signal lines load their own parts; only other streams are wired here from Connection
 			// and Label children.
-			bool flag3 = stream is SignalLine;
-			if (flag3)
+			if (stream is SignalLine)
 			{
-				((SignalLine)(object)stream).Load(this);
+				((SignalLine)stream).Load(this);
 			}
 			else
 			{
-				foreach (UIElement uielement2 in stream.Children)
+				foreach (UIElement child in stream.Children)
 				{
-					bool flag4 = uielement2 is Connection;
-					if (flag4)
+					if (child is Connection)
 					{
-						Connection connection = (Connection)(object)uielement2;
+						Connection connection = (Connection)child;
 						// A connection whose Side is anything other than "Source" is treated as
 						// the sink end.
-						bool flag5 = connection.Side == "Source";
-						if (flag5)
+						if (connection.Side == "Source")
 						{
 							stream.SourceConnection = connection;
 						}
@@ -126,18 +116,15 @@ namespace PfsCtrl
 					}
 					else
 					{
-						bool flag6 = uielement2 is Label;
-						if (flag6)
+						if (child is Label)
 						{
-							Label label = (Label)(object)uielement2;
+							Label label = (Label)child;
 							label.Container = this;
 							// Only edge streams separate a diamond label from the plain label and
 							// bind the label to model text by its index.
-							bool flag7 = stream2 is pfslib.Edge;
-							if (flag7)
+							if (pfsStream is pfslib.Edge)
 							{
-								bool diamond = label.Diamond;
-								if (diamond)
+								if (label.Diamond)
 								{
 									stream.Diamond = label;
 								}
@@ -145,7 +132,7 @@ namespace PfsCtrl
 								{
 									stream.Label = label;
 								}
-								label.PfsText = stream2.SearchText(label.Index);
+								label.PfsText = pfsStream.SearchText(label.Index);
 							}
 							else
 							{
@@ -158,18 +145,16 @@ namespace PfsCtrl
 			stream.SetupContextMenu();
 		}
 
-		// Token: 0x060000A7 RID: 167 RVA: 0x000100A8 File Offset: 0x0000E2A8
 		public void SetHighlightMode(int mode)
 		{
 			m_highlightmode = mode;
 		}
 
-		// Token: 0x060000A8 RID: 168 RVA: 0x000100B4 File Offset: 0x0000E2B4
 		public void SetCursorMode(int mode)
 		{
 			// A locked sheet accepts only zoom in (1), zoom out (2), select (4) and pan (20); any
 			// other request leaves the mode unchanged.
-			if (m_bLocked && mode != 1 && mode != 2 && mode != 4 && mode != 20)
+			if (m_bLocked && mode != 1 && mode != 2 && mode != (int)CursorModeEnum.Selection && mode != 20)
 			{
 				return;
 			}
@@ -189,7 +174,7 @@ namespace PfsCtrl
 				FireEvent("PanOn", "True");
 			}
 			
-			if (mode == 13)
+			if (mode == (int)CursorModeEnum.AutoStream)
 			{
 
 				if (m_bClickToConnect)
@@ -205,7 +190,7 @@ namespace PfsCtrl
 				PfsPanel.Children.Insert(0, myCursor);
 				FireEvent("ArrowOn", "True");
 			}
-			else if (mode == 11)
+			else if (mode == (int)CursorModeEnum.InsertElement)
 			{
 				Cursor = Cursors.Cross;
 			}
@@ -220,12 +205,12 @@ namespace PfsCtrl
 					FireEvent("ArrowOn", "True");
 				}
 			}
-			else if (mode == 21)
+			else if (mode == (int)CursorModeEnum.ZoomArea)
 			{
 				Cursor = Cursors.SizeAll;
 				FireEvent("ArrowOn", "True");
 			}
-			else if (mode == 22)
+			else if (mode == (int)CursorModeEnum.Find)
 			{
 				Cursor = Cursors.UpArrow;
 			}
@@ -255,7 +240,7 @@ namespace PfsCtrl
 				}
 				FireEvent("ArrowOn", "True");
 			}
-			else if (mode == 4)
+			else if (mode == (int)CursorModeEnum.Selection)
 			{
 				Cursor = Cursors.Arrow;
 				FireEvent("ArrowOn", "False");
@@ -270,35 +255,29 @@ namespace PfsCtrl
 			m_curCursorMode = mode;
 			// When the icon type is 3, listeners are reset only on return to select mode, and
 			// connectors are hidden. Otherwise every mode except insert (13) resets them.
-			bool flag2 = m_icontype == 3;
-			if (flag2)
+			if (m_icontype == (int)Block.IconTypeEnum.KineticReaction)
 			{
-				bool flag3 = m_curCursorMode == 4;
-				if (flag3)
+				if (m_curCursorMode == (int)CursorModeEnum.Selection)
 				{
 					m_activeFlowsheet.HideConnectors();
-					EventHandler cursorModeReset = CursorModeReset;
-					if (cursorModeReset != null)
+					if (CursorModeReset != null)
 					{
-						cursorModeReset(this, new EventArgs());
+						CursorModeReset(this, new EventArgs());
 					}
 				}
 			}
 			else
 			{
-				bool flag4 = m_curCursorMode != 13;
-				if (flag4)
+				if (m_curCursorMode != (int)CursorModeEnum.AutoStream)
 				{
-					EventHandler cursorModeReset2 = CursorModeReset;
-					if (cursorModeReset2 != null)
+					if (CursorModeReset != null)
 					{
-						cursorModeReset2(this, new EventArgs());
+						CursorModeReset(this, new EventArgs());
 					}
 				}
 			}
 		}
 
-		// Token: 0x060000A9 RID: 169 RVA: 0x00010334 File Offset: 0x0000E534
 		public void ReloadCursor()
 		{
 			if (m_myCursor != null)
@@ -307,19 +286,16 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000AA RID: 170 RVA: 0x00010009 File Offset: 0x0000E209
 		private void MouseLeftClick(object sender, RoutedEventArgs e)
 		{
 		}
 
-		// Token: 0x060000AB RID: 171 RVA: 0x00010370 File Offset: 0x0000E570
 		private void ViewModeChange(object sender, RoutedEventArgs e)
 		{
 			ComboBox comboBox = sender as ComboBox;
 			this.SetCursorMode(comboBox.SelectedIndex);
 		}
 
-		// Token: 0x060000AC RID: 172 RVA: 0x0001038E File Offset: 0x0000E58E
 		public void ViewAnnotation(bool bOn)
 		{
 			m_bAnnotationOn = bOn;
@@ -341,7 +317,7 @@ namespace PfsCtrl
 				}
 				else if (uielement is Group)
 				{
-					((Group)(object)uielement).ToggleAnnotation(bOn);
+					((Group)uielement).ToggleAnnotation(bOn);
 				}
 			}
 			if (m_drawingLayer != null)
@@ -351,86 +327,75 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000AD RID: 173 RVA: 0x000103CC File Offset: 0x0000E5CC
 		public void ViewID(bool bOn)
 		{
 			m_bIDOn = bOn;
 			SetVisibility(false);
 		}
 
-		// Token: 0x060000AE RID: 174 RVA: 0x000103DC File Offset: 0x0000E5DC
 		public void PageBreakView(bool bOn)
 		{
 			if (m_pagebreak == null)
 			{
 				m_pagebreak = new PageBreak(this);
-				bool flag = m_pagesetting != null;
-				if (flag)
+				if (m_pagesetting != null)
 				{
 					m_pagebreak.LoadPageSetting(m_pagesetting);
 				}
 			}
 			if (bOn)
 			{
-				double num;
-				double num2;
-				double num3;
-				double num4;
-				m_pagebreak.GetDimension(out num, out num2, out num3, out num4);
+				double xl;
+				double yt;
+				double xr;
+				double yb;
+				m_pagebreak.GetDimension(out xl, out yt, out xr, out yb);
 				PfsPanel.Children.Add(m_pagebreak);
 				// The panel is grown by a 20-unit margin on each side of the page area; for pages
 				// spanning 0..800 it becomes -20..820.
-				ExpandPanel(num - 20.0, num2 - 20.0, num3 + 20.0, num4 + 20.0);
+				ExpandPanel(xl - 20.0, yt - 20.0, xr + 20.0, yb + 20.0);
 				return;
 			}
 			PfsPanel.Children.Remove(m_pagebreak);
 		}
 
-		// Token: 0x060000AF RID: 175 RVA: 0x00010468 File Offset: 0x0000E668
 		private void ResetPageBreak()
 		{
 			if (m_pagebreak == null)
 			{
 				m_pagebreak = new PageBreak(this);
 			}
-			bool flag = m_pagesetting != null;
-			if (flag)
+			if (m_pagesetting != null)
 			{
 				m_pagebreak.LoadPageSetting(m_pagesetting);
 			}
 		}
 
-		// Token: 0x060000B0 RID: 176 RVA: 0x00010D1C File Offset: 0x0000EF1C
 		public void LockFlowsheet(bool locked)
 		{
 			// Select mode is forced before locking or unlocking, because a locked sheet would
 			// refuse most other modes.
-			bool flag = this.m_curCursorMode != 4;
-			if (flag)
+			if (this.m_curCursorMode != (int)CursorModeEnum.Selection)
 			{
-				SetCursorMode(4);
+				SetCursorMode((int)CursorModeEnum.Selection);
 			}
 			m_bLocked = locked;
 			
-			bool flag2 = m_drawingLayer != null;
-			if (flag2)
+			if (m_drawingLayer != null)
 			{
 				m_drawingLayer.Lock(locked);
 			}
-			bool flag3 = locked;
-			if (flag3) //Lock flow sheet
+			if (locked) //Lock flow sheet
 			{
 				// An insert in progress is cancelled when the sheet is locked.
-				bool flag4 = m_inInsert != null;
-				if (flag4)
+				if (m_inInsert != null)
 				{
 					m_inInsert = null;
 					FireEvent("InsertOff", "");
-					SetCursorMode(4);
+					SetCursorMode((int)CursorModeEnum.Selection);
 				}
 				ShowBlockCommandPanel(false, null);
-				bool bStreamCommandPanelOn = m_bStreamCommandPanelOn;
-				if (bStreamCommandPanelOn)
+				if (m_bStreamCommandPanelOn)
 				{
 					HideStreamCommandPanel();
 				}
@@ -444,13 +409,11 @@ namespace PfsCtrl
 			else
 			{
 				// On unlock, undo and redo are re-enabled only when their lists still hold items.
-				bool flag5 = m_undolist != null && m_undolist.Items.Count > 0;
-				if (flag5)
+				if (m_undolist != null && m_undolist.Items.Count > 0)
 				{
 					FireEvent("History", "UndoSet");
 				}
-				bool flag6 = m_redolist != null && m_redolist.Items.Count > 0;
-				if (flag6)
+				if (m_redolist != null && m_redolist.Items.Count > 0)
 				{
 					FireEvent("History", "RedoSet");
 				}
@@ -459,14 +422,12 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B1 RID: 177 RVA: 0x0001171C File Offset: 0x0000F91C
 		public void StreamGlobalSelection()
 		{
 			StreamGlobalSelector streamGlobalSelector = new StreamGlobalSelector(m_streamGlobalFlag);
 			streamGlobalSelector.ShowDialog();
 			int streamGlobalFlag;
-			bool selection = streamGlobalSelector.GetSelection(out streamGlobalFlag);
-			if (selection)
+			if (streamGlobalSelector.GetSelection(out streamGlobalFlag))
 			{
 				m_streamGlobalFlag = streamGlobalFlag;
 				m_flowsheet.GlobalDataFlag = m_streamGlobalFlag;
@@ -476,7 +437,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B2 RID: 178 RVA: 0x00011760 File Offset: 0x0000F960
 		public void ViewGlobalData(bool bOn)
 		{
 			m_bShowStreamGlobal = bOn;
@@ -485,19 +445,16 @@ namespace PfsCtrl
 			UpdateStreamGlobal(true, bOn);
 		}
 
-		// Token: 0x060000B3 RID: 179 RVA: 0x0001178C File Offset: 0x0000F98C
 		private void UpdateStreamGlobal(bool bToggle, bool bShow)
 		{
-			bool flag = bToggle;
-			if (flag)
+			if (bToggle)
 			{
 				foreach (UIElement uielement in m_displaycanvas.Children)
 				{
-					bool flag2 = uielement is StreamGlobal;
-					if (flag2)
+					if (uielement is StreamGlobal)
 					{
-						StreamGlobal streamGlobal = (StreamGlobal)(object)uielement;
-						Stream stream = (Stream)(object)SearchObject(streamGlobal.ID, 1);
+						StreamGlobal streamGlobal = (StreamGlobal)uielement;
+						Stream stream = (Stream)SearchObject(streamGlobal.ID, (int)Pfsobj.PfsType.Stream);
 						uielement.Visibility = (bShow && stream.PfsStream.IsVisible(Flowsheet.Env) ? Visibility.Visible : Visibility.Hidden);
 					}
 				}
@@ -514,10 +471,9 @@ namespace PfsCtrl
 				streamWriter.WriteLine(text);
 				foreach (Pfsobj obj in Objects)
 				{
-					bool flag3 = obj is Stream;
-					if (flag3)
+					if (obj is Stream)
 					{
-						((Stream)(object)obj).PfsStream.GenGlobalDataXaml(m_flowsheet, streamWriter, false, false);
+						((Stream)obj).PfsStream.GenGlobalDataXaml(m_flowsheet, streamWriter, false, false);
 					}
 				}
 				streamWriter.WriteLine("</Canvas>");
@@ -533,26 +489,22 @@ namespace PfsCtrl
 				{
 					// Always index 0: the previous element was just removed, so the next one has
 					// moved to the front.
-					UIElement uielement2 = canvas.Children[0];
-					canvas.Children.Remove(uielement2);
-					bool flag4 = uielement2 is StreamGlobal;
-					if (flag4)
+					UIElement child = canvas.Children[0];
+					canvas.Children.Remove(child);
+					if (child is StreamGlobal)
 					{
-						RefreshStreamGlobal((StreamGlobal)(object)uielement2);
+						RefreshStreamGlobal((StreamGlobal)child);
 					}
 				}
 			}
 		}
 
-		// Token: 0x060000B4 RID: 180 RVA: 0x00011950 File Offset: 0x0000FB50
 		public void RefreshStreamGlobal(StreamGlobal global)
 		{
-			Stream stream = (Stream)(object)SearchObject(global.ID, 1);
-			bool flag = stream != null;
-			if (flag)
+			Stream stream = (Stream)SearchObject(global.ID, (int)Pfsobj.PfsType.Stream);
+			if (stream != null)
 			{
-				bool flag2 = stream.StreamGlobal != null;
-				if (flag2)
+				if (stream.StreamGlobal != null)
 				{
 					// Any previous global-data element is removed first, so a stream never has two
 					// on the display canvas.
@@ -560,8 +512,7 @@ namespace PfsCtrl
 				}
 				stream.StreamGlobal = global;
 				global.PfsCtrl = this;
-				bool viewGlobalData = m_flowsheet.ViewGlobalData;
-				if (viewGlobalData)
+				if (m_flowsheet.ViewGlobalData)
 				{
 					// The element is only made visible here and is never hidden, so it keeps
 					// whatever visibility it was created with when the view is off.
@@ -571,23 +522,19 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B5 RID: 181 RVA: 0x000119D4 File Offset: 0x0000FBD4
 		public void RefreshStreamCharts(Stream stream, Piechart piechart, PSDchart psdchart)
 		{
 			// Passing null for a chart removes the stream's existing chart; a non-null chart
 			// replaces the old one.
-			bool flag = piechart != null;
-			if (flag)
+			if (piechart != null)
 			{
-				bool flag2 = stream.PieChart != null;
-				if (flag2)
+				if (stream.PieChart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PieChart);
 				}
 				stream.PieChart = piechart;
 				piechart.PfsCtrl = this;
-				bool viewComposition = m_flowsheet.ViewComposition;
-				if (viewComposition)
+				if (m_flowsheet.ViewComposition)
 				{
 					piechart.Visibility = Visibility.Visible;
 				}
@@ -595,25 +542,21 @@ namespace PfsCtrl
 			}
 			else
 			{
-				bool flag3 = stream.PieChart != null;
-				if (flag3)
+				if (stream.PieChart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PieChart);
 					stream.PieChart = null;
 				}
 			}
-			bool flag4 = psdchart != null;
-			if (flag4)
+			if (psdchart != null)
 			{
-				bool flag5 = stream.PSDchart != null;
-				if (flag5)
+				if (stream.PSDchart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PSDchart);
 				}
 				stream.PSDchart = psdchart;
 				psdchart.PfsCtrl = this;
-				bool viewComposition2 = m_flowsheet.ViewComposition;
-				if (viewComposition2)
+				if (m_flowsheet.ViewComposition)
 				{
 					psdchart.Visibility = Visibility.Visible;
 				}
@@ -621,8 +564,7 @@ namespace PfsCtrl
 			}
 			else
 			{
-				bool flag6 = stream.PSDchart != null;
-				if (flag6)
+				if (stream.PSDchart != null)
 				{
 					m_displaycanvas.Children.Remove(stream.PSDchart);
 					stream.PSDchart = null;
@@ -630,7 +572,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B6 RID: 182 RVA: 0x00011B00 File Offset: 0x0000FD00
 		public void ViewComposition(Visibility visible)
 		{
 			// The flag is stored even when there is nothing to show yet, so charts added later
@@ -654,7 +595,7 @@ namespace PfsCtrl
 				if (pfsobj is Stream)
 				{
 					
-					Stream stream = (Stream)(object)pfsobj;
+					Stream stream = (Stream)pfsobj;
 					// Streams outside the shown section keep their charts unchanged.
 					if (stream.PfsStream.IsVisible(Flowsheet.Env))
 					{
@@ -673,19 +614,16 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B7 RID: 183 RVA: 0x00011BBC File Offset: 0x0000FDBC
 		public void CompositionType(string comptype)
 		{
 			bool showMass = m_flowsheet.ShowMass;
 			m_flowsheet.ShowMass = (comptype == "Mass");
-			bool showMass2 = m_flowsheet.ShowMass;
 			// Charts are refreshed only when the mass or non-mass setting actually changed.
-			if (showMass != showMass2)
+			if (showMass != m_flowsheet.ShowMass)
 			{
 				foreach (Pfsobj pfsobj in Objects)
 				{
-					bool flag3 = pfsobj is Stream;
-					if (flag3)
+					if (pfsobj is Stream)
 					{
 						((Stream)pfsobj).PropertyChanged = true;
 						((Stream)pfsobj).UpdateCharts();
@@ -694,22 +632,18 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B8 RID: 184 RVA: 0x00011C54 File Offset: 0x0000FE54
 		public void FlowRateSelected(int SelectedIndex)
 		{
 			// Index 0 is not a component; list item n maps to component n-1, so item 3 selects
 			// component 2.
-			bool flag = SelectedIndex <= 0;
-			if (!flag)
+			if (SelectedIndex > 0)
 			{
-				bool flag2 = SelectedIndex - 1 == m_curFlowsheet.CurrentComponent;
-				if (!flag2)
+				if (SelectedIndex - 1 != m_curFlowsheet.CurrentComponent)
 				{
 					m_flowsheet.SetComponent(SelectedIndex - 1);
 					foreach (Pfsobj pfsobj in Objects)
 					{
-						bool flag3 = pfsobj is Stream;
-						if (flag3)
+						if (pfsobj is Stream)
 						{
 							pfsobj.Update();
 						}
@@ -718,64 +652,53 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000B9 RID: 185 RVA: 0x00011CEC File Offset: 0x0000FEEC
 		public void FlowsheetSelected(string name)
 		{
-			bool flag = m_curFlowsheet == null || name == null;
-			if (!flag)
+			if (m_curFlowsheet != null && name != null)
 			{
-				bool flag2 = CurFlowsheetName == name;
-				if (!flag2)
+				if (CurFlowsheetName != name)
 				{
 					OpenSubflowsheet(name, false);
 				}
 			}
 		}
 
-		// Token: 0x060000BA RID: 186 RVA: 0x00011D20 File Offset: 0x0000FF20
 		public void ToggleAnimation(bool bOn)
 		{
 			m_bAnimation = bOn;
 			foreach (Pfsobj pfsobj in Objects)
 			{
-				bool flag = pfsobj is Stream;
-				if (flag)
+				if (pfsobj is Stream)
 				{
 					((Stream)pfsobj).ToggleAnimation(bOn);
 				}
 			}
 		}
 
-		// Token: 0x060000BB RID: 187 RVA: 0x00011D94 File Offset: 0x0000FF94
 		public void ToggleGrid(bool bOn)
 		{
 			GridPanel.Visibility = (bOn ? Visibility.Visible : Visibility.Hidden);
-			bool flag = bOn;
-			if (flag)
+			if (bOn)
 			{
 				SetupGrid(false, false);
 			}
 			FireEvent("GridOn", bOn.ToString());
 		}
 
-		// Token: 0x060000BC RID: 188 RVA: 0x00011DD0 File Offset: 0x0000FFD0
 		public void ToggleScale(bool bOn)
 		{
 			m_bScaleOn = bOn;
-			bool flag = bOn;
-			if (flag)
+			if (bOn)
 			{
 				SetupScale();
 			}
 			ScalePanel.Visibility = (bOn ? Visibility.Visible : Visibility.Hidden);
 		}
 
-		// Token: 0x060000BD RID: 189 RVA: 0x00011DFC File Offset: 0x0000FFFC
 		public void ToggleSnap(bool bOn)
 		{
 			m_bSnapOn = bOn;
-			bool flag = bOn;
-			if (flag)
+			if (bOn)
 			{
 				// The current grid spacing is pushed to the environment before snapping is turned
 				// on.
@@ -784,7 +707,6 @@ namespace PfsCtrl
 			m_curFlowsheet.Env.SnapOn = bOn;
 		}
 
-		// Token: 0x060000BE RID: 190 RVA: 0x00011E38 File Offset: 0x00010038
 		public void GridValue(string value)
 		{
 			// Parsing uses the invariant culture, so a value such as "2.5" is read the same in
@@ -794,18 +716,15 @@ namespace PfsCtrl
 			SetupGrid(false, false);
 		}
 
-		// Token: 0x060000BF RID: 191 RVA: 0x00011E7E File Offset: 0x0001007E
 		public void ViewAllSections(bool bViewAll)
 		{
 			m_curFlowsheet.Env.ViewAllSections = bViewAll;
 			FilterObject();
 		}
 
-		// Token: 0x060000C0 RID: 192 RVA: 0x00011E94 File Offset: 0x00010094
 		public void SectionSelected(string name)
 		{
-			bool flag = name == null;
-			if (!flag)
+			if (name != null)
 			{
 				m_curFlowsheet.ViewSection(name);
 				FilterObject();
@@ -813,91 +732,79 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C1 RID: 193 RVA: 0x00011EC4 File Offset: 0x000100C4
 		private void FilterObject()
 		{
-			List<Stream> list = new List<Stream>();
+			List<Stream> pending = new List<Stream>();
 			foreach (Pfsobj pfsobj in Objects)
 			{
 				// Section boxes and annotations are not filtered by section.
-				bool flag = pfsobj is Block && !(pfsobj is SectionBox) && !(pfsobj is Annotation);
-				if (flag)
+				if (pfsobj is Block && !(pfsobj is SectionBox) && !(pfsobj is Annotation))
 				{
-					Block block = (Block)(object)pfsobj;
-					bool flag2 = block.PfsBlock != null;
-					if (flag2)
+					Block block = (Block)pfsobj;
+					if (block.PfsBlock != null)
 					{
-						bool flag3 = block.PfsBlock.IsVisible(m_curFlowsheet.Env);
-						block.Visibility = (flag3 ? Visibility.Visible : Visibility.Hidden);
+						bool visible = block.PfsBlock.IsVisible(m_curFlowsheet.Env);
+						block.Visibility = (visible ? Visibility.Visible : Visibility.Hidden);
 					}
 				}
 				else
 				{
-					bool flag4 = pfsobj is Stream;
-					if (flag4)
+					if (pfsobj is Stream)
 					{
-						Stream stream = (Stream)(object)pfsobj;
-						int streamIndex = stream.PfsStream.StreamIndex;
-						bool flag5 = stream.PfsStream.IsVisible(m_curFlowsheet.Env);
-						stream.Visibility = (flag5 ? Visibility.Visible : Visibility.Hidden);
-						bool flag6 = stream.StreamGlobal != null;
-						if (flag6)
+						Stream stream = (Stream)pfsobj;
+						int oldIndex = stream.PfsStream.StreamIndex;
+						bool visible = stream.PfsStream.IsVisible(m_curFlowsheet.Env);
+						stream.Visibility = (visible ? Visibility.Visible : Visibility.Hidden);
+						if (stream.StreamGlobal != null)
 						{
-							stream.StreamGlobal.Visibility = (((flag5 && m_flowsheet.ViewGlobalData) ? Visibility.Visible : Visibility.Hidden));
+							stream.StreamGlobal.Visibility = (((visible && m_flowsheet.ViewGlobalData) ? Visibility.Visible : Visibility.Hidden));
 						}
-						bool flag7 = stream.PieChart != null;
-						if (flag7)
+						if (stream.PieChart != null)
 						{
-							stream.PieChart.Visibility = (((flag5 && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
+							stream.PieChart.Visibility = (((visible && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
 						}
-						bool flag8 = stream.PSDchart != null;
-						if (flag8)
+						if (stream.PSDchart != null)
 						{
-							stream.PSDchart.Visibility = (((flag5 && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
+							stream.PSDchart.Visibility = (((visible && m_flowsheet.ViewComposition) ? Visibility.Visible : Visibility.Hidden));
 						}
 						// The key is built from the section index held before any update. For
 						// stream "S5" at index 1 it is "S5_1", which is the ID a terminal created
 						// for that stream end receives.
-						string id = stream.ID + "_" + streamIndex.ToString();
-						int streamIndex2 = stream.PfsStream.StreamIndex;
-						bool flag9 = streamIndex2 != streamIndex;
-						if (flag9)
+						string id = stream.ID + "_" + oldIndex.ToString();
+						int newIndex = stream.PfsStream.StreamIndex;
+						if (newIndex != oldIndex)
 						{
 							stream.Update();
-							Pfsobj pfsobj2 = SearchObject(id, 0);
-							bool flag10 = pfsobj2 != null;
-							if (flag10)
+							Pfsobj terminal = SearchObject(id, (int)Pfsobj.PfsType.Block);
+							if (terminal != null)
 							{
-								pfsobj2.Visibility = Visibility.Hidden;
+								terminal.Visibility = Visibility.Hidden;
 							}
 							// Index 0 means no end needs a terminal, so after hiding the old one
 							// nothing new is shown.
-							bool flag11 = streamIndex2 != 0;
-							if (flag11)
+							if (newIndex != 0)
 							{
-								id = stream.ID + "_" + streamIndex2.ToString();
-								pfsobj2 = SearchObject(id, 0);
-								bool flag12 = pfsobj2 != null;
-								if (flag12)
+								id = stream.ID + "_" + newIndex.ToString();
+								terminal = SearchObject(id, (int)Pfsobj.PfsType.Block);
+								if (terminal != null)
 								{
-									pfsobj2.Visibility = Visibility.Visible;
+									terminal.Visibility = Visibility.Visible;
 								}
 								else
 								{
 									// No terminal exists yet for this end, so it is queued and
 									// created after the loop. Adding children inside the loop
 									// would change the panel while Objects is being enumerated.
-									list.Add(stream);
+									pending.Add(stream);
 								}
 							}
 						}
 						else
 						{
-							Pfsobj pfsobj3 = SearchObject(id, 0);
-							bool flag13 = pfsobj3 != null;
-							if (flag13)
+							Pfsobj terminal = SearchObject(id, (int)Pfsobj.PfsType.Block);
+							if (terminal != null)
 							{
-								pfsobj3.Visibility = (flag5 ? Visibility.Visible : Visibility.Hidden);
+								terminal.Visibility = (visible ? Visibility.Visible : Visibility.Hidden);
 							}
 						}
 					}
@@ -905,48 +812,44 @@ namespace PfsCtrl
 			}
 			// Terminals are created only after every object has been filtered. Streams are
 			// rerouted once at the end rather than once per terminal.
-			bool flag14 = list.Count > 0;
-			if (flag14)
+			if (pending.Count > 0)
 			{
-				foreach (Stream stream2 in list)
+				foreach (Stream stream in pending)
 				{
-					int streamIndex3 = stream2.PfsStream.StreamIndex;
-					int num;
-					int num2;
-					char newport = stream2.PfsStream.SectionBoxPosition(m_curFlowsheet.Env, out num, out num2);
+					int streamIndex = stream.PfsStream.StreamIndex;
+					int x;
+					int y;
+					char attrib = stream.PfsStream.SectionBoxPosition(m_curFlowsheet.Env, out x, out y);
 					// The stream index is 1-based here, while TerminalSection and Reconnect take a
 					// 0-based end; index 2 is also passed to AddTerminal as the flag for the
 					// second end.
-					string text = stream2.PfsStream.TerminalSection(m_curFlowsheet.Env, streamIndex3-1);
-					Terminal terminal = (Terminal)(object)AddTerminal(streamIndex3==2, num, num2, newport, text, null);
+					string sectionName = stream.PfsStream.TerminalSection(m_curFlowsheet.Env, streamIndex-1);
+					Terminal terminal = (Terminal)AddTerminal(streamIndex==2, x, y, attrib, sectionName, null);
 					// The ID follows the same "<stream>_<index>" form that the filter loop
 					// searches for, so the terminal is found and toggled on later passes instead
 					// of being created again.
-					terminal.ID = stream2.ID + "_" + streamIndex3.ToString();
+					terminal.ID = stream.ID + "_" + streamIndex.ToString();
 					terminal.PfsBlock.SetID(terminal.ID);
 					terminal.Icon.SetColor("Blue");
 					// The stream's source end goes to the box's outlet o1, its sink end to its inlet i1.
-					pfslib.Port port = terminal.PfsBlock.Ports[2 - streamIndex3];
-					stream2.PfsStream.Reconnect(streamIndex3-1, terminal.PfsBlock, port);
+					pfslib.Port port = terminal.PfsBlock.Ports[2 - streamIndex];
+					stream.PfsStream.Reconnect(streamIndex-1, terminal.PfsBlock, port);
 					terminal.GetHandles(false);
 				}
 				m_curFlowsheet.RerouteStreams(false);
 			}
 		}
 
-		// Token: 0x060000C2 RID: 194 RVA: 0x0001127C File Offset: 0x0001007C
 		public void PropertySelected(string type)
 		{
 			this.m_curProperty = 0;
-			bool flag = type == "Temperature";
-			if (flag)
+			if (type == "Temperature")
 			{
 				this.m_curProperty = 1;
 			}
 			else
 			{
-				bool flag2 = type == "Pressure";
-				if (flag2)
+				if (type == "Pressure")
 				{
 					this.m_curProperty = 2;
 				}
@@ -954,31 +857,26 @@ namespace PfsCtrl
 			ApplyProperty();
 		}
 
-		// Token: 0x060000C3 RID: 195 RVA: 0x000112C4 File Offset: 0x000100C4
 		private void ApplyProperty()
 		{
 			// Objects builds a fresh list on each call, so it never yields null; an empty panel
 			// gives an empty list.
-			bool flag = Objects == null;
-			if (!flag)
+			if (Objects != null)
 			{
 				foreach (Pfsobj pfsobj in Objects)
 				{
-					bool flag2 = pfsobj is Stream;
-					if (flag2)
+					if (pfsobj is Stream)
 					{
-						((Stream)(object)pfsobj).PfsStream.ShownProperty = m_curProperty;
+						((Stream)pfsobj).PfsStream.ShownProperty = m_curProperty;
 						pfsobj.Update();
 					}
 				}
 			}
 		}
 
-		// Token: 0x060000C4 RID: 196 RVA: 0x00006AD4 File Offset: 0x00004CD4
 		private void ChangeIconParameters(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Block;
-			if (flag)
+			if (m_curObject != null && m_curObject is Block)
 			{
 				Block block = m_curObject as Block;
 				UnsetCurObject();
@@ -1013,7 +911,6 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000C5 RID: 197 RVA: 0x000124CC File Offset: 0x000106CC
 		public void EditLibraryIcon(string iconname, XmlNode node = null, string modelname = null)
 		{
 			IconEdit iconEdit = new IconEdit(this);
@@ -1022,13 +919,11 @@ namespace PfsCtrl
 			iconEdit.ShowDialog();
 		}
 
-		// Token: 0x060000C6 RID: 198 RVA: 0x00012520 File Offset: 0x00010720
 		public void EditIcon(Block block)
 		{
-			bool flag = block is Annotation;
-			if (flag)
+			if (block is Annotation)
 			{
-				((Annotation)(object)block).HighlightTarget();
+				((Annotation)block).HighlightTarget();
 			}
 			UnsetCurObject();
 			IconEdit iconEdit = new IconEdit(this);
@@ -1037,29 +932,24 @@ namespace PfsCtrl
 			iconEdit.ShowDialog();
 		}
 
-		// Token: 0x060000C7 RID: 199 RVA: 0x00012580 File Offset: 0x00010780
 		private void EditIcon(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Block;
-			if (flag)
+			if (m_curObject != null && m_curObject is Block)
 			{
 				Block block = m_curObject as Block;
 				this.EditIcon(block);
 			}
 		}
 
-		// Token: 0x060000C8 RID: 200 RVA: 0x000125B4 File Offset: 0x000107B4
 		private void Reconnect(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Terminal;
-			if (flag)
+			if (m_curObject != null && m_curObject is Terminal)
 			{
-				Terminal terminal = (Terminal)(object)m_curObject;
+				Terminal terminal = (Terminal)m_curObject;
 				Reconnect(terminal, false);
 			}
 		}
 
-		// Token: 0x060000C9 RID: 201 RVA: 0x000125E8 File Offset: 0x000107E8
 		public void Reconnect(Terminal terminal, bool doubleclicked)
 		{
 			UnsetCurObject();
@@ -1072,13 +962,13 @@ namespace PfsCtrl
 			// used.
 			if (stream.PfsStream.m_nTerminal == 3)
 			{
-				string text = stream.ID + ((terminal.EndType == 0) ? "p" : "f");
-				block = (Block)(object)SearchObject(text, 0);
+				string name = stream.ID + ((terminal.EndType == (int)EndType.INLET) ? "p" : "f");
+				block = (Block)SearchObject(name, (int)Pfsobj.PfsType.Block);
 			}
 			else
 			{
-				string text2 = (terminal.EndType == 0) ? stream.PfsStream.SinkBlock : stream.PfsStream.SourceBlock;
-				block = (Block)(object)SearchObject(text2, 0);
+				string name = (terminal.EndType == (int)EndType.INLET) ? stream.PfsStream.SinkBlock : stream.PfsStream.SourceBlock;
+				block = (Block)SearchObject(name, (int)Pfsobj.PfsType.Block);
 			}
 			
 			// The port is taken from the other end: end type 0 reads m_pPort[1] and end type 1
@@ -1086,17 +976,15 @@ namespace PfsCtrl
 			string iconPortName = stream.PfsStream.m_pPort[1 - terminal.EndType].Port.IconPortName;
 			
 			Connector connector = null;
-			bool flag = block is Tee;
-			if (flag)
+			if (block is Tee)
 			{
-				connector = ((Tee)(object)block).FindConnector(iconPortName, ((pfslib.Block)stream.PfsStream).m_ModelName);
+				connector = ((Tee)block).FindConnector(iconPortName, stream.PfsStream.m_ModelName);
 			}
 			else
 			{
-				bool flag2 = block is Terminal;
-				if (flag2)
+				if (block is Terminal)
 				{
-					connector = ((Terminal)(object)block).FindConnector(terminal.EndType, ((pfslib.Block)stream.PfsStream).m_ModelName);
+					connector = ((Terminal)block).FindConnector(terminal.EndType, stream.PfsStream.m_ModelName);
 				}
 				else
 				{
@@ -1106,24 +994,21 @@ namespace PfsCtrl
 			
 			// When no matching connector is found, nothing happens and the cursor mode is left as
 			// it was.
-			bool flag3 = connector == null;
-			if (!flag3)
+			if (connector != null)
 			{
 				Cursor = m_ConnectCursor;
 				m_reconnectingTerminal = terminal;
 				m_reconnectingStream = stream;
 				// Mode 7 is used for a double-click start and 8 for a menu start. The terminal and
 				// stream are stored before the connect begins so that the connect can find them.
-				SetCursorMode(doubleclicked ? 7 : 8);
+				SetCursorMode(doubleclicked ? 7 : (int)CursorModeEnum.Connect);
 				StartConnect(block, connector);
 			}
 		}
 
-		// Token: 0x060000CA RID: 202 RVA: 0x00012710 File Offset: 0x00010910
 		private void DeleteNumber(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject != null && m_curObject is Block;
-			if (flag)
+			if (m_curObject != null && m_curObject is Block)
 			{
 				Block block = m_curObject as Block;
 				block.PfsBlock.ClearDisplayName();
@@ -1131,31 +1016,26 @@ namespace PfsCtrl
 			}
 		}
 
-		// Token: 0x060000CB RID: 203 RVA: 0x00012750 File Offset: 0x00010950
 		private void AttachAnnotation(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject is Annotation;
-			if (flag)
+			if (m_curObject is Annotation)
 			{
-				m_attachObject = (Annotation)(object)m_curObject;
+				m_attachObject = (Annotation)m_curObject;
 				Cursor = Cursors.Hand;
 				// Mode 15 is set directly, skipping SetCursorMode, so no cursor cleanup or events
 				// occur; the next click is taken as the attach target.
-				m_curCursorMode = 15;
+				m_curCursorMode = (int)CursorModeEnum.Dropper;
 			}
 		}
 
-		// Token: 0x060000CC RID: 204 RVA: 0x00012788 File Offset: 0x00010988
 		private void DetachAnnotation(object sender, RoutedEventArgs e)
 		{
-			bool flag = m_curObject is Annotation;
-			if (flag)
+			if (m_curObject is Annotation)
 			{
-				((Annotation)(object)m_curObject).DetachTarget();
+				((Annotation)m_curObject).DetachTarget();
 			}
 		}
 
-		// Token: 0x060000CD RID: 205 RVA: 0x000127B8 File Offset: 0x000109B8
 		public void ContextMenu_Loaded(object sender, RoutedEventArgs e)
 		{
 			MenuItem menuItem = (MenuItem)sender;
@@ -1167,8 +1047,7 @@ namespace PfsCtrl
 				// Grid items are disabled only during a multi-page print preview.
 				menuItem.IsEnabled = (!m_bPrintPreview || !m_bMultiPagePreview);
 				
-				bool flag = menuItem.IsChecked && m_showngrid != 0.0;
-				if (flag)
+				if (menuItem.IsChecked && m_showngrid != 0.0)
 				{
 					// The invariant culture keeps the decimal point fixed in the header; a spacing
 					// of 2.5 shows as "Show Grid (grid = 2.5)".
@@ -1181,45 +1060,44 @@ namespace PfsCtrl
 			}
 			else
 			{
-				string name2 = menuItem.Name;
-				if (name2 == "PrintPreviewMenu")
+				if (name == "PrintPreviewMenu")
 				{
 					menuItem.IsChecked = m_bPrintPreview;
 				}
 				else
 				{
-					string a = (string)menuItem.Header;
-					if (a == "Paste")
+					string header = (string)menuItem.Header;
+					if (header == "Paste")
 					{
 						// Paste is enabled only while the clipboard holds data in the "PfsXml"
 						// format.
 						menuItem.IsEnabled = Clipboard.ContainsData("PfsXml");
-					}else if (a == "Delete")
+					}else if (header == "Delete")
 					{
-						DependencyObject dependencyObject = ((ContextMenu)menuItem.Parent).PlacementTarget;
+						DependencyObject target = ((ContextMenu)menuItem.Parent).PlacementTarget;
 						
 						// Delete needs an unlocked flowsheet and, for a label or a cloud's text, a
 						// deletable one.
 						menuItem.IsEnabled = !Locked;
-						if (dependencyObject is Label)
+						if (target is Label)
 						{
-							menuItem.IsEnabled = !Locked && ((Label)dependencyObject).PfsText.GetID().StartsWith("Text");
+							menuItem.IsEnabled = !Locked && ((Label)target).PfsText.GetID().StartsWith("Text");
 						}
 						else
 						{
-							if (dependencyObject is IconCtrl.Text)
+							if (target is IconCtrl.Text)
 							{
-								menuItem.IsEnabled = !Locked && ((IconCtrl.Text)dependencyObject).OnCloud == null;
+								menuItem.IsEnabled = !Locked && ((IconCtrl.Text)target).OnCloud == null;
 							}
 						}
 					}
 					else
 					{
-						if (a == "Pull Up" || a == "Push Down")
+						if (header == "Pull Up" || header == "Push Down")
 						{
 							menuItem.IsEnabled = !Locked;
 						}
-						else if (a == "Attach")
+						else if (header == "Attach")
 						{
 							if (m_curObject != null)
 							{
@@ -1228,45 +1106,45 @@ namespace PfsCtrl
 								menuItem.IsEnabled = !((Annotation)m_curObject).IsAttached;
 							}
 						}
-						else if (a == "Detach")
+						else if (header == "Detach")
 						{
 							if (m_curObject != null)
 							{
 								menuItem.IsEnabled = ((Annotation)m_curObject).IsAttached;
 							}
 						}
-						else if (a == "Grid")
+						else if (header == "Grid")
 						{
 							menuItem.IsEnabled = (!m_bPrintPreview || !m_bMultiPagePreview);
 						}
-						else if (a == "Show Grid")
+						else if (header == "Show Grid")
 						{
 							menuItem.IsChecked = (GridPanel.Visibility == Visibility.Visible);
 							menuItem.IsEnabled = (!m_bPrintPreview || !m_bMultiPagePreview);
 						}
-						else if (a == "Snap to Grid")
+						else if (header == "Snap to Grid")
 						{
 							menuItem.IsChecked = m_bSnapOn;
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Show Scale")
+						else if (header == "Show Scale")
 						{
 							menuItem.IsChecked = m_bScaleOn;
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Zoom Fit")
+						else if (header == "Zoom Fit")
 						{
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Zoom Area")
+						else if (header == "Zoom Area")
 						{
 							menuItem.IsEnabled = !m_bPrintPreview;
 						}
-						else if (a == "Zoom Previous")
+						else if (header == "Zoom Previous")
 						{
 							menuItem.IsEnabled = (ZoomSaved && !m_bPrintPreview);
 						}
-						else if (a == "Properties")
+						else if (header == "Properties")
 						{
 							menuItem.IsEnabled = !Locked;
 						}

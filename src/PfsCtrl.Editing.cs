@@ -66,7 +66,7 @@ namespace PfsCtrl
                     break;
 
                 case "Zoom Area":
-                    SetCursorMode(21);
+                    SetCursorMode((int)CursorModeEnum.ZoomArea);
                     break;
 
                 case "Zoom Out":
@@ -341,7 +341,7 @@ namespace PfsCtrl
                         }
                         else
                         {
-                            terminal |= 1;
+                            terminal |= (int)Block.TerminalFlag.Source;
                             xsource.InnerText = str_name;
                         }
 
@@ -354,7 +354,7 @@ namespace PfsCtrl
                         }
                         else
                         {
-                            terminal |= 2;
+                            terminal |= (int)Block.TerminalFlag.Sink;
                             xsink.InnerText = str_name;
                         }
 
@@ -523,7 +523,7 @@ namespace PfsCtrl
                 attrib = (side == 0 ? 'r' : 'l');
             }
 
-            var term = AddTerminal(side == 1, x, y, attrib, null, ((pfslib.Block)stream.PfsStream).m_ModelName);
+            var term = AddTerminal(side == 1, x, y, attrib, null, stream.PfsStream.m_ModelName);
             string name = stream.ID;
             // The new terminal takes the suffix of its end, "f" at the source and "p" at the sink,
             // as every terminal does, so Reconnect finds the other end's terminal by that name.
@@ -578,7 +578,7 @@ namespace PfsCtrl
             // delete, and that stream's control is removed here before reconnecting.
             if ((stream.PfsStream.m_pPort[side].Port.Block is pfslib.Tee) && ((pfslib.Tee)stream.PfsStream.m_pPort[side].Port.Block).CheckRemoval(m_curFlowsheet, stream.PfsStream, out string removedStreamName))
             {
-                Stream removal = SearchObject(removedStreamName, 1) as Stream;
+                Stream removal = SearchObject(removedStreamName, (int)Pfsobj.PfsType.Stream) as Stream;
                 if (removal != null)
                 {
                     DeleteObject(removal);
@@ -614,7 +614,7 @@ namespace PfsCtrl
                 id = stream.PfsStream.m_pPort[side].Port.Block.GetID();
             }
 
-            var target = (Block)SearchObject(id, 0);
+            var target = (Block)SearchObject(id, (int)Pfsobj.PfsType.Block);
             if (target != null)
             {
                 target.MoveConnection(stream);
@@ -747,13 +747,13 @@ namespace PfsCtrl
             var transform = new TransformGroup();
             transform.Children.Add(new ScaleTransform(1, 1));
             transform.Children.Add(new TranslateTransform(0, 0));
-            var service = PfsRootPanel;
-            service.RenderTransform = transform;
+            var pfsroot = PfsRootPanel;
+            pfsroot.RenderTransform = transform;
             ScrollViewer viewer = this.Parent as ScrollViewer;
-            service.Width = viewer.ViewportWidth;
-            service.Height = viewer.ViewportHeight;
-            RootPanel.Width = service.Width;
-            RootPanel.Height = service.Height;
+            pfsroot.Width = viewer.ViewportWidth;
+            pfsroot.Height = viewer.ViewportHeight;
+            RootPanel.Width = pfsroot.Width;
+            RootPanel.Height = pfsroot.Height;
             PreviewPanel.Width = RootPanel.Width;
             PreviewPanel.Height = RootPanel.Height;
             viewer.ScrollToHorizontalOffset(0);
@@ -804,7 +804,7 @@ namespace PfsCtrl
                 }
                 else
                 {
-                    model = (m_icontype != 1 ? "PROD.MATERIAL" : "MaterialStream.Product");
+                    model = (m_icontype != (int)Block.IconTypeEnum.Process ? "PROD.MATERIAL" : "MaterialStream.Product");
                 }
 
                 if (attrib == 'u')
@@ -834,7 +834,7 @@ namespace PfsCtrl
                 }
                 else
                 {
-                    model = (m_icontype != 1 ? "FEED.MATERIAL" : "MaterialStream.Feed");
+                    model = (m_icontype != (int)Block.IconTypeEnum.Process ? "FEED.MATERIAL" : "MaterialStream.Feed");
                 }
 
                 if (attrib == 'u')
@@ -890,11 +890,9 @@ namespace PfsCtrl
         private void GenTerminal(int side, pfslib.Stream stream)
         {
             var block = new Terminal(this);
-            {
-                block.Style = Resources["Block"] as Style;
-                block.EndType = side;
-                block.Container = this;
-            };
+            block.Style = Resources["Block"] as Style;
+            block.EndType = side;
+            block.Container = this;
             block.PfsBlock = stream.m_pPort[side].Port.Block;
             if (side == (int)EndType.INLET)
             {

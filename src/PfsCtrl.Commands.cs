@@ -194,7 +194,7 @@ namespace PfsCtrl
         {
             // Group management is offered only for icon type 3. Otherwise the method returns false
             // without opening a dialog.
-            if (m_icontype != 3)
+            if (m_icontype != (int)Block.IconTypeEnum.KineticReaction)
                 return false;
 
             // A closed dialog cannot be shown again, so a new one is created whenever the old one
@@ -633,7 +633,7 @@ namespace PfsCtrl
 
         internal void DragBlock(Block block, MouseButtonEventArgs e)
         {
-            if (m_curCursorMode == 21)
+            if (m_curCursorMode == (int)CursorModeEnum.ZoomArea)
                 return;
 
             // check is the other drag or relocation
@@ -657,7 +657,7 @@ namespace PfsCtrl
                     Panel.SetZIndex(segment, -50);
                     Panel.SetZIndex((UIElement)segment.Parent, -50);
                 }
-                else if(m_icontype != 3)
+                else if(m_icontype != (int)Block.IconTypeEnum.KineticReaction)
                     Panel.SetZIndex(terminal, -50);
             }
             m_dragBlock = block;
@@ -850,7 +850,7 @@ namespace PfsCtrl
         {
             // A locked diagram or cursor mode 21 blocks stream dragging. Blocks check only mode
             // 21.
-            if (m_bLocked || m_curCursorMode == 21)
+            if (m_bLocked || m_curCursorMode == (int)CursorModeEnum.ZoomArea)
                 return;
 
             // check is the other drag or relocation
@@ -931,7 +931,7 @@ namespace PfsCtrl
         internal void DragLabel(Label label, double x, double y)
         {
             // Labels cannot be dragged while objects are selected or in cursor mode 21.
-            if (m_curCursorMode == 21 || Selected.Count > 0)
+            if (m_curCursorMode == (int)CursorModeEnum.ZoomArea || Selected.Count > 0)
                 return;
 
             m_dragLabel = label;
