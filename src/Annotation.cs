@@ -27,8 +27,8 @@ namespace PfsCtrl
 		internal void AttachTarget(TagObj obj)
 			{
 			m_attachTarget = obj;
-			// A block target attaches directly; a stream target is attached through its PfsStream
-			// cast to a block, so both share the same attach and context-mapping path.
+			// A block target attaches directly; a stream target is attached through its PfsStream,
+			// so both share the same attach and context-mapping path.
 			if (obj is Block)
 				{
 				(PfsBlock as pfslib.Annotation).AttachTo((obj as Block).PfsBlock);
@@ -39,9 +39,9 @@ namespace PfsCtrl
 				}
 			else if (obj is Stream)
 				{
-				(PfsBlock as pfslib.Annotation).AttachTo((pfslib.Block)(obj as Stream).PfsStream);
+				(PfsBlock as pfslib.Annotation).AttachTo((obj as Stream).PfsStream);
 				if (Icon.SmartIcon)
-					((pfslib.Block)(obj as Stream).PfsStream).MapAdsContext(Icon.SmartIconContext);
+					(obj as Stream).PfsStream.MapAdsContext(Icon.SmartIconContext);
 				}
 			}
 		internal void DetachTarget()
@@ -49,7 +49,7 @@ namespace PfsCtrl
 			// Highlight must run before the reference is cleared; calling this with no target
 			// throws, so check IsAttached first.
 			m_attachTarget.Highlight (3, true);
-			(PfsBlock as pfslib.Annotation).AttachTo ((pfslib.Block)null);
+			(PfsBlock as pfslib.Annotation).AttachTo (null);
 			m_attachTarget.Detach (this);
 			m_attachTarget = null;
 			if (Icon.SmartIcon)
@@ -68,7 +68,7 @@ namespace PfsCtrl
 				if (m_attachTarget is Block)
 					(m_attachTarget as Block).PfsBlock.MapAdsContext(Icon.SmartIconContext);
 				else if (m_attachTarget is Stream)
-					((pfslib.Block)(m_attachTarget as Stream).PfsStream).MapAdsContext(Icon.SmartIconContext);
+					(m_attachTarget as Stream).PfsStream.MapAdsContext(Icon.SmartIconContext);
 				}
 			}
 		private void ClearAdsContext (XmlNode context)

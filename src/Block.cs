@@ -137,7 +137,7 @@ namespace PfsCtrl
         {
             // The touch count gathered here decides whether a gesture is a move or flick (one
             // finger) or a rotate or resize (two fingers). ManipulationCompleted clears it.
-            m_touchPoints.Add(e.GetTouchPoint((IInputElement)this));
+            m_touchPoints.Add(e.GetTouchPoint(this));
         }
 
         private void Block_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
@@ -308,7 +308,7 @@ namespace PfsCtrl
             }
             // Reporting deltas relative to the container keeps translations stable while the
             // block's own transform changes under the finger.
-            e.ManipulationContainer = (IInputElement)m_container;
+            e.ManipulationContainer = m_container;
             e.Handled = true;
             // This resets the gesture state for each manipulation: the relative scale, the flick
             // state and the icon scale that resize previews build on.
@@ -367,22 +367,19 @@ namespace PfsCtrl
                     this.MoveConnections();
                     return;
                 }
-                if (PfsBlock.KBaseRoot != null)
+                XmlNode node = PfsBlock.KBaseRoot;
+                //Menu or View Results
+                XmlNode vnode = node.SelectSingleNode("Verbs/Verb[@verbID='7']");
+                if (vnode == null)
                 {
-                    XmlNode node = PfsBlock.KBaseRoot;
-                    //Menu or View Results
-                    XmlNode vnode = node.SelectSingleNode("Verbs/Verb[@verbID='7']");
-                    if (vnode == null)
-                    {
-                        vnode = node.SelectSingleNode("Verbs/Verb[@verbID='8']");
-                    }
-                    if (vnode != null)
-                    {
-                        string name = vnode.Attributes["name"] != null ?
-                            vnode.Attributes["name"].Value : "Menu";
-                        m_container.CurrentFlowsheet.ExecExternalCommand(PfsBlock, name);
-                        vnode.Attributes["state"].Value = "fired";
-                    }
+                    vnode = node.SelectSingleNode("Verbs/Verb[@verbID='8']");
+                }
+                if (vnode != null)
+                {
+                    string name = vnode.Attributes["name"] != null ?
+                        vnode.Attributes["name"].Value : "Menu";
+                    m_container.CurrentFlowsheet.ExecExternalCommand(PfsBlock, name);
+                    vnode.Attributes["state"].Value = "fired";
                 }
             }
         }
@@ -937,12 +934,9 @@ namespace PfsCtrl
             {
                 return;
             }
-            if (m_container != null)
+            if (m_container.Locked || m_container.CursorMode != CursorMode.MOVE)
             {
-                if (m_container.Locked || m_container.CursorMode != CursorMode.MOVE)
-                {
-                    return;
-                }
+                return;
             }
             if (Label != null)
             {
@@ -1043,7 +1037,7 @@ namespace PfsCtrl
                         m_bBrowsed = true;
                         Icon.SetColor("Red");
                         m_portselector = new PortSelector();
-                        string streamtype = ((pfslib.Block)m_container.DraggingTerminal.Stream.PfsStream).m_ModelName;
+                        string streamtype = m_container.DraggingTerminal.Stream.PfsStream.m_ModelName;
                         m_portselector.SetIcon(this, m_container.DraggingTerminal.EndType,
                             streamtype, Flowsheet.Env);
                         Children.Insert(0, m_portselector);
@@ -1284,7 +1278,7 @@ namespace PfsCtrl
         /// <returns></returns>
         internal virtual bool ConnectStream(Stream stream, int endtype)
         {
-            CreateConnectionDialog(endtype, null, false, ((pfslib.Block)stream.PfsStream).m_ModelName);
+            CreateConnectionDialog(endtype, null, false, stream.PfsStream.m_ModelName);
             m_dialog.ShowDialog();
             if (m_dialog.SelectedPort != null)
             {
@@ -1349,7 +1343,7 @@ namespace PfsCtrl
         }
         internal void MoveConnection(Stream stream)
         {
-            CreateConnectionDialog(-1, stream, true, ((pfslib.Block)stream.PfsStream).m_ModelName);
+            CreateConnectionDialog(-1, stream, true, stream.PfsStream.m_ModelName);
             m_dialog.ShowDialog();
             if (m_dialog.MovedPorts.Count > 0)
             {

@@ -20,7 +20,6 @@ namespace PfsCtrl
 
 	protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
 	{
-	    var pfsStream = PfsStream;
 	}
 
 	protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)

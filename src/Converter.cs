@@ -43,7 +43,7 @@ namespace PfsCtrl
             else
             {
                 RPNCalculator rpncal = new RPNCalculator();
-                double val = rpncal.Calculate(null, (string)value, (string)parameter);
+                double val = rpncal.Calculate(null, (string)value, expr);
                 return val.ToString(culture);
             }
         }

@@ -172,7 +172,7 @@ namespace PfsCtrl {
 			// XAML order. Each child is removed from the parsed canvas first because a WPF element
 			// can have only one parent.
 			for (int i = canvas.Children.Count - 1; i >= 0; i--) {
-				UIElement newelement = (UIElement)canvas.Children[i];
+				UIElement newelement = canvas.Children[i];
 				canvas.Children.Remove(newelement);
 				if (newelement is Label) {
 					Label label = (Label)newelement;
@@ -364,7 +364,7 @@ namespace PfsCtrl {
 			} else {
 				_drawattribselector.Load(element);
 			}
-			bool r = (bool) _drawattribselector.ShowDialog();
+			_drawattribselector.ShowDialog();
 		}
 
 		public void SelectArea(System.Drawing.Rectangle rect) {
@@ -551,7 +551,7 @@ namespace PfsCtrl {
 					if (_curElement.OnCloud != null) {
 						// A move of a cloud's text is recorded against the cloud's model entry,
 						// because the text has none of its own.
-						_flowsheet.AddToHistory(pfslib.HistoryCode.Geometry, pfslib.HistorySubcode.MoveCloudText, _elementsmap[(Element)_curElement.OnCloud], null, false);
+						_flowsheet.AddToHistory(pfslib.HistoryCode.Geometry, pfslib.HistorySubcode.MoveCloudText, _elementsmap[_curElement.OnCloud], null, false);
 					} else {
 						_flowsheet.AddToHistory(pfslib.HistoryCode.Geometry, pfslib.HistorySubcode.MoveElement, _elementsmap[_curElement], null, false);
 					}
@@ -901,7 +901,6 @@ namespace PfsCtrl {
 
 		void cloudtext_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) {
 			Text t = (Text) sender;
-            var text = t.TextBox.Text;
 			// A history entry is written only when the text value was actually set. The model is
 			// updated either way.
 			if (t._valueset) {
@@ -1305,7 +1304,7 @@ namespace PfsCtrl {
 					}
 					break;
 				case "HandleSelected":
-					_curElement = (Element)element;
+					_curElement = element;
 					_inResize = true;
 					_handle = e.Value;
 					break;

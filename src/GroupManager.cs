@@ -189,7 +189,7 @@ namespace PfsCtrl
 					List<string> chgtags = new List<string>();
 					if (_stream != null)
 					{
-						((pfslib.Block)_stream.PfsStream).ChangeGroup(_curtype, newname, ref chgtags);
+						_stream.PfsStream.ChangeGroup(_curtype, newname, ref chgtags);
 					}
 					if (_block != null)
 					{
@@ -418,7 +418,7 @@ namespace PfsCtrl
         private void EmphasizeStream(bool on)
         {
             List<string> chgtags = new List<string>();
-            ((pfslib.Block)_stream.PfsStream).ChangeGroup(_curtype, null, ref chgtags);
+            _stream.PfsStream.ChangeGroup(_curtype, null, ref chgtags);
             foreach (string tag in chgtags)
             {
                 Stream block = (Stream)_ctrl.SearchObject(tag, 1);
@@ -438,7 +438,6 @@ namespace PfsCtrl
             TextBox box = (TextBox)sender;
             if (box.DataContext == GroupList.SelectedItem)
             {
-                object obj = GroupList.SelectedItem;
                 box.IsReadOnly = false;
                 box.Background = Brushes.Beige;
                 box.BorderThickness = new Thickness(1);

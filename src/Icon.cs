@@ -232,8 +232,8 @@ namespace PfsCtrl
 							// Owner must be set after direction so the handle picks the right
 							// resize cursor.
 							h.Owner = Owner;
-							Canvas.SetTop((UIElement)h, y);
-							Canvas.SetLeft((UIElement)h, x);
+							Canvas.SetTop(h, y);
+							Canvas.SetLeft(h, x);
 							canvas.Children.Add(h);
 							m_handles.Add(h);
 						}
@@ -334,8 +334,7 @@ namespace PfsCtrl
 							m_connectors.Add(c);
 						}
 						innercanvas.Children.Remove(c);
-						Transform t = c.RenderTransform;
-						TransformGroup tg3 = (TransformGroup)t;
+						TransformGroup tg3 = (TransformGroup)c.RenderTransform;
                         tg3.Children.Add(tg2);
 						tg3.Children.Add(tg1);
 						c.RenderTransform = tg3;

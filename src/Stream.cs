@@ -83,7 +83,7 @@ namespace PfsCtrl
             m_storyboard.Children.Add(anim);
             // Begin is called as controllable so that Pause and Resume work later. If animation is
             // off, it is started and paused at once.
-            m_storyboard.Begin(this, true); ;
+            m_storyboard.Begin(this, true);
             if (!m_bAnimated)
             {
                m_storyboard.Pause(this);
@@ -269,12 +269,12 @@ namespace PfsCtrl
             Group group = (Group)Parent;
             if (group.type == "Pipeline")
             {
-               ((GroupObj)(PfsStream.Pipeline)).DeleteMember(PfsStream, false);
+               PfsStream.Pipeline.DeleteMember(PfsStream, false);
                group.RemoveMember(this, true);
             }
             else if (group.type == "Loop")
             {
-               ((GroupObj)(PfsStream.Loop)).DeleteMember(PfsStream, false);
+               PfsStream.Loop.DeleteMember(PfsStream, false);
                group.RemoveMember(this, true);
             }
          }
@@ -759,7 +759,7 @@ namespace PfsCtrl
          PfsStream.GenChartsXaml(m_container.CurrentFlowsheet.Env, writer);
 
          writer.WriteLine("</Canvas>");
-         writer.Flush(); ;
+         writer.Flush();
 
          str.Position = 0;
 
@@ -790,7 +790,7 @@ namespace PfsCtrl
          StreamWriter writer = new StreamWriter(str);
 
          m_pfsStream.GenDetailXaml(m_container.CurrentFlowsheet.Env, writer);
-         writer.Flush(); ;
+         writer.Flush();
          str.Position = 0;
 
          Canvas canvas = XamlReader.Load(str) as Canvas;
@@ -975,7 +975,7 @@ namespace PfsCtrl
          StreamWriter writer = new StreamWriter(str);
 
          m_pfsStream.GenHandleXaml(writer, "PfsCtrl");
-         writer.Flush(); ;
+         writer.Flush();
          str.Position = 0;
 
          Canvas canvas = XamlReader.Load(str) as Canvas;
@@ -1795,7 +1795,7 @@ namespace PfsCtrl
          MemoryStream str = new MemoryStream();
          StreamWriter writer = new StreamWriter(str);
          m_pfsStream.GenPSDChart(m_container.CurrentFlowsheet.Env, writer, sdx, sdy, va, true, false);
-         writer.Flush(); ;
+         writer.Flush();
          str.Position = 0;
 
          Canvas canvas = XamlReader.Load(str) as Canvas;
@@ -1824,7 +1824,7 @@ namespace PfsCtrl
          MemoryStream str = new MemoryStream();
          StreamWriter writer = new StreamWriter(str);
          string result = m_pfsStream.GenPieChart(m_container.CurrentFlowsheet.Env, writer, sdx, sdy, va);
-         writer.Flush(); ;
+         writer.Flush();
          str.Position = 0;
 
          // An empty result means there is no composition data, and the XAML is not parsed.
@@ -1885,7 +1885,7 @@ namespace PfsCtrl
          MemoryStream str = new MemoryStream();
          StreamWriter writer = new StreamWriter(str);
          writer.WriteLine(data);
-         writer.Flush();;
+         writer.Flush();
          str.Position = 0;
 
          Canvas canvas = XamlReader.Load(str) as Canvas;

@@ -108,7 +108,7 @@ namespace PfsCtrl
         {
             if (Parent is Group && ((Group)Parent).type == "Pipeline")
             {
-                ((pfslib.GroupObj)PfsBlock.Pipeline).DeleteMember(PfsBlock, false);
+                PfsBlock.Pipeline.DeleteMember(PfsBlock, false);
             }
 
             foreach (pfslib.Port port in PfsBlock.Ports)
