@@ -878,7 +878,7 @@ namespace PfsCtrl
             {
                 return;
             }
-            if (m_pfsBlock.m_nTerminal != 0)
+            if (m_pfsBlock.m_nTerminal != (int)TerminalFlag.None)
             {
                 return;
             }
@@ -955,7 +955,7 @@ namespace PfsCtrl
                     Handle h = m_icons[0].SelectedHandle();
                     m_container.ResizeIcon(h);
                 }
-                else if (m_curHandle == 3)
+                else if (m_curHandle == Handle.HandleType.RESIZE)
                 {
                     m_container.ResizeBlock(this);
                 }

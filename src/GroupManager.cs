@@ -421,7 +421,7 @@ namespace PfsCtrl
             _stream.PfsStream.ChangeGroup(_curtype, null, ref chgtags);
             foreach (string tag in chgtags)
             {
-                Stream block = (Stream)_ctrl.SearchObject(tag, 1);
+                Stream block = (Stream)_ctrl.SearchObject(tag, (int)Pfsobj.PfsType.Stream);
                 if (block != null)
                 {
                     block.Emphasize(on);

@@ -212,7 +212,7 @@ namespace PfsCtrl
 				b.SelectedHandle = m_type;
 				// Type 3 on a block starts a resize, while other types only record the selected
 				// handle.
-				if (m_type == 3)
+				if (m_type == HandleType.RESIZE)
 					b.Container.ResizeBlock(b);
 			}
 			else if (m_parent is Stream)

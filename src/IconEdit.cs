@@ -80,8 +80,8 @@ namespace PfsCtrl
 				_panel.IconDoc = _iconlib.IconDoc;
                 // IconType 3 is handled as the PID/KBase editor and types 4 and 5 as ABE. The same
                 // mapping appears in Loaded, Save and Load.
-                _panel.Icon.KBase = _iconlib.IconType == 3;
-                _panel.Icon.ABE = _iconlib.IconType == 4 || _iconlib.IconType == 5;
+                _panel.Icon.KBase = _iconlib.IconType == (int)Block.IconTypeEnum.KineticReaction;
+                _panel.Icon.ABE = _iconlib.IconType == (int)Block.IconTypeEnum.ABEProcess || _iconlib.IconType == (int)Block.IconTypeEnum.ABEPID;
                 _panel.Icon.GradientsNode = _iconlib.GradientsNode;
 				_panel.LoadGradientBase(_iconlib.GradientsNode);
                 // The namespace manager is built once from the node's own name table, with prefix
@@ -91,7 +91,7 @@ namespace PfsCtrl
                     _nsmgr = new XmlNamespaceManager(_node.OwnerDocument.NameTable);
                     _nsmgr.AddNamespace("y", defaultNS);
                 }
-				if (_iconlib.IconType == 3)
+				if (_iconlib.IconType == (int)Block.IconTypeEnum.KineticReaction)
                 {
                     Title = "PID Icon Editor";
                     XmlNode prototype = _iconlib.IconDoc.SelectSingleNode("/y:IconLibrary/y:Category[@displayName='Line Types']", _nsmgr);
@@ -110,7 +110,7 @@ namespace PfsCtrl
 					XmlNode modelnode;
 					// Ports come from the icon node itself for type 4 or a detached node.
 					// Otherwise they come from the first sibling in the icon's category.
-					if (_iconlib.IconType == 4 || _node.ParentNode == null)
+					if (_iconlib.IconType == (int)Block.IconTypeEnum.ABEProcess || _node.ParentNode == null)
 						modelnode = _node;
 					else
 						modelnode = _node.ParentNode.FirstChild;
@@ -132,9 +132,9 @@ namespace PfsCtrl
 			_panel.Height = Container.ActualHeight;
 			Container.Children.Add(_panel);
             _panel.SaveIcon += new EventHandler(_panel_SaveIcon);
-            if (_iconlib.IconType == 3)
+            if (_iconlib.IconType == (int)Block.IconTypeEnum.KineticReaction)
                 _panel.SetKBase(true, true, false);
-            else if (_iconlib.IconType == 4 || _iconlib.IconType == 5)
+            else if (_iconlib.IconType == (int)Block.IconTypeEnum.ABEProcess || _iconlib.IconType == (int)Block.IconTypeEnum.ABEPID)
 			    _panel.SetKBase(false, false, true);
             else
             _panel.SetKBase(false, false, false);
@@ -153,7 +153,7 @@ namespace PfsCtrl
         private bool Save(bool indirect)
         {
 			bool nocancel = true;
-			if (_iconlib.IconType == 3)
+			if (_iconlib.IconType == (int)Block.IconTypeEnum.KineticReaction)
 			{
 				// For PID icons the option dialog decides how to save. It is expected to call
 				// SaveContinue, which does the actual SaveIcon.
@@ -290,7 +290,7 @@ namespace PfsCtrl
                 _icon = iconlib.SelectIcon(names[0], names[1]);
                 _node = _icon.XmlNode;
                 string modelname;
-                if (iconlib.IconType == 4 || iconlib.IconType == 5)
+                if (iconlib.IconType == (int)Block.IconTypeEnum.ABEProcess || iconlib.IconType == (int)Block.IconTypeEnum.ABEPID)
                 {
                     modelname = iconname;
                 }

@@ -19,7 +19,7 @@ namespace PfsCtrl
                 int i;
                 // GetBranch also returns the component's position on the branch, which Disconnect
                 // needs.
-                CenterLine cl = (CenterLine)m_container.SearchObject(((pfslib.InlineComponent)PfsBlock).GetBranch(out i).GetID(), 1);
+                CenterLine cl = (CenterLine)m_container.SearchObject(((pfslib.InlineComponent)PfsBlock).GetBranch(out i).GetID(), (int)Pfsobj.PfsType.Stream);
                 m_container.Disconnect(cl, i, true);
             }
             m_container.CurrentFlowsheet.PID.DeleteObject(PfsBlock);

@@ -133,14 +133,14 @@ namespace PfsCtrl
 			pfslib.PIDBlock pid = (pfslib.PIDBlock)PfsBlock ;
 			foreach(string inlet in pid._inlets) {
 				if (ExcludedStreams == null || !ExcludedStreams.Contains(inlet)) {
-					Pfsobj obj = m_container.SearchObject(inlet, 1) ;
+					Pfsobj obj = m_container.SearchObject(inlet, (int)Pfsobj.PfsType.Stream) ;
 					if (obj != null)
 						obj.Update() ;
 				}
 			}
 			foreach(string outlet in pid._outlets) {
 				if (ExcludedStreams == null || !ExcludedStreams.Contains(outlet)) {
-					Pfsobj obj = m_container.SearchObject(outlet, 1) ;
+					Pfsobj obj = m_container.SearchObject(outlet, (int)Pfsobj.PfsType.Stream) ;
 					if (obj != null)
 						obj.Update() ;
 				}
@@ -150,7 +150,7 @@ namespace PfsCtrl
 			if (pid is pfslib.InlineComponent) {
 				pfslib.InlineComponent ic = (pfslib.InlineComponent)pid ;
 				if (ic.Owner != null) {
-					Pfsobj sys = m_container.SearchObject(ic.Owner.Name, 1) ;
+					Pfsobj sys = m_container.SearchObject(ic.Owner.Name, (int)Pfsobj.PfsType.Stream) ;
 					if (sys != null)
 						sys.Update() ;
 				}

@@ -55,7 +55,7 @@ namespace PfsCtrl
 			env.WcToDvc(x, y, out xx, out yy);
 			char attrib = port.Attrib2;
 			// Bidirectional ports used as type 1 get an upper-case attribute letter.
-			if (port.IOtype == -1 && iotype == 1)
+			if (port.IOtype == -1 && iotype == (int)EndType.OUTLET)
 				attrib = char.ToUpper(attrib) ;
 			MyCursorPort myport = new MyCursorPort(xx, yy, iotype, attrib, port.IconPort.PortName, false, false, port.IconPort.PortName);
 			Children.Add(myport);

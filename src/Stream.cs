@@ -244,9 +244,9 @@ namespace PfsCtrl
 
          // m_nTerminal is a bit mask: bit 1 deletes the source terminal block, and bit 2 deletes
          // the sink terminal block.
-         if (PfsStream.m_nTerminal != 0)
+         if (PfsStream.m_nTerminal != (int)Block.TerminalFlag.None)
          {
-            if ((PfsStream.m_nTerminal & 1) != 0)
+            if ((PfsStream.m_nTerminal & (int)Block.TerminalFlag.Source) != 0)
             {
                Block source = (Block)m_container.SearchObject(PfsStream.m_pPort[0].Port.Block);
                if (source != null)
@@ -254,7 +254,7 @@ namespace PfsCtrl
                   m_container.DeleteObject(source);
                }
             }
-            if ((PfsStream.m_nTerminal & 2) != 0)
+            if ((PfsStream.m_nTerminal & (int)Block.TerminalFlag.Sink) != 0)
             {
                Block sink = (Block)m_container.SearchObject(PfsStream.m_pPort[1].Port.Block);
                if (sink != null)
@@ -320,7 +320,7 @@ namespace PfsCtrl
                pfslib.Tee tee = inlet.m_tees[i];
                foreach (pfslib.Stream ss in tee.Streams)
                {
-                  Stream gui_ss = (Stream)m_container.SearchObject(ss.GetID(), 1);
+                  Stream gui_ss = (Stream)m_container.SearchObject(ss.GetID(), (int)Pfsobj.PfsType.Stream);
                   if (gui_ss == null)
                   {
                      continue;
@@ -342,7 +342,7 @@ namespace PfsCtrl
             }
          }
 
-         Stream inlet_ss = (Stream)m_container.SearchObject(inlet.GetID(), 1);
+         Stream inlet_ss = (Stream)m_container.SearchObject(inlet.GetID(), (int)Pfsobj.PfsType.Stream);
          if (inlet_ss != null)
          {
             inlet_ss.Delete0(standalone);
@@ -355,7 +355,7 @@ namespace PfsCtrl
             for (int i = inlet.m_splitStreams.Count - 1; i >= 0; i--)
             {
                pfslib.Stream ss = inlet.m_splitStreams[i];
-               inlet_ss = (Stream)m_container.SearchObject(ss.GetID(), 1);
+               inlet_ss = (Stream)m_container.SearchObject(ss.GetID(), (int)Pfsobj.PfsType.Stream);
                if (inlet_ss != null)
                {
                   inlet_ss.Delete0(standalone);
@@ -866,7 +866,7 @@ namespace PfsCtrl
             for (int i = 0; i < n; i++)
             {
                pfslib.Stream pfs = PfsStream.m_splitStreams[i];
-               Stream gui = (Stream)m_container.SearchObject(pfs.GetID(), 1);
+               Stream gui = (Stream)m_container.SearchObject(pfs.GetID(), (int)Pfsobj.PfsType.Stream);
                if (gui != null)
                {
                   // The current-stream styling is applied recursively to all split streams.
@@ -937,7 +937,7 @@ namespace PfsCtrl
          // handles for all splits.
          if (PfsStream.m_baseStream != null)
          {
-            Stream baseStream = (Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), 1);
+            Stream baseStream = (Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), (int)Pfsobj.PfsType.Stream);
             if (baseStream != null)
             {
                baseStream.GetHandles(true);
@@ -1108,7 +1108,7 @@ namespace PfsCtrl
             }
          }
 
-         if (Container.CursorMode == 22)
+         if (Container.CursorMode == (int)CursorModeEnum.Find)
          {
             ToggleMarked();
          }
@@ -1162,7 +1162,7 @@ namespace PfsCtrl
          m_container.ShowBlockCommandPanel(false, null);
          if (!m_container.Locked)
          {
-            m_container.SetCursorMode(4);
+            m_container.SetCursorMode(CursorMode.MOVE);
             Point pt = e.GetPosition(m_container);
             // A right click may land on a split stream, so that split is selected. If none is
             // found, this stream is used.
@@ -1229,7 +1229,7 @@ namespace PfsCtrl
                   }
                }
             }
-            else if (m_container.CursorMode == 4)   // Toggle Handles
+            else if (m_container.CursorMode == CursorMode.MOVE)   // Toggle Handles
             {
                m_bBrowsed = true;
                int child = PfsStream.HasSolid ? 2 : 1;
@@ -1254,7 +1254,7 @@ namespace PfsCtrl
                   return;
                }
             }
-            else if(m_container.CursorMode == 22)
+            else if(m_container.CursorMode == (int)CursorModeEnum.Find)
             {
                if (e.LeftButton == MouseButtonState.Pressed)
                {
@@ -1359,7 +1359,7 @@ namespace PfsCtrl
                }
                return;
             }
-            else if ((m_container.CursorMode == 4) && m_bBrowsed)
+            else if ((m_container.CursorMode == CursorMode.MOVE) && m_bBrowsed)
             {   // ToggleHandles
                m_bBrowsed = false;
                int child = PfsStream.HasSolid ? 2 : 1;
@@ -1392,7 +1392,7 @@ namespace PfsCtrl
                   return;
                }
             }
-            else if (m_container.CursorMode == 22)
+            else if (m_container.CursorMode == (int)CursorModeEnum.Find)
             {
                if (!Highlighted)
                {
@@ -1424,7 +1424,7 @@ namespace PfsCtrl
             for (int i = 0; i < n; i++)
             {
                pfslib.Stream pfs = PfsStream.m_splitStreams[i];
-               Stream gui = (Stream)m_container.SearchObject(pfs.GetID(), 1);
+               Stream gui = (Stream)m_container.SearchObject(pfs.GetID(), (int)Pfsobj.PfsType.Stream);
                if (gui != null)
                {
                   gui.DragMove(dx, dy, false);
@@ -1455,7 +1455,7 @@ namespace PfsCtrl
             for (int i = 0; i < n; i++)
             {
                pfslib.Stream pfs = PfsStream.m_splitStreams[i];
-               Stream gui = (Stream)m_container.SearchObject(pfs.GetID(), 1);
+               Stream gui = (Stream)m_container.SearchObject(pfs.GetID(), (int)Pfsobj.PfsType.Stream);
                if (gui != null)
                {
                   gui.EndDrag(false);
@@ -1472,7 +1472,7 @@ namespace PfsCtrl
          }
          else
          {
-            Stream baseStream = (Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), 1);
+            Stream baseStream = (Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), (int)Pfsobj.PfsType.Stream);
             if (baseStream != null && Group != null)
             {
                // The base stream must be ordered relative to this split within the group before
@@ -1491,7 +1491,7 @@ namespace PfsCtrl
          {
             // Split streams delegate route queries to their base stream. streamindex 0 is the base
             // itself, and k > 0 is split k-1.
-            return ((Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), 1)).GetVector(ith, streamindex);
+            return ((Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), (int)Pfsobj.PfsType.Stream)).GetVector(ith, streamindex);
          }
 
          if (streamindex > 0 && PfsStream.m_splitStreams != null && PfsStream.m_splitStreams.Count>0)
@@ -1508,7 +1508,7 @@ namespace PfsCtrl
       {
          if (PfsStream.m_baseStream != null)
          {
-            return ((Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), 1)).GetPrevVector(ith, streamindex);
+            return ((Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), (int)Pfsobj.PfsType.Stream)).GetPrevVector(ith, streamindex);
          }
 
          if (streamindex != 0 && PfsStream.m_splitStreams != null && PfsStream.m_splitStreams.Count > 0)
@@ -1551,7 +1551,7 @@ namespace PfsCtrl
       {
          if (PfsStream.m_baseStream != null)
          {
-            return ((Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), 1)).GetNextVector(ith, streamindex);
+            return ((Stream)m_container.SearchObject(PfsStream.m_baseStream.GetID(), (int)Pfsobj.PfsType.Stream)).GetNextVector(ith, streamindex);
          }
 
          int n = 0;
@@ -1646,7 +1646,7 @@ namespace PfsCtrl
 
       internal override void Preview()
       {
-         if (m_container.CursorMode == 13)
+         if (m_container.CursorMode == (int)CursorModeEnum.AutoStream)
          {
             return;
          }

@@ -120,7 +120,7 @@ namespace PfsCtrl
                     for (int i = n - 1; i >= 0; i--)
                     {
                         string name = port.m_connections[i].Stream.GetID();
-                        Stream stmstream = (Stream)m_container.SearchObject(name, 1);
+                        Stream stmstream = (Stream)m_container.SearchObject(name, (int)Pfsobj.PfsType.Stream);
 
                         // For IOtype 0 the stream is cut on side 1 and for IOtype 1 on side 0. A
                         // bidirectional port, IOtype -1, asks the stream which side it is on.

@@ -67,7 +67,7 @@ namespace PfsCtrl
                 else
                     streamname = parent.OutletStreamName(0);
 
-                stream = m_container.SearchObject(streamname, 1);
+                stream = m_container.SearchObject(streamname, (int)Pfsobj.PfsType.Stream);
                 return (Stream)stream;
             }
         }

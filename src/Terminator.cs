@@ -35,7 +35,7 @@ namespace PfsCtrl
                 else
                     streamname = component.OutletStreams[0].Name;
 
-                stream = m_container.SearchObject(streamname, 1);
+                stream = m_container.SearchObject(streamname, (int)Pfsobj.PfsType.Stream);
                 return (Stream)stream;
             }
         }
@@ -57,7 +57,7 @@ namespace PfsCtrl
             {
                 if (ExcludedStreams == null || !ExcludedStreams.Contains(item))
                 {
-                    Pfsobj pobj = m_container.SearchObject(item, 1);
+                    Pfsobj pobj = m_container.SearchObject(item, (int)Pfsobj.PfsType.Stream);
                     if (pobj != null)
                         pobj.Update();
                 }
@@ -67,7 +67,7 @@ namespace PfsCtrl
             {
                 if (ExcludedStreams == null || !ExcludedStreams.Contains(item))
                 {
-                    Pfsobj pobj = m_container.SearchObject(item, 1);
+                    Pfsobj pobj = m_container.SearchObject(item, (int)Pfsobj.PfsType.Stream);
                     if (pobj != null)
                         pobj.Update();
                 }
@@ -79,7 +79,7 @@ namespace PfsCtrl
                 pfslib.InlineComponent inline = (pfslib.InlineComponent)comp;
                 if (inline.Owner != null)
                 {
-                    Pfsobj stream = m_container.SearchObject(inline.Owner.Name, 1);
+                    Pfsobj stream = m_container.SearchObject(inline.Owner.Name, (int)Pfsobj.PfsType.Stream);
                     if (stream != null)
                         stream.Update();
                 }
