@@ -1133,7 +1133,7 @@ namespace PfsCtrl
             Canvas canvas = XamlReader.Load(stream) as Canvas;
 
             List<Icon> iclist = new List<Icon>();
-            Icon firstic=null;
+            Icon oldic=null;
             for (int i = 0; i < this.Children.Count; i++)
             {
                 UIElement ce = this.Children[i];
@@ -1164,8 +1164,8 @@ namespace PfsCtrl
                     // count stay in m_icons even though they are removed from Children.
                     if (ic <= iclist.Count)
                     {
-                        firstic = iclist[ic - 1];
-                        newIcon.Copy(firstic);
+                        oldic = iclist[ic - 1];
+                        newIcon.Copy(oldic);
                         m_icons[ic-1] = newIcon;
                     }
                     else
@@ -1178,7 +1178,7 @@ namespace PfsCtrl
                         {
                             // A smart icon is loaded only when the previous icon at this position
                             // was absent or not smart, which avoids reloading on every update.
-                            if (firstic == null || !firstic.SmartIcon)
+                            if (oldic == null || !oldic.SmartIcon)
                             {
                                 Icon.SmartIconContext = PfsBlock.Icon.Context;
                                 Icon.LoadSmartIcon(PfsBlock.Icon.XmlNode, Flowsheet.IconLib.GradientsNode, PfsBlock);
@@ -1398,7 +1398,7 @@ namespace PfsCtrl
                 m_container.CurrentFlowsheet.Env.WcToDvc(PfsBlock.m_bx[0], PfsBlock.m_by[0], out x, out y);
             }
             Point pt = new Point(x, y);
-            Point pt2 = this.PointToScreen(pt);
+            Point screenpt = this.PointToScreen(pt);
             m_dialog = new BlockConnection(endtype==-1, stream, autoselect);
             m_dialog.WindowStyle = System.Windows.WindowStyle.None;
             m_dialog.AllowsTransparency = true;
@@ -1437,8 +1437,8 @@ namespace PfsCtrl
             // The dialog is aligned so that the block's region corner lands under its screen
             // position. Example: at zoom 2, with the anchor 10 units right of the region's left
             // edge, the dialog starts 20 px plus 50 px to the left of the anchor.
-            m_dialog.Left = pt2.X - (x - r.Left) * z - margin / 2;
-            m_dialog.Top = pt2.Y - (y - r.Top) * z - margin / 2;
+            m_dialog.Left = screenpt.X - (x - r.Left) * z - margin / 2;
+            m_dialog.Top = screenpt.Y - (y - r.Top) * z - margin / 2;
         }
         internal void Modify(string operation)
         {

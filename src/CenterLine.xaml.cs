@@ -78,10 +78,10 @@ namespace PfsCtrl
 	    var aligned = PfsStream.AlignBlock(flowsheet, dx, dy);
 		if (aligned != null)
 		{
-			var aligedblock = m_container.SearchObject(aligned) as Block;
-			if (aligedblock != null)
+			var alignedblock = m_container.SearchObject(aligned) as Block;
+			if (alignedblock != null)
 			{
-				aligedblock.UpdateAll(null);
+				alignedblock.UpdateAll(null);
 			}
 		}
 	}

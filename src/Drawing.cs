@@ -653,17 +653,17 @@ namespace PfsCtrl {
 				if (dx != 0 || dy != 0) {
 					if (element is Label) {
 						Label label = (Label)element;
-						TranslateTransform matrix1 = (TranslateTransform)group.Children[1];
+						TranslateTransform basematrix = (TranslateTransform)group.Children[1];
 						float xwc, ywc;
                         // A label's position is its base offset (child 1) plus the drag offset
                         // (child 2). For example, base 100 plus drag 20 gives 120, which is
                         // converted to world coordinates.
-                        _flowsheet.Env.DvcToWc((int)(matrix1.X + matrix.X), (int)(matrix1.Y + matrix.Y), out xwc, out ywc);
-                        label.SetLocation(xwc, ywc, matrix1.X + matrix.X, matrix1.Y + matrix.Y, false);
-						// The drag offset is folded into the base offset, and line 648 then resets
-						// the drag offset to zero, so later drags start fresh.
-						matrix1.X += matrix.X;
-						matrix1.Y += matrix.Y;
+                        _flowsheet.Env.DvcToWc((int)(basematrix.X + matrix.X), (int)(basematrix.Y + matrix.Y), out xwc, out ywc);
+                        label.SetLocation(xwc, ywc, basematrix.X + matrix.X, basematrix.Y + matrix.Y, false);
+						// The drag offset is folded into the base offset, and the end of the loop
+						// then resets the drag offset to zero, so later drags start fresh.
+						basematrix.X += matrix.X;
+						basematrix.Y += matrix.Y;
 					} else {
 						Element elem = (Element)element;
 						if (elem.OnCloud != null) {

@@ -70,8 +70,8 @@ namespace PfsCtrl
         /// </summary>
         public void Load(Stream stream, Block block)
         {
-            Group tempgroup = stream != null ? (Group)stream.Parent : (Group)block.Parent;
-            _basegroup = tempgroup.PfsGroup;
+            Group curgroup = stream != null ? (Group)stream.Parent : (Group)block.Parent;
+            _basegroup = curgroup.PfsGroup;
 
 			// A stream from an earlier Load may still be emphasized, so it is cleared before
 			// _stream and _curtype are replaced. If this ran after the assignments, the old
@@ -80,7 +80,7 @@ namespace PfsCtrl
 			{
 				EmphasizeStream(false);
 			}
-			_curtype = tempgroup.type;
+			_curtype = curgroup.type;
 			_stream = stream;
 			_block = block;
 			if (stream != null)
@@ -88,7 +88,7 @@ namespace PfsCtrl
                 EmphasizeStream(true);
             }
 
-			if (tempgroup.type == "Pipeline")
+			if (curgroup.type == "Pipeline")
 			{
 				Header.Text = "Selected Pipeline";
 			}
@@ -102,7 +102,7 @@ namespace PfsCtrl
 			// here so edits or ticks from an earlier Load do not carry over.
 			foreach (Group item in _ctrl.Groups)
 			{
-				if (item.type == tempgroup.type && !(item.IsEmpty))
+				if (item.type == curgroup.type && !(item.IsEmpty))
 				{
 					_groups.Add(item.ID);
 					item.PfsGroup.NewDescription = item.PfsGroup.Description;
@@ -110,9 +110,9 @@ namespace PfsCtrl
 					GroupList.Items.Add(item.PfsGroup);
 				}
 			}
-			GroupList.SelectedValue = tempgroup.PfsGroup;
-			GroupName.Text = tempgroup.ID;
-			GroupDescription.Text = tempgroup.PfsGroup.Description;
+			GroupList.SelectedValue = curgroup.PfsGroup;
+			GroupName.Text = curgroup.ID;
+			GroupDescription.Text = curgroup.PfsGroup.Description;
         }
 
         /// <summary>
@@ -145,29 +145,29 @@ namespace PfsCtrl
 
 			if (_stream != null || _block != null)
 			{
-				GroupObj tmpgroup = (GroupObj)GroupList.SelectedValue;
+				GroupObj newgroup = (GroupObj)GroupList.SelectedValue;
 				// Typing the number of an existing group means the member moves into that group,
 				// so its description is used for the comparison below.
-				if (tmpgroup.ID != newname && _groups.Contains(newname))
+				if (newgroup.ID != newname && _groups.Contains(newname))
 				{
-					tmpgroup = _ctrl.SearchGroup(newname, _curtype).PfsGroup;
+					newgroup = _ctrl.SearchGroup(newname, _curtype).PfsGroup;
 				}
 
-				Group tempgroup;
+				Group curgroup;
 				if (_stream != null)
 				{
-					tempgroup = (Group)_stream.Parent;
+					curgroup = (Group)_stream.Parent;
 				}
 				else
 				{
-					tempgroup = (Group)_block.Parent;
+					curgroup = (Group)_block.Parent;
 				}
 				// Nothing is recorded unless the number or the description differs. This keeps an
 				// unchanged OK from adding an empty history entry.
-				if (tempgroup.ID != newname || GroupDescription.Text != tmpgroup.Description)
+				if (curgroup.ID != newname || GroupDescription.Text != newgroup.Description)
 				{
-					bool descchange = GroupDescription.Text != tmpgroup.Description;
-					string oldname = tempgroup.ID;
+					bool descchange = GroupDescription.Text != newgroup.Description;
+					string oldname = curgroup.ID;
 					// Every step up to the matching end at the objchg end entry is grouped into
 					// one undoable "Change Group" action.
 					_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.objchg, HistorySubcode.start, null, "Change Group");
@@ -175,13 +175,13 @@ namespace PfsCtrl
 					// for joins, and its description is always written because it has none yet.
 					if (!_groups.Contains(newname))
 					{
-						tmpgroup = _ctrl.CurrentFlowsheet.CreateGroup(_curtype, newname, null, false, tempgroup.ID);
-						_basegroup = tmpgroup;
-						_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.obj, HistorySubcode.create, tmpgroup);
+						newgroup = _ctrl.CurrentFlowsheet.CreateGroup(_curtype, newname, null, false, curgroup.ID);
+						_basegroup = newgroup;
+						_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.obj, HistorySubcode.create, newgroup);
 						descchange = true;
-						GroupList.Items.Add(tmpgroup);
+						GroupList.Items.Add(newgroup);
 						_groups.Add(newname);
-						_ctrl.NewGroup(_curtype, tmpgroup);
+						_ctrl.NewGroup(_curtype, newgroup);
 					}
 
 					// ChangeGroup gathers in chgtags the tags of the objects it moved. These are
@@ -202,9 +202,9 @@ namespace PfsCtrl
 					}
 					// The group history entry is written only on a renumber, so a change to the
 					// description alone adds no changegroup records.
-					if (tempgroup.ID != newname)
+					if (curgroup.ID != newname)
 					{
-						_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.group, HistorySubcode.changegroup, tmpgroup, oldname);
+						_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.group, HistorySubcode.changegroup, newgroup, oldname);
 						if (_stream != null)
 						{
 							_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.group, HistorySubcode.changegroup, _stream.PfsStream, historystr, secondary: true);
@@ -218,21 +218,21 @@ namespace PfsCtrl
 					{
 						// The setdesc entry is added before Description is assigned, presumably so
 						// the history holds the old value for undo.
-						_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.group, HistorySubcode.setdesc, tmpgroup);
-						tmpgroup.Description = GroupDescription.Text;
+						_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.group, HistorySubcode.setdesc, newgroup);
+						newgroup.Description = GroupDescription.Text;
 					}
 					List<string> labeltags = new List<string>();
-					tmpgroup.UpdateDescription(ref labeltags);
-					// tempgroup.ID is read after ChangeGroup. This relies on the parent Group
+					newgroup.UpdateDescription(ref labeltags);
+					// curgroup.ID is read after ChangeGroup. This relies on the parent Group
 					// keeping the old ID until GroupTransfer moves the objects.
-					_ctrl.GroupTransfer(tempgroup.ID, newname, _curtype, ref chgtags);
-					GroupList.SelectedValue = tmpgroup;
+					_ctrl.GroupTransfer(curgroup.ID, newname, _curtype, ref chgtags);
+					GroupList.SelectedValue = newgroup;
 					GroupName.Text = newname;
-					GroupDescription.Text = tmpgroup.Description;
+					GroupDescription.Text = newgroup.Description;
 					_ctrl.CurrentFlowsheet.AddToHistory(HistoryCode.objchg, HistorySubcode.end);
 					// Labels of the moved objects are refreshed only when the number changed.
 					// Group description labels are always refreshed.
-					if (tempgroup.ID != newname)
+					if (curgroup.ID != newname)
 					{
 						_ctrl.UpdateLabels(true, chgtags);
 					}
@@ -331,19 +331,19 @@ namespace PfsCtrl
         private void Test(object sender, RoutedEventArgs e)
 		{
 			string newname = GroupName.Text;
-			GroupObj tmpgroup = (GroupObj)GroupList.SelectedValue;
-			if (tmpgroup.ID != newname && _groups.Contains(newname))
+			GroupObj newgroup = (GroupObj)GroupList.SelectedValue;
+			if (newgroup.ID != newname && _groups.Contains(newname))
 			{
-				tmpgroup = _ctrl.SearchGroup(newname, _curtype).PfsGroup;
+				newgroup = _ctrl.SearchGroup(newname, _curtype).PfsGroup;
 			}
 
 			if (_stream != null)
 			{
 				_stream.PfsStream.KBaseRoot.SelectSingleNode("Group").Attributes["groupID"].Value = newname;
 			}
-			if (GroupDescription.Text != tmpgroup.Description)
+			if (GroupDescription.Text != newgroup.Description)
 			{
-				XmlNode desc = tmpgroup.KBaseRoot.FirstChild;
+				XmlNode desc = newgroup.KBaseRoot.FirstChild;
 				if (desc != null)
 				{
 					desc.InnerText = GroupDescription.Text;
@@ -421,10 +421,10 @@ namespace PfsCtrl
             _stream.PfsStream.ChangeGroup(_curtype, null, ref chgtags);
             foreach (string tag in chgtags)
             {
-                Stream block = (Stream)_ctrl.SearchObject(tag, (int)Pfsobj.PfsType.Stream);
-                if (block != null)
+                Stream stream = (Stream)_ctrl.SearchObject(tag, (int)Pfsobj.PfsType.Stream);
+                if (stream != null)
                 {
-                    block.Emphasize(on);
+                    stream.Emphasize(on);
                 }
             }
         }

@@ -174,8 +174,8 @@ namespace PfsCtrl
 						m_connectors = new List<Connector>();
 						Canvas innercanvas = (Canvas)Children[0];
 						Canvas outercanvas = ((Block)Parent).Container.ConnectorCanvas;
-						TransformGroup tg = (TransformGroup)RenderTransform;
-						TransformGroup tg1 = (TransformGroup)innercanvas.RenderTransform;
+						TransformGroup icontg = (TransformGroup)RenderTransform;
+						TransformGroup innertg = (TransformGroup)innercanvas.RenderTransform;
 						for (int i = innercanvas.Children.Count - 1; i >= 0; i--)
 						{
 							if (innercanvas.Children[i] is Connector)
@@ -183,12 +183,12 @@ namespace PfsCtrl
 								Connector c = (Connector)innercanvas.Children[i];
 								m_connectors.Add(c);
 								innercanvas.Children.Remove(c);
-								TransformGroup tg2 = (TransformGroup)c.RenderTransform;
+								TransformGroup conntg = (TransformGroup)c.RenderTransform;
                                 // Appending the inner canvas transform and then the icon transform
                                 // keeps each connector where it appeared inside the icon.
-                                tg2.Children.Add(tg1);
-								tg2.Children.Add(tg);
-								c.RenderTransform = tg2;
+                                conntg.Children.Add(innertg);
+								conntg.Children.Add(icontg);
+								c.RenderTransform = conntg;
 								outercanvas.Children.Add(c);
 							}
 						}
@@ -303,12 +303,12 @@ namespace PfsCtrl
 			{
 				Canvas innercanvas = (Canvas)Children[0];
 				Canvas outercanvas = ((Block)icon.Parent).Container.ConnectorCanvas;
-				foreach (Connector c1 in icon.m_connectors)
+				foreach (Connector oldc in icon.m_connectors)
 				{
-					outercanvas.Children.Remove(c1);
+					outercanvas.Children.Remove(oldc);
 				}
-				TransformGroup tg1 = (TransformGroup)this.RenderTransform;
-				TransformGroup tg2 = (TransformGroup)innercanvas.RenderTransform;
+				TransformGroup icontg = (TransformGroup)this.RenderTransform;
+				TransformGroup innertg = (TransformGroup)innercanvas.RenderTransform;
 				m_connectors = new List<Connector>();
 				for (int i = innercanvas.Children.Count - 1; i >= 0; i--)
 				{
@@ -317,12 +317,12 @@ namespace PfsCtrl
 						Connector c = (Connector)innercanvas.Children[i];
 						// check the existing connector data
 						bool found = false;
-						foreach (Connector c1 in icon.m_connectors)
+						foreach (Connector oldc in icon.m_connectors)
 						{
-							if (c.ID == c1.ID)
+							if (c.ID == oldc.ID)
 							{
-								c.Owner = c1.Owner;
-								c.Visibility = c1.Visibility;
+								c.Owner = oldc.Owner;
+								c.Visibility = oldc.Visibility;
 								m_connectors.Add(c);
 								found = true;
 								break;
@@ -334,10 +334,10 @@ namespace PfsCtrl
 							m_connectors.Add(c);
 						}
 						innercanvas.Children.Remove(c);
-						TransformGroup tg3 = (TransformGroup)c.RenderTransform;
-                        tg3.Children.Add(tg2);
-						tg3.Children.Add(tg1);
-						c.RenderTransform = tg3;
+						TransformGroup conntg = (TransformGroup)c.RenderTransform;
+                        conntg.Children.Add(innertg);
+						conntg.Children.Add(icontg);
+						c.RenderTransform = conntg;
 						outercanvas.Children.Add(c);
 					}
 				}
@@ -387,11 +387,11 @@ namespace PfsCtrl
 			}
 
 			// Without a Color node the colour request is ignored.
-			XmlNode n1 = m_privatecontext.SelectSingleNode("Color");
-			if (n1 != null)
+			XmlNode colornode = m_privatecontext.SelectSingleNode("Color");
+			if (colornode != null)
 			{
 				// modify the value
-				n1.InnerText = color;
+				colornode.InnerText = color;
 				for (int i = 0; i < Children.Count; i++)
 				{
 					if (Children[i] is Canvas)
@@ -413,10 +413,10 @@ namespace PfsCtrl
 			// it.
 			if ( m_savedcolor == null )
 			{
-				XmlNode n1 = m_privatecontext.SelectSingleNode("Color");
-				if (n1 != null)
+				XmlNode colornode = m_privatecontext.SelectSingleNode("Color");
+				if (colornode != null)
 				{
-					m_savedcolor = n1.InnerText;
+					m_savedcolor = colornode.InnerText;
 				}
 			}
 			SetColor(color);
@@ -503,9 +503,9 @@ namespace PfsCtrl
 			line.StartPoint = new System.Windows.Point(x1,y1);
 			line.EndPoint = new System.Windows.Point(x2,y2);
 
-			PathGeometry pg1 = m_path.Data.GetWidenedPathGeometry(m_pen);
-			PathGeometry pg2 = line.GetWidenedPathGeometry(m_pen);
-			CombinedGeometry cg = new CombinedGeometry(GeometryCombineMode.Intersect, pg1, pg2);
+			PathGeometry outlinegeom = m_path.Data.GetWidenedPathGeometry(m_pen);
+			PathGeometry linegeom = line.GetWidenedPathGeometry(m_pen);
+			CombinedGeometry cg = new CombinedGeometry(GeometryCombineMode.Intersect, outlinegeom, linegeom);
 			if (cg.GetFlattenedPathGeometry().Figures.Count == 0)
 				return false;
 			return true;
@@ -534,10 +534,10 @@ namespace PfsCtrl
 					Canvas c = (Canvas)u;
 					if (c.IsVisible)
 					{
-						GeometryGroup gg1 = new GeometryGroup();
-						gg1.Transform = c.RenderTransform;
-						GenCanvasGeometry(c, gg1);
-						gg.Children.Add(gg1);
+						GeometryGroup childgg = new GeometryGroup();
+						childgg.Transform = c.RenderTransform;
+						GenCanvasGeometry(c, childgg);
+						gg.Children.Add(childgg);
 					}
 				}
 				else if (u is Shape)

@@ -113,15 +113,15 @@ public class Label : Pfsobj
         myTransform.ScaleX = newTransform.ScaleX;
         myTransform.ScaleY = newTransform.ScaleY;
 
-        TranslateTransform myTransform1 = (TranslateTransform)myGroup.Children[1];
-        TranslateTransform newTransform1 = (TranslateTransform)newGroup.Children[1];
+        TranslateTransform myTranslate = (TranslateTransform)myGroup.Children[1];
+        TranslateTransform newTranslate = (TranslateTransform)newGroup.Children[1];
 
-        myTransform1.X = newTransform1.X;
-        myTransform1.Y = newTransform1.Y;
+        myTranslate.X = newTranslate.X;
+        myTranslate.Y = newTranslate.Y;
 
         if (_rectangle != null)
         {
-            _rectangle.SetBase(myTransform1.X, myTransform1.Y);
+            _rectangle.SetBase(myTranslate.X, myTranslate.Y);
         }
     }
     public void SetFocus()

@@ -422,13 +422,13 @@ namespace PfsCtrl
 
          if (PfsStream.m_splitStreams != null && PfsStream.m_splitStreams.Count > 0)
          {
-            foreach (pfslib.Stream pfs0 in PfsStream.m_splitStreams)
+            foreach (pfslib.Stream split in PfsStream.m_splitStreams)
             {
-               if (pfs0.GetLocationOnStream((int)x, (int)y, ref u, ref v, out side))
+               if (split.GetLocationOnStream((int)x, (int)y, ref u, ref v, out side))
                {
                   if (side < 3)
                   {
-                     return (Stream)m_container.SearchObject(pfs0);
+                     return (Stream)m_container.SearchObject(split);
                   }
                }
             }
@@ -1704,8 +1704,8 @@ namespace PfsCtrl
             {
                XmlDocument doc = new XmlDocument();
                doc.LoadXml(data);
-               XmlDataProvider tbar = m_ctrl.Resources["CompoData"] as XmlDataProvider;
-               tbar.Document = doc;
+               XmlDataProvider compodata = m_ctrl.Resources["CompoData"] as XmlDataProvider;
+               compodata.Document = doc;
             }
 
             // Without a pie chart, the PSD chart is placed higher (sdy 90 instead of 140) and

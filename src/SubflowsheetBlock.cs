@@ -40,9 +40,9 @@ namespace PfsCtrl
 
                 // create a tab for subflowsheet preview
                 Canvas panel = new Canvas();
-                TabItem item1 = m_ctrl.AddTab("Subflowsheet");
-                item1.MouseDown += new MouseButtonEventHandler(tab_MouseDown);
-                item1.Content = panel;
+                TabItem tab = m_ctrl.AddTab("Subflowsheet");
+                tab.MouseDown += new MouseButtonEventHandler(tab_MouseDown);
+                tab.Content = panel;
 
                 // create a tab for unit spec
                 m_ctrl.AddTab("Unit Spec");
