@@ -108,7 +108,7 @@ namespace PfsCtrl
         {
             if (Enabled)
             {
-                // CanPickUp forgets the object it marked on enter, as before.
+                // CanPickUp forgets the object it marked on enter.
                 if (!m_container.CanAutoConnect(EndType, false))
                     m_container.CanPickUp(this, false);
                 if (m_bBrowsed)
