@@ -137,7 +137,7 @@ namespace PfsCtrl
         {
             // The touch count gathered here decides whether a gesture is a move or flick (one
             // finger) or a rotate or resize (two fingers). ManipulationCompleted clears it.
-            m_touchPoints.Add(e.GetTouchPoint((IInputElement)this));
+            m_touchPoints.Add(e.GetTouchPoint(this));
         }
 
         private void Block_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
@@ -308,7 +308,7 @@ namespace PfsCtrl
             }
             // Reporting deltas relative to the container keeps translations stable while the
             // block's own transform changes under the finger.
-            e.ManipulationContainer = (IInputElement)m_container;
+            e.ManipulationContainer = m_container;
             e.Handled = true;
             // This resets the gesture state for each manipulation: the relative scale, the flick
             // state and the icon scale that resize previews build on.
@@ -367,22 +367,19 @@ namespace PfsCtrl
                     this.MoveConnections();
                     return;
                 }
-                if (PfsBlock.KBaseRoot != null)
+                XmlNode node = PfsBlock.KBaseRoot;
+                //Menu or View Results
+                XmlNode vnode = node.SelectSingleNode("Verbs/Verb[@verbID='7']");
+                if (vnode == null)
                 {
-                    XmlNode node = PfsBlock.KBaseRoot;
-                    //Menu or View Results
-                    XmlNode vnode = node.SelectSingleNode("Verbs/Verb[@verbID='7']");
-                    if (vnode == null)
-                    {
-                        vnode = node.SelectSingleNode("Verbs/Verb[@verbID='8']");
-                    }
-                    if (vnode != null)
-                    {
-                        string name = vnode.Attributes["name"] != null ?
-                            vnode.Attributes["name"].Value : "Menu";
-                        m_container.CurrentFlowsheet.ExecExternalCommand(PfsBlock, name);
-                        vnode.Attributes["state"].Value = "fired";
-                    }
+                    vnode = node.SelectSingleNode("Verbs/Verb[@verbID='8']");
+                }
+                if (vnode != null)
+                {
+                    string name = vnode.Attributes["name"] != null ?
+                        vnode.Attributes["name"].Value : "Menu";
+                    m_container.CurrentFlowsheet.ExecExternalCommand(PfsBlock, name);
+                    vnode.Attributes["state"].Value = "fired";
                 }
             }
         }
@@ -881,7 +878,7 @@ namespace PfsCtrl
             {
                 return;
             }
-            if (m_pfsBlock.m_nTerminal != 0)
+            if (m_pfsBlock.m_nTerminal != (int)TerminalFlag.None)
             {
                 return;
             }
@@ -937,12 +934,9 @@ namespace PfsCtrl
             {
                 return;
             }
-            if (m_container != null)
+            if (m_container.Locked || m_container.CursorMode != CursorMode.MOVE)
             {
-                if (m_container.Locked || m_container.CursorMode != CursorMode.MOVE)
-                {
-                    return;
-                }
+                return;
             }
             if (Label != null)
             {
@@ -961,7 +955,7 @@ namespace PfsCtrl
                     Handle h = m_icons[0].SelectedHandle();
                     m_container.ResizeIcon(h);
                 }
-                else if (m_curHandle == 3)
+                else if (m_curHandle == Handle.HandleType.RESIZE)
                 {
                     m_container.ResizeBlock(this);
                 }
@@ -1043,7 +1037,7 @@ namespace PfsCtrl
                         m_bBrowsed = true;
                         Icon.SetColor("Red");
                         m_portselector = new PortSelector();
-                        string streamtype = ((pfslib.Block)m_container.DraggingTerminal.Stream.PfsStream).m_ModelName;
+                        string streamtype = m_container.DraggingTerminal.Stream.PfsStream.m_ModelName;
                         m_portselector.SetIcon(this, m_container.DraggingTerminal.EndType,
                             streamtype, Flowsheet.Env);
                         Children.Insert(0, m_portselector);
@@ -1139,7 +1133,7 @@ namespace PfsCtrl
             Canvas canvas = XamlReader.Load(stream) as Canvas;
 
             List<Icon> iclist = new List<Icon>();
-            Icon firstic=null;
+            Icon oldic=null;
             for (int i = 0; i < this.Children.Count; i++)
             {
                 UIElement ce = this.Children[i];
@@ -1170,8 +1164,8 @@ namespace PfsCtrl
                     // count stay in m_icons even though they are removed from Children.
                     if (ic <= iclist.Count)
                     {
-                        firstic = iclist[ic - 1];
-                        newIcon.Copy(firstic);
+                        oldic = iclist[ic - 1];
+                        newIcon.Copy(oldic);
                         m_icons[ic-1] = newIcon;
                     }
                     else
@@ -1184,7 +1178,7 @@ namespace PfsCtrl
                         {
                             // A smart icon is loaded only when the previous icon at this position
                             // was absent or not smart, which avoids reloading on every update.
-                            if (firstic == null || !firstic.SmartIcon)
+                            if (oldic == null || !oldic.SmartIcon)
                             {
                                 Icon.SmartIconContext = PfsBlock.Icon.Context;
                                 Icon.LoadSmartIcon(PfsBlock.Icon.XmlNode, Flowsheet.IconLib.GradientsNode, PfsBlock);
@@ -1284,7 +1278,7 @@ namespace PfsCtrl
         /// <returns></returns>
         internal virtual bool ConnectStream(Stream stream, int endtype)
         {
-            CreateConnectionDialog(endtype, null, false, ((pfslib.Block)stream.PfsStream).m_ModelName);
+            CreateConnectionDialog(endtype, null, false, stream.PfsStream.m_ModelName);
             m_dialog.ShowDialog();
             if (m_dialog.SelectedPort != null)
             {
@@ -1349,7 +1343,7 @@ namespace PfsCtrl
         }
         internal void MoveConnection(Stream stream)
         {
-            CreateConnectionDialog(-1, stream, true, ((pfslib.Block)stream.PfsStream).m_ModelName);
+            CreateConnectionDialog(-1, stream, true, stream.PfsStream.m_ModelName);
             m_dialog.ShowDialog();
             if (m_dialog.MovedPorts.Count > 0)
             {
@@ -1404,7 +1398,7 @@ namespace PfsCtrl
                 m_container.CurrentFlowsheet.Env.WcToDvc(PfsBlock.m_bx[0], PfsBlock.m_by[0], out x, out y);
             }
             Point pt = new Point(x, y);
-            Point pt2 = this.PointToScreen(pt);
+            Point screenpt = this.PointToScreen(pt);
             m_dialog = new BlockConnection(endtype==-1, stream, autoselect);
             m_dialog.WindowStyle = System.Windows.WindowStyle.None;
             m_dialog.AllowsTransparency = true;
@@ -1443,8 +1437,8 @@ namespace PfsCtrl
             // The dialog is aligned so that the block's region corner lands under its screen
             // position. Example: at zoom 2, with the anchor 10 units right of the region's left
             // edge, the dialog starts 20 px plus 50 px to the left of the anchor.
-            m_dialog.Left = pt2.X - (x - r.Left) * z - margin / 2;
-            m_dialog.Top = pt2.Y - (y - r.Top) * z - margin / 2;
+            m_dialog.Left = screenpt.X - (x - r.Left) * z - margin / 2;
+            m_dialog.Top = screenpt.Y - (y - r.Top) * z - margin / 2;
         }
         internal void Modify(string operation)
         {

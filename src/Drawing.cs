@@ -172,7 +172,7 @@ namespace PfsCtrl {
 			// XAML order. Each child is removed from the parsed canvas first because a WPF element
 			// can have only one parent.
 			for (int i = canvas.Children.Count - 1; i >= 0; i--) {
-				UIElement newelement = (UIElement)canvas.Children[i];
+				UIElement newelement = canvas.Children[i];
 				canvas.Children.Remove(newelement);
 				if (newelement is Label) {
 					Label label = (Label)newelement;
@@ -364,7 +364,7 @@ namespace PfsCtrl {
 			} else {
 				_drawattribselector.Load(element);
 			}
-			bool r = (bool) _drawattribselector.ShowDialog();
+			_drawattribselector.ShowDialog();
 		}
 
 		public void SelectArea(System.Drawing.Rectangle rect) {
@@ -551,7 +551,7 @@ namespace PfsCtrl {
 					if (_curElement.OnCloud != null) {
 						// A move of a cloud's text is recorded against the cloud's model entry,
 						// because the text has none of its own.
-						_flowsheet.AddToHistory(pfslib.HistoryCode.Geometry, pfslib.HistorySubcode.MoveCloudText, _elementsmap[(Element)_curElement.OnCloud], null, false);
+						_flowsheet.AddToHistory(pfslib.HistoryCode.Geometry, pfslib.HistorySubcode.MoveCloudText, _elementsmap[_curElement.OnCloud], null, false);
 					} else {
 						_flowsheet.AddToHistory(pfslib.HistoryCode.Geometry, pfslib.HistorySubcode.MoveElement, _elementsmap[_curElement], null, false);
 					}
@@ -653,17 +653,17 @@ namespace PfsCtrl {
 				if (dx != 0 || dy != 0) {
 					if (element is Label) {
 						Label label = (Label)element;
-						TranslateTransform matrix1 = (TranslateTransform)group.Children[1];
+						TranslateTransform basematrix = (TranslateTransform)group.Children[1];
 						float xwc, ywc;
                         // A label's position is its base offset (child 1) plus the drag offset
                         // (child 2). For example, base 100 plus drag 20 gives 120, which is
                         // converted to world coordinates.
-                        _flowsheet.Env.DvcToWc((int)(matrix1.X + matrix.X), (int)(matrix1.Y + matrix.Y), out xwc, out ywc);
-                        label.SetLocation(xwc, ywc, matrix1.X + matrix.X, matrix1.Y + matrix.Y, false);
-						// The drag offset is folded into the base offset, and line 648 then resets
-						// the drag offset to zero, so later drags start fresh.
-						matrix1.X += matrix.X;
-						matrix1.Y += matrix.Y;
+                        _flowsheet.Env.DvcToWc((int)(basematrix.X + matrix.X), (int)(basematrix.Y + matrix.Y), out xwc, out ywc);
+                        label.SetLocation(xwc, ywc, basematrix.X + matrix.X, basematrix.Y + matrix.Y, false);
+						// The drag offset is folded into the base offset, and the end of the loop
+						// then resets the drag offset to zero, so later drags start fresh.
+						basematrix.X += matrix.X;
+						basematrix.Y += matrix.Y;
 					} else {
 						Element elem = (Element)element;
 						if (elem.OnCloud != null) {
@@ -901,7 +901,6 @@ namespace PfsCtrl {
 
 		void cloudtext_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) {
 			Text t = (Text) sender;
-            var text = t.TextBox.Text;
 			// A history entry is written only when the text value was actually set. The model is
 			// updated either way.
 			if (t._valueset) {
@@ -1305,7 +1304,7 @@ namespace PfsCtrl {
 					}
 					break;
 				case "HandleSelected":
-					_curElement = (Element)element;
+					_curElement = element;
 					_inResize = true;
 					_handle = e.Value;
 					break;

@@ -67,7 +67,7 @@ namespace PfsCtrl
                 else
                     streamname = parent.OutletStreamName(0);
 
-                stream = m_container.SearchObject(streamname, 1);
+                stream = m_container.SearchObject(streamname, (int)Pfsobj.PfsType.Stream);
                 return (Stream)stream;
             }
         }
@@ -108,7 +108,7 @@ namespace PfsCtrl
         {
             if (Enabled)
             {
-                // CanPickUp forgets the object it marked on enter, as before.
+                // CanPickUp forgets the object it marked on enter.
                 if (!m_container.CanAutoConnect(EndType, false))
                     m_container.CanPickUp(this, false);
                 if (m_bBrowsed)
