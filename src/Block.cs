@@ -934,7 +934,7 @@ namespace PfsCtrl
             {
                 return;
             }
-            if (m_container.Locked || m_container.CursorMode != CursorMode.MOVE)
+            if (m_container.Locked || m_container.CursorMode != (int)CursorModeEnum.Selection)
             {
                 return;
             }
@@ -980,7 +980,7 @@ namespace PfsCtrl
 
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
-            if (m_container.Locked || m_container.CursorMode != CursorMode.MOVE)
+            if (m_container.Locked || m_container.CursorMode != (int)CursorModeEnum.Selection)
             {
                 return;
             }
@@ -1012,11 +1012,11 @@ namespace PfsCtrl
             {
                 if (!m_container.Locked)
                 {
-                    if (m_container.CursorMode == CursorMode.CONNECT)
+                    if (m_container.CursorMode == (int)CursorModeEnum.Connect)
                     {
                         m_container.CancelConnection();
                     }
-                    m_container.SetCursorMode(CursorMode.MOVE);
+                    m_container.SetCursorMode((int)CursorModeEnum.Selection);
                     m_container.ShowBlockCommandPanel(true, this);
                     m_container.ObjSelected(this);
                 }

@@ -26,7 +26,7 @@ namespace PfsCtrl
 	protected override void OnMouseEnter(MouseEventArgs e)
 	{
 	    // Hover feedback only in cursor mode 4; a marker without a parent stream always reacts.
-	    if (Stream != null && Stream.Container.CursorMode != CursorMode.MOVE) return;
+	    if (Stream != null && Stream.Container.CursorMode != (int)CursorModeEnum.Selection) return;
 	    Displayed = true;
 	    if (Children[1] is Polygon)
 	    {
@@ -36,7 +36,7 @@ namespace PfsCtrl
 
 	protected override void OnMouseLeave(MouseEventArgs e)
 	{
-	    if (Stream != null && Stream.Container.CursorMode != CursorMode.MOVE) return;
+	    if (Stream != null && Stream.Container.CursorMode != (int)CursorModeEnum.Selection) return;
 	    Displayed = false;
 	    if (Children[1] is Polygon)
 	    {

@@ -286,14 +286,14 @@ namespace PfsCtrl
         {
             // Hover highlighting works only in cursor mode 4 and not while a terminal is being
             // dragged.
-            if (m_container.CursorMode != CursorMode.MOVE || m_container.DraggingTerminal != null)
+            if (m_container.CursorMode != (int)CursorModeEnum.Selection || m_container.DraggingTerminal != null)
                 return;
             Highlight(true);
         }
 
         protected override void OnMouseLeave(MouseEventArgs e)
         {
-            if (m_container.CursorMode != CursorMode.MOVE || m_container.DraggingTerminal != null)
+            if (m_container.CursorMode != (int)CursorModeEnum.Selection || m_container.DraggingTerminal != null)
                 return;
             Highlight(false);
         }

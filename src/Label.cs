@@ -136,7 +136,7 @@ public class Label : Pfsobj
             (!(Parent is Stream) && !(Parent is Block)))
         {
             // A label with a tooltip is not draggable.
-            if (Container.CursorMode == CtrlMode.pfsARROW && ToolTip == null)
+            if (Container.CursorMode == (int)CursorModeEnum.Selection && ToolTip == null)
             {
                 Point pt = e.GetPosition(this);
                 Container.DragLabel(this, pt.X, pt.Y);
@@ -147,7 +147,7 @@ public class Label : Pfsobj
     void Label_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
         // Editing is only unlocked in arrow mode on an unlocked control with nothing selected.
-        if (Container.CursorMode != CtrlMode.pfsARROW ||
+        if (Container.CursorMode != (int)CursorModeEnum.Selection ||
             Container.Locked ||
             Container.Selected.Count > 0)
         {
@@ -301,7 +301,7 @@ public class Label : Pfsobj
     }
     void _textbox_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
-        if (Container != null && !Container.Locked && Container.CursorMode == CtrlMode.pfsARROW)
+        if (Container != null && !Container.Locked && Container.CursorMode == (int)CursorModeEnum.Selection)
         {
             Container.Drawing.SetCurrentLabel(this);
         }
@@ -381,7 +381,7 @@ public class Label : Pfsobj
     }
     protected override void OnMouseEnter(MouseEventArgs e)
     {
-        if (Container.Locked || Container.CursorMode != CtrlMode.pfsARROW || Container.Selected.Count > 0)
+        if (Container.Locked || Container.CursorMode != (int)CursorModeEnum.Selection || Container.Selected.Count > 0)
             return;
         Entered = true;
         if (_rectangle != null)
@@ -405,7 +405,7 @@ public class Label : Pfsobj
         // being removed.
         if (Container != null)
         {
-            if (Container.Locked || Container.CursorMode != CtrlMode.pfsARROW || Container.Selected.Count > 0)
+            if (Container.Locked || Container.CursorMode != (int)CursorModeEnum.Selection || Container.Selected.Count > 0)
                 return;
         }
         Entered = false;

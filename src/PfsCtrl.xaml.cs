@@ -420,7 +420,7 @@ namespace PfsCtrl
             System.Windows.Clipboard.Clear();
 
             FireEvent("Ready", "");
-            if (IconType == PfsIconType.EngDefIcon)
+            if (IconType == (int)Block.IconTypeEnum.ABEProcess)
                 ToggleGrid(true);
         }
 

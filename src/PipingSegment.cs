@@ -159,7 +159,7 @@ namespace PfsCtrl
 		/// </summary>
 		internal override void Preview()
 		{
-			if (m_container.CursorMode == CursorType.MEASURE)
+			if (m_container.CursorMode == (int)CursorModeEnum.Measure)
 				return;
 			if (m_popup == null) {
 				m_popup = new Popup();

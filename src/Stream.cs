@@ -1162,7 +1162,7 @@ namespace PfsCtrl
          m_container.ShowBlockCommandPanel(false, null);
          if (!m_container.Locked)
          {
-            m_container.SetCursorMode(CursorMode.MOVE);
+            m_container.SetCursorMode((int)CursorModeEnum.Selection);
             Point pt = e.GetPosition(m_container);
             // A right click may land on a split stream, so that split is selected. If none is
             // found, this stream is used.
@@ -1229,7 +1229,7 @@ namespace PfsCtrl
                   }
                }
             }
-            else if (m_container.CursorMode == CursorMode.MOVE)   // Toggle Handles
+            else if (m_container.CursorMode == (int)CursorModeEnum.Selection)   // Toggle Handles
             {
                m_bBrowsed = true;
                int child = PfsStream.HasSolid ? 2 : 1;
@@ -1359,7 +1359,7 @@ namespace PfsCtrl
                }
                return;
             }
-            else if ((m_container.CursorMode == CursorMode.MOVE) && m_bBrowsed)
+            else if ((m_container.CursorMode == (int)CursorModeEnum.Selection) && m_bBrowsed)
             {   // ToggleHandles
                m_bBrowsed = false;
                int child = PfsStream.HasSolid ? 2 : 1;
