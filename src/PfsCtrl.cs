@@ -83,11 +83,6 @@ namespace PfsCtrl
         private Pfsobj m_highlightedObject;
         private pfslib.Port m_startPort;
         private Connector m_startConnector;
-        /// <summary>
-        /// Guard the event queue format: each entry is "Event;Value" and OnUpdate splits on ';' and
-        /// reads only the first two tokens, so a value that itself contains ';' is cut at its first
-        /// semicolon when replayed.
-        /// </summary>
         private List<pfslib.Vector> m_dragVectors;
         private Int32 m_dragNode;     // node of connection in dragging
         private int m_dragStreamIndex; // stream number for dragging stream connection
